@@ -1,0 +1,19 @@
+namespace Belnora.Opening.Wandcraft
+{
+    internal enum WandContactKind
+    {
+        Awake = 0,
+        Stone = 1,
+        Spent = 2,
+        Muzzle = 3,
+        DuelCopper = 4,
+    }
+    internal enum WandCue
+    {
+        Swish = 0,
+        Launch = 1,
+        Awake = 2,
+        Stone = 3,
+        Asleep = 4,
+    }
+}

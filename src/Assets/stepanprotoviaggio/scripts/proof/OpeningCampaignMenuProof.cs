@@ -1,0 +1,5 @@
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
+using UnityEngine.Rendering;
+using UnityEngine.UI;
