@@ -117,7 +117,7 @@ internal sealed class PresnomortPlainReinforcements : IDisposable
         {
             var item = mounts[i];
             var local = Route(i, t);
-            var ahead = Route(i, t + 0.025f), back = Route(i, t - 0.025f);
+            Vector3 ahead = Route(i, t + 0.025f), back = Route(i, t - 0.025f);
             var delta = OpeningPlay.Flat(ahead - back);
             var mountStep = delta.magnitude / 0.05f;
             var toKing = OpeningPlay.Flat(PresnomortFinaleArt.ChargeHeroOffset - local);

@@ -339,7 +339,7 @@ public sealed class OpeningDispatchProof106 : MonoBehaviour
         Check(entry.schema == 1 && !entry.inside && entry.faculty.DispatchReady &&
               entry.faculty.warehouse.leviosa && entry.faculty.warehouse.vaultKey &&
               entry.faculty.finale.checkpoint == 0 && before.DispatchReady && !g.IsInside &&
-              before.worksReached && before.AllLinesRunning == 4 && State.Phase == Dispatch106Phase.Locked &&
+              before.worksReached && before.AllLinesRunning == 4 && State.Phase == Dispatch106Phase.Entry &&
               State.Hits == 0 && State.Loaded == 0 && !State.CameoSeen && !State.HasWheel,
             "not the pre-dispatch warehouse handoff");
         GameObject dispatchObject = GameObject.Find("Отгрузка • Паллетник и первая партия");

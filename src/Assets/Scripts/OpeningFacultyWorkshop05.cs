@@ -382,7 +382,7 @@ public sealed partial class OpeningFacultyWorkshop05
         art.boil.Tick(dt); art.filling.Tick(dt);
         if (State.LinesRunning >= 2) foreach (Transform slot_wheel in art.slots) slot_wheel.localRotation = Quaternion.Euler(0, 0, clock * 87);
         if (!Idle) return;
-        if ((Phase == FacultyPhase05.ScanBrew && InBay(false) && OpeningPlay.Dist(play.Hero.Pos, FacultyProps05.W(42f, 0, 108f)) < 9f) ||
+        if ((Phase == FacultyPhase05.Investigate && InBay(false) && OpeningPlay.Dist(play.Hero.Pos, FacultyProps05.W(42f, 0, 108f)) < 9f) ||
             (Phase == FacultyPhase05.FillApproach && InBay(true) && OpeningPlay.Dist(play.Hero.Pos, FacultyProps05.W(58f, 0, 108f)) < 9f))
         {
             bool fill = FillStage;

@@ -8,25 +8,6 @@ public enum Dispatch106Phase
     Report = 5,
     Complete = 6,
 }
-public enum FacultyPhase05
-{
-    BrewApproach = 0,
-    BrewBattle = 1,
-    BrewReveal = 2,
-    VictoriaIntro = 3,
-    Burners = 4,
-    Recipe = 5,
-    BrewLever = 6,
-    VictoriaResult = 7,
-    FillApproach = 8,
-    FillBattle = 9,
-    SeverinIntro = 10,
-    Gears = 11,
-    Taste = 12,
-    FillLever = 13,
-    SeverinResult = 14,
-    Complete = 15,
-}
 public enum FinalePhase
 {
     Waiting = 0,

@@ -393,7 +393,7 @@ internal sealed class PresnomortFinale : IDisposable {
     void PlaceRescueHero() { var spot = RescueCenter + PresnomortFinaleArt.ChargeHeroOffset; Spawn(spot, spot + Vector3.right); art.AttachHeroSword(); }
     void PoseSword(float stroke, float amount = 1f) { play.Harry.PoseSword(stroke, amount); art.AttachHeroSword(); }
     void SoloStandShot() {
-        art.MoveHorde(RescueCenter, 3.8f + Mathf.Min(age, 8f) * 1.12f);
+        art.MoveHorde(RescueCenter, 3.8f + Mathf.Min(age, 8f) * 1.12f, 0);
         var h = play.Hero.Pos;
         float blend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age * .22f));
         PoseSword(0f);
@@ -401,7 +401,7 @@ internal sealed class PresnomortFinale : IDisposable {
         var subject = h + new Vector3(6.6f, .87f, -.2f);
         TogetherShot(eye, subject, 54f);
     }
-    void FaceActors() => play.Hero.Face(art.Boss.position);
+    void FaceActors() => play.Hero.Face(art.Boss.position, 1f);
     void TogetherShot(Vector3 eye, Vector3 subject, float fov) { var c = play.Lens.Cam; var dir = subject - eye; if (dir.sqrMagnitude < .01f) return; c.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(dir)); c.fieldOfView = fov; }
     void CloseBoss() { var b = art.Boss.position; var f = art.Boss.forward; TogetherShot(b + f * 3.5f + art.Boss.right * .47f + Vector3.up * 1.43f, b + Vector3.up * 1.13f, 42f); }
     void SideShot() { var h = play.Hero.Pos; var b = art.Boss.position; var side = Vector3.Cross(Vector3.up, OpeningPlay.Flat(b - h).normalized); var mid = (h + b) * .5f + Vector3.up * 1.31f; TogetherShot(mid + side * 6.4f + Vector3.up * .82f, mid, 49f); }
@@ -530,7 +530,7 @@ internal sealed class PresnomortFinale : IDisposable {
         }
         exposureHalo.enabled = true;
         var color = Gold; color.a = Mathf.Clamp01(left * 3.5f) * (.79f + .20f * Mathf.Sin(age * 19f));
-        art.Ring(exposureHalo, BossAimPoint - Vector3.up * .18f, .77f + .10f * Mathf.Sin(age * 9f), color);
+        art.Ring(exposureHalo, BossAimPoint - Vector3.up * .18f, .77f + .10f * Mathf.Sin(age * 9f), color, 32);
     }
     Vector3 FissureGround(Vector3 p) { RaycastHit hit;
         return Physics.Raycast(p + Vector3.up * 1.4f, Vector3.down, out hit, 2.9f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) && hit.normal.y > .42f ? hit.point : p; }
@@ -629,7 +629,7 @@ internal sealed class PresnomortFinale : IDisposable {
         }
         if (contact) SwordStrike();
         swing = Mathf.Max(0f, swing - dt);
-        art.MoveHorde(RescueCenter, 10f + age * 3.2f);
+        art.MoveHorde(RescueCenter, 10f + age * 3.2f, 0);
         plain.SetDawn(Mathf.Lerp(.12f, .62f, Mathf.SmoothStep(0, 1, age / 8f)));
         TickShades(dt); rules.StandTick(dt); SyncPhase();
     }

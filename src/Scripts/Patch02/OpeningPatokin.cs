@@ -32,7 +32,7 @@ public sealed class OpeningPatokin : MonoBehaviour
         Vector3 p = g.FloorAt(transform.position + transform.forward * 1.85f - right * 1.08f);
         g.Hero.Spawn(p, patokinFront);
         g.Lens.Orient(patokinFront, 3.4f);
-        g.Lens.Frame(g.Hero, null, false);
+        g.Lens.Frame(g.Hero, null, false, .1f);
     }
 }
 

@@ -20,6 +20,10 @@ internal sealed class OpeningDispatch106Art {
     private static readonly Rect ShippingStep = Rect.MinMaxRect(102.25f, 100.30f, 109.75f, 105.20f);
     private static readonly Vector3 LeftHip = new Vector3(-.30f, 1.28f, -.04f);
     private static readonly Vector3 RightHip = new Vector3(.30f, 1.28f, -.04f);
+    // Поза трупа: плечи, голова, руки, ноги; левый бок лежит к грузовику, левая рука и нога прижаты.
+    private static readonly Quaternion[] LimbRest = {
+        Quaternion.identity, Quaternion.Euler(-10f, 35f, 0f), Quaternion.Euler(-6f, 0f, 10f),
+        Quaternion.Euler(-10f, 0f, 70f), Quaternion.Euler(-8f, 0f, 2f), Quaternion.Euler(-6f, 0f, 36f) };
     internal readonly Transform Root, Boss, Truck;
     private readonly Transform visual, club, trunk, head, armR, armL, legR, legL;
     internal readonly Transform[] SpellPallets = new Transform[3], Cargo = new Transform[3];
@@ -178,6 +182,26 @@ internal sealed class OpeningDispatch106Art {
         float lift = Mathf.Cos(time * 9.5f) * stride * .105f, r = Mathf.Max(0, lift), l = Mathf.Max(0, -lift);
         legL.position += Vector3.up * (15.72f - bodyGeo.LowestWorldY(5, ShippingStep, StepRise) + r);
         legR.position += Vector3.up * (15.72f - bodyGeo.LowestWorldY(6, ShippingStep, StepRise) + l);
+    }
+    // Паллетник валится на спину у стены: t — доля падения, instant — сразу лечь (загрузка сохранения).
+    internal void Fall(float t, bool instant) {
+        Transform[] limbs = { trunk, head, armL, armR, legL, legR };
+        if (!falling) {
+            falling = true;
+            fallFrom = visual.position; fallRotation = visual.rotation; fallFacing = Boss.rotation;
+            clubFrom = club.position; clubRotation = club.rotation;
+            for (int i = 0; i < limbs.Length; i++) limbFrom[i] = limbs[i].localRotation;
+            club.SetParent(Root, true);
+            fallRest = CorpseAt; clubRest = DroppedClubAt;
+        }
+        float u = instant ? 1f : Mathf.Clamp01(t), topple = u * u, shut = Mathf.Clamp01((u - .55f) / .45f);
+        for (int i = 0; i < limbs.Length; i++) limbs[i].localRotation = Quaternion.Slerp(limbFrom[i], LimbRest[i], u);
+        visual.SetPositionAndRotation(Vector3.Lerp(fallFrom, fallRest, u), Quaternion.Slerp(fallRotation, CorpseRotation, topple));
+        // Тело опирается на пол самой низкой точкой на всём пути падения.
+        visual.position += Vector3.up * (OpeningDispatch106.Floor - bodyGeo.LowestWorldY(-1, ShippingStep, StepRise));
+        club.SetPositionAndRotation(Vector3.Lerp(clubFrom, clubRest, topple), Quaternion.Slerp(clubRotation, fallFacing, u));
+        foreach (var lid in closedLids) lid.localPosition = Vector3.down * (.135f * shut);
+        foreach (var eye in openEyes) Show(eye.transform, shut < 1f);
     }
     internal void SetDock(float open) {
         gateL.localPosition = Vector3.left * (.71f + open * 1.41f);

@@ -132,7 +132,7 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 		Need (play.Story.Faculty?.warehouse?.dispatch?.BattlefieldReady == true,
 			"Fixture must include completed dispatch and Alexandra's visit");
 		if (!riseFixture) {
-			Need (Finale.Phase == FinalePhase.Locked || Finale.Phase == FinalePhase.Yard,
+			Need (Finale.Phase == FinalePhase.Waiting || Finale.Phase == FinalePhase.Yard,
 				"Full run must start before yard entry, at unlock or the player-written yard checkpoint");
 			Vector3 toward = OpeningPlay.Flat (Yard - Approach);
 			play.Hero.Spawn (play.FloorAt (Approach), toward);

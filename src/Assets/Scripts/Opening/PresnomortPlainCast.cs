@@ -113,7 +113,7 @@ internal sealed class PresnomortPlainCast : MonoBehaviour
                     if (item.GetComponent<SkinnedMeshRenderer>()) return item;
                 return null;
             case "worker_kodov":
-                face = play.Marking ? play.Marking.Face : null;
+                face = play.Marking != null ? play.Marking.Face : null;
                 return face ? face.parent : null;
             case "victoria":
             case "severin":

@@ -98,7 +98,7 @@ public sealed class PresnomortPlain:IDisposable
                 {
                     float ox=x+(Next(ref seed)-.5f)*.24f,oz=z+(Next(ref seed)-.5f)*.24f;geometry.TryHeight(ox+cx*32,oz+cz*32,out float h);float ang=Next(ref seed)*Mathf.PI*2;
                     float bladeHeight=.13f+.27f*Next(ref seed),width=.022f+.028f*Next(ref seed);
-                    var c=new Vector3(ox,h-.018f,oz),b=new Vector3(Mathf.Cos(ang),0,Mathf.Sin(ang))*width;
+                    Vector3 c=new Vector3(ox,h-.018f,oz),b=new Vector3(Mathf.Cos(ang),0,Mathf.Sin(ang))*width;
                     int index=vertices.Count;vertices.Add(c-b);vertices.Add(c+b);vertices.Add(c+new Vector3(bladeHeight*.36f,bladeHeight,bladeHeight*.23f));
                     for(int v=0;v<3;v++){normals.Add(Vector3.up);uvs.Add(new Vector2(v==2?1:0,gradient));tris.Add(index+v);}
                 }

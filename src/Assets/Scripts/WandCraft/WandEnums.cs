@@ -7,6 +7,10 @@ namespace Belnora.Opening.Wandcraft
         Spent = 2,
         Muzzle = 3,
         DuelCopper = 4,
+        Seal = Awake,
+        Creature = Awake,
+        Barrier = Stone,
+        TargetNoSeal = Spent,
     }
     internal enum WandCue
     {
@@ -15,5 +19,8 @@ namespace Belnora.Opening.Wandcraft
         Awake = 2,
         Stone = 3,
         Asleep = 4,
+        Seal = Awake,
+        Barrier = Stone,
+        Reject = Asleep,
     }
 }

@@ -111,7 +111,7 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 			Vector3 direction = OpeningPlay.Flat(center - start).normalized;
 			actor.Spawn(start, direction);
 			play.Lens.Orient(direction, 10f);
-			play.Lens.Frame(actor, null, false);
+			play.Lens.Frame(actor, null, false, .1f);
 			play.Tick(new OpeningInput { broom = true }, Step);
 			Check(actor.Broom, "B did not mount the broom at " + i);
 
@@ -158,7 +158,7 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 			Debug.Log("CAMPAIGN_TIN_PASS index=" + i + " name=" + OpeningFounderTins.Names[i] +
 				" feet=" + actor.Pos.ToString("F2") + " mask=" + after);
 		}
-		Check(OpeningStory.ReadCheckpoint(Path.Combine(root, "campaign.json"))?.founderMask == 15,
+		Check(OpeningStory.ReadCheckpoint(Path.Combine(root, "campaign.json"), true)?.founderMask == 15,
 			"Four actual finds were not saved to disk");
 	}
 
@@ -224,7 +224,7 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 					"New Game started in the manufactory");
 				Check(Vector3.Distance(play.Hero.Pos, new Vector3(5.95f, 11.75f, 2.45f)) < 3f,
 					"New Game did not start at the gate");
-				Check(File.Exists(save) && OpeningStory.ReadCheckpoint(save)?.gate == false,
+				Check(File.Exists(save) && OpeningStory.ReadCheckpoint(save, true)?.gate == false,
 					"New Game did not create its own usable checkpoint");
 				Vector3 before = play.Hero.Pos;
 				for (int i = 0; i < 30; i++) {

@@ -149,7 +149,7 @@ public sealed class OpeningFacultyRegression05 : MonoBehaviour
 
     IEnumerator Battle(bool fill)
     {
-        FacultyPhase05 start = fill ? FacultyPhase05.FillBattle : FacultyPhase05.BrewBattles,
+        FacultyPhase05 start = fill ? FacultyPhase05.FillBattle : FacultyPhase05.BrewBattle,
                        end = fill ? FacultyPhase05.FillLever : FacultyPhase05.BrewLever;
         using var wave = new OpeningWaveSparkCheck07(g.Magic,
             Enumerable.Range(1, 3).Select(j => Prop("Безвкусник " + j)).ToArray());
@@ -407,7 +407,7 @@ public sealed class OpeningFacultyRegression05 : MonoBehaviour
         }
         if (mode == "fresh" || mode == "fresh-lines")
         {
-            Need(State.phase == FacultyPhase05.Select &&
+            Need(State.phase == FacultyPhase05.Investigate &&
                  (g.FullCampaign ? State.worksReached && !g.IsInside : !File.Exists(Path.Combine(dir, "opening-05.json"))), "fresh chapter start");
             Walk(40.1f, 103.75f); yield return Battle(false);
             Walk(38.7f, 106.45f); Aim(g.ObjectivePoint); E();

@@ -139,7 +139,7 @@ namespace Belnora.Opening.Wandcraft
             if (closed)
             {
                 c.Ring(0.359f, 0.373f, 0.071f, Patina); c.Ring(0.174f, 0.185f, 0.071f, Dry);
-                for (int i = 0; i < count; i++) { float a = i * Tau / count + Mathf.PI * 0.5f; c.Jewel(a, 0.302f, 0.357f, 0.018f, 0.071f, Dry, Patina); }
+                for (int i = 0; i < count; i++) { float angle = i * Tau / count + Mathf.PI * 0.5f; c.Jewel(angle, 0.302f, 0.357f, 0.018f, 0.071f, Dry, Patina); }
                 c.Jewel(Mathf.PI * 0.5f, -0.117f, 0.117f, 0.099f, 0.071f, Jade, Patina);
                 var a = new Vector3(0.049f, 0.006f, 0.085f); var center = new Vector3(0.012f, -0.041f, 0.085f);
                 var b = new Vector3(-0.068f, 0.049f, 0.085f);
