@@ -582,8 +582,8 @@ namespace UnityEngine
                     {
                         onSeg = onShape = p;
                         if (s.m.convex && InHull(s.m, p, q, out var inside)) { onSeg = onShape = inside; return 0; }
-                        var near = new List<int>();
-                        if (float.IsInfinity(bound)) for (int i = 0; i < s.m.n.Length; i++) near.Add(i);
+                        var near = Scratch;
+                        if (float.IsInfinity(bound)) { near.Clear(); for (int i = 0; i < s.m.n.Length; i++) near.Add(i); }
                         else s.m.Near(Vector3.Min(p, q) - Vector3.one * bound, Vector3.Max(p, q) + Vector3.one * bound, near);
                         float best = float.PositiveInfinity;
                         foreach (int i in near)
@@ -714,12 +714,12 @@ namespace UnityEngine
                 }
                 Vector3 mid = (p + q) * .5f; float half = (q - p).magnitude * .5f;
             if (Dist(s, mid, mid + dir * len, r + half, out _, out _) > r + half) return false;
-            float F(float x) => Dist(s, p + dir * x, q + dir * x, r, out _, out _) - r;
+            float F(float x) => Dist(s, p + dir * x, q + dir * x, float.PositiveInfinity, out _, out _) - r;
             float f0 = F(0), lo = 0, hi = len, inside = -1;
             if (f0 <= 0)
             {
                 // Touching at the start: a cast reports it; a slide is stopped only when moving further in.
-                Dist(s, p, q, r, out var a0, out var b0);
+                Dist(s, p, q, float.PositiveInfinity, out var a0, out var b0);
                 t = 0; point = b0; normal = Unit(a0 - b0); if (normal == Vector3.zero) normal = -dir;
                 start = tol <= 0;
                 return tol <= 0 || Vector3.Dot(normal, dir) < -.02f;
@@ -737,7 +737,7 @@ namespace UnityEngine
             lo = 0; hi = inside;
             for (int i = 0; i < 40 && hi - lo > 1e-7f; i++) { float m = (lo + hi) * .5f; if (F(m) <= 0) hi = m; else lo = m; }
             t = lo;
-            Dist(s, p + dir * t, q + dir * t, r, out var a, out var b);
+            Dist(s, p + dir * t, q + dir * t, float.PositiveInfinity, out var a, out var b);
             point = b; normal = Unit(a - b); if (normal == Vector3.zero) normal = -dir;
             return true;
         }
