@@ -5,7 +5,9 @@
 //   GameObject (prefab)        .prefab.json, else .json: a tree of named nodes
 //                              {"name":..., "position":[x,y,z], "rotation":[x,y,z] (Euler degrees), "scale":[x,y,z],
 //                               "components":["MeshFilter","MeshRenderer","BoxCollider",...], "children":[...]};
-//                              the root takes the file's name; a MeshFilter gets a blank mesh named after its node.
+//                              the root takes the file's name; a MeshFilter gets a blank mesh named after its node, or
+//                              the node's "mesh": {"vertices":[[x,y,z],...], "triangles":[[sub-mesh 0],...]} (a MeshCollider
+//                              beside it gets the same mesh).
 //                              The prefab is a template outside the scene: Instantiate copies it into the scene.
 //   AudioClip                  .wav (PCM or float)
 //   Texture2D                  .png
@@ -95,6 +97,16 @@ namespace UnityEngine
                         ?? throw new InvalidDataException("Prefab " + go.name + ": unknown component " + type));
                     if (k is MeshFilter filter) filter.sharedMesh = new Mesh { name = go.name };
                 }
+            if (node.TryGetProperty("mesh", out var data) && go.GetComponent<MeshFilter>() is MeshFilter filter2)
+            {
+                var mesh = filter2.sharedMesh; var subs = data.GetProperty("triangles"); int sub = 0;
+                var vertices = new List<Vector3>();
+                foreach (var p in data.GetProperty("vertices").EnumerateArray()) vertices.Add(new Vector3(p[0].GetSingle(), p[1].GetSingle(), p[2].GetSingle()));
+                mesh.vertices = vertices.ToArray(); mesh.subMeshCount = subs.GetArrayLength();
+                foreach (var list in subs.EnumerateArray()) { var tris = new List<int>(); foreach (var i in list.EnumerateArray()) tris.Add(i.GetInt32()); mesh.SetTriangles(tris.ToArray(), sub++); }
+                mesh.RecalculateBounds();
+                if (go.GetComponent<MeshCollider>() is MeshCollider collider) collider.sharedMesh = mesh;
+            }
             if (node.TryGetProperty("children", out var children))
                 foreach (var c in children.EnumerateArray()) Prefab(c, t, null);
             return go;

@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+// The opening as the player runs it: the scene with OpeningPlay, the input script, and the proof flag.
+public class OpeningPlayTests
+{
+    static string Fresh(string name)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "opening-tests", name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void NewGamePlaysTheOpeningSavesAndContinueRestoresIt()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Fresh("data"));
+        var play = Player.Load();
+        string[] script = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "opening.input"));
+        int started = Array.IndexOf(script, "click Новая игра") + 2;
+        for (int i = 0; i < started; i++) Player.Play(script[i]);
+        Assert.True(play.Ready && !play.Story.State.gate);
+        Assert.True(Vector3.Distance(play.Hero.Pos, new Vector3(5.95f, 11.75f, 2.45f)) < .5f);
+        for (int i = started; i < script.Length; i++) Player.Play(script[i]);
+        var s = play.Story.State;
+        Assert.True(s.gate && s.hall && s.lumos && s.broom && play.Hero.Broom);
+        Assert.Equal((0, 1, 15), (s.gateReply, s.hallReply, s.targetMask));
+        Assert.True(play.PauseSaveSucceeded);
+
+        play = Player.Load();
+        Player.Play("3");
+        Assert.True(play.ContinueAvailable);
+        Player.Play("click Продолжить");
+        Player.Play("30");
+        s = play.Story.State;
+        Assert.True(play.Ready && s.gate && s.hall && s.lumos && s.broom && !play.IsInside);
+        Assert.Equal((0, 1, 15), (s.gateReply, s.hallReply, s.targetMask));
+    }
+
+    [Fact]
+    public void OpeningProofFlagWritesPassed()
+    {
+        string dir = Fresh("proof");
+        var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -opening-proof \"{dir}\"")
+        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });
+        string log = run.StandardOutput.ReadToEnd();
+        run.WaitForExit();
+        Assert.True(File.Exists(Path.Combine(dir, "PASSED.txt")), log);
+    }
+}
