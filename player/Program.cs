@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 
@@ -18,13 +19,11 @@ public static class Player
             if (args[i] == "-input") script = args[i + 1] == "-" ? Console.In : new StreamReader(args[i + 1]);
         }
         Load();
-        for (int frame = 0; !EngineLoop.Quit && (frames <= 0 || frame < frames); )
-        {
-            if (script == null) { EngineLoop.Frame(); frame++; continue; }
-            string line = script.ReadLine();
-            if (line == null) break;
-            frame += Play(line.Trim());
-        }
+        if (script == null) return EngineLoop.Run(frames);
+        int frame = 0;
+        for (string line; !EngineLoop.Quit && (frames <= 0 || frame < frames) && (line = script.ReadLine()) != null; )
+            frame += Play(line.Trim(), frames > 0 ? frames - frame : int.MaxValue);
+        if (frames > frame) EngineLoop.Run(frames - frame);
         return EngineLoop.ExitCode;
     }
 
@@ -38,7 +37,7 @@ public static class Player
     }
 
     // One command of the input script; returns the frames it ran.
-    public static int Play(string line)
+    public static int Play(string line, int limit = int.MaxValue)
     {
         if (line.Length == 0 || line.StartsWith("#")) return 0;
         string[] word = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -47,7 +46,7 @@ public static class Player
         {
             case "click": InputFeed.Click(rest); return Run(1);
             case "type": InputFeed.Type(rest); return Run(1);
-            case "look": InputFeed.Look(float.Parse(word[1]), float.Parse(word[2])); return Run(1);
+            case "look": InputFeed.Look(float.Parse(word[1], CultureInfo.InvariantCulture), float.Parse(word[2], CultureInfo.InvariantCulture)); return Run(1);
             case "screen":
                 foreach (var (kind, text, _) in GUI.Drawn)
                     if (kind != "Texture" && !string.IsNullOrWhiteSpace(text)) Console.WriteLine(kind + ": " + text.Replace("\n", " / "));
@@ -57,7 +56,7 @@ public static class Player
         var keys = new List<KeyCode>();
         for (int i = 1; i < word.Length; i++) keys.Add(Key(word[i]));
         InputFeed.Hold(keys.ToArray());
-        int ran = Run(int.Parse(word[0]));
+        int ran = Run(Math.Min(int.Parse(word[0]), limit));
         InputFeed.Release(keys.ToArray());
         return ran;
     }

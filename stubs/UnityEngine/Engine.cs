@@ -27,7 +27,7 @@ namespace UnityEngine
         public static Scene Boot(string sceneName, params Assembly[] scripts)
         {
             World.Clear();
-            Resources.Reset(); PlayerPrefs.Reset(); Time.Reset();
+            Resources.Reset(); PlayerPrefs.Reset(); Time.Reset(); InputFeed.Reset();
             s_Quit = false; s_ExitCode = 0;
             SceneManager.s_Active = new Scene(++s_Scenes, sceneName);
             s_Scripts = scripts;
@@ -201,7 +201,7 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 if (go.m_Dying) return;
-                if (go.activeInHierarchy) Propagate(go, false);
+                if (go.activeInHierarchy) foreach (var m in go.GetComponentsInChildren<MonoBehaviour>()) Disable(m);
                 Kill(go);
                 go.m_Transform.Attach(null);
             }

@@ -75,6 +75,8 @@ namespace UnityEngine
         public static void Hold(params KeyCode[] keys) { held.UnionWith(keys); }
         public static void Release(params KeyCode[] keys) { held.ExceptWith(keys); }
         public static void ReleaseAll() { held.Clear(); }
+        // A fresh world starts with no key held, nothing typed or clicked, and a free cursor.
+        internal static void Reset() { ReleaseAll(); typed = ""; clicks.Clear(); Cursor.lockState = CursorLockMode.None; }
         // Mouse movement in pixels (dy up); "Mouse X"/"Mouse Y" report it scaled by 0.1 for one frame.
         public static void Look(float dx, float dy) { motion += new Vector2(dx, dy); }
         // Text typed into the focused IMGUI text field during the next OnGUI pass.

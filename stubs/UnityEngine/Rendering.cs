@@ -342,7 +342,6 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         // Colours are kept as colours or vectors; the main colour of a shader starts white, the others clear.
         internal static Color ColorOf(Dictionary<int, object> values, int id)

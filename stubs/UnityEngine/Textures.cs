@@ -68,14 +68,6 @@ namespace UnityEngine
             pixels[i] = Byte(color.r); pixels[i + 1] = Byte(color.g); pixels[i + 2] = Byte(color.b);
             pixels[i + 3] = HasAlpha ? Byte(color.a) : (byte)255;
         }
-        public Color GetPixel(int x, int y)
-        {
-            x = Wrap(x, width); y = Wrap(y, height);
-            int i = (y * width + x) * 4;
-            return new Color(pixels[i] / 255f, pixels[i + 1] / 255f, pixels[i + 2] / 255f, pixels[i + 3] / 255f);
-        }
-        int Wrap(int v, int size) => wrapMode == TextureWrapMode.Repeat ? ((v % size) + size) % size : Math.Clamp(v, 0, size - 1);
-
         public Color32[] GetPixels32()
         {
             var result = new Color32[width * height];

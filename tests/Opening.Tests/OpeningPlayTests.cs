@@ -44,10 +44,10 @@ public class OpeningPlayTests
     public void OpeningProofFlagWritesPassed()
     {
         string dir = Fresh("proof");
-        var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -opening-proof \"{dir}\"")
+        var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames 20000 -opening-proof \"{dir}\"")
         { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });
         string log = run.StandardOutput.ReadToEnd();
-        run.WaitForExit();
-        Assert.True(File.Exists(Path.Combine(dir, "PASSED.txt")), log);
+        Assert.True(run.WaitForExit(300_000));
+        Assert.True(run.ExitCode == 0 && File.Exists(Path.Combine(dir, "PASSED.txt")), log);
     }
 }
