@@ -123,10 +123,12 @@ namespace UnityEngine
         }
 
         // Three passes as a character controller does: up (rise and step lift), sideways (collide and slide),
-        // down (fall and step back down); a step that lands on a slope steeper than slopeLimit is undone.
+        // down (fall and step back down, reaching stepOffset further to stay on the ground when walking down from
+        // it); a step that lands on a slope steeper than slopeLimit or higher than stepOffset is undone.
         public CollisionFlags Move(Vector3 motion)
         {
             if (motion.magnitude < minMoveDistance) return flags = CollisionFlags.None;
+            bool grounded = isGrounded;
             var t = transform; var scale = t.lossyScale; var pos = t.position;
             var me = Core(pos, scale, skinWidth); float reach = stepOffset + skinWidth + .1f;
             Vector3 lo = Vector3.Min(me.lo, me.lo + motion) - Vector3.one * reach, hi = Vector3.Max(me.hi, me.hi + motion) + Vector3.one * reach;
@@ -139,58 +141,67 @@ namespace UnityEngine
                 }
             pos = Depenetrate(solids, pos, scale);
             var side = new Vector3(motion.x, 0, motion.z);
-            float lift = side.sqrMagnitude > 0 ? stepOffset : 0;
-            var result = Passes(solids, pos, scale, motion, side, lift, out bool steep);
-            if (steep && lift > 0) result = Passes(solids, pos, scale, motion, side, 0, out steep);
+            float lift = side.sqrMagnitude > 0 ? stepOffset : 0, snap = grounded && motion.y <= 0 ? lift : 0;
+            var result = Passes(solids, pos, scale, motion, side, lift, snap, out bool steep);
+            if (steep && lift > 0) result = Passes(solids, pos, scale, motion, side, 0, snap, out steep);
             t.position = result;
             return flags;
         }
 
-        Vector3 Passes(List<Shape> solids, Vector3 pos, Vector3 scale, Vector3 motion, Vector3 side, float lift, out bool steep)
+        Vector3 Passes(List<Shape> solids, Vector3 pos, Vector3 scale, Vector3 motion, Vector3 side, float lift, float snap, out bool steep)
         {
-            flags = CollisionFlags.None; steep = false;
-            float cosLimit = Mathf.Cos(slopeLimit * Mathf.Deg2Rad), up = Mathf.Max(0, motion.y);
+            flags = CollisionFlags.None; steep = false; var me = Core(pos, scale, skinWidth);
+            float cosLimit = Mathf.Cos(slopeLimit * Mathf.Deg2Rad), up = Mathf.Max(0, motion.y), foot = me.a.y - me.r;
             if (up + lift > 0)
             {
-                float got = Slide(solids, ref pos, scale, Vector3.up * (up + lift), 1, cosLimit, out bool hit, out _);
+                float got = Slide(solids, ref pos, scale, Vector3.up * (up + lift), 1, cosLimit, out bool hit, out _, out _);
                 if (hit && up > 0) flags |= CollisionFlags.Above;
                 lift = Mathf.Max(0, got - up);
             }
             if (side.sqrMagnitude > 0)
             {
-                Slide(solids, ref pos, scale, side, 4, cosLimit, out bool hit, out _);
+                Slide(solids, ref pos, scale, side, 4, cosLimit, out bool hit, out _, out _);
                 if (hit) flags |= CollisionFlags.Sides;
             }
-            float down = lift + Mathf.Max(0, -motion.y);
+            float down = lift + Mathf.Max(0, -motion.y) + snap;
             if (down > 0)
             {
-                Slide(solids, ref pos, scale, Vector3.down * down, 3, cosLimit, out bool hit, out var n);
-                if (hit) { flags |= CollisionFlags.Below; steep = n.y < cosLimit; }
+                Slide(solids, ref pos, scale, Vector3.down * down, 3, cosLimit, out bool hit, out var n, out var at);
+                if (hit) { flags |= CollisionFlags.Below; steep = n.y < cosLimit || at.y > foot + up + stepOffset; }
+                else pos.y += snap;
             }
             return pos;
         }
 
         // Sweeps the skinned capsule along `move`, stopping at contacts and sliding along them up to `turns` times;
         // returns the distance travelled along the first leg. Walkable slopes are slid along, steeper ones block
-        // sideways motion horizontally; the down pass slides only off steep slopes.
-        float Slide(List<Shape> solids, ref Vector3 pos, Vector3 scale, Vector3 move, int turns, float cosLimit, out bool hit, out Vector3 normal)
+        // sideways motion horizontally; the down pass slides only off steep ground, judged by the face it stands on
+        // (a step's top, not its rounded edge contact, while there is ground under the axis within stepOffset),
+        // and gives the most level ground touched and where.
+        float Slide(List<Shape> solids, ref Vector3 pos, Vector3 scale, Vector3 move, int turns, float cosLimit, out bool hit, out Vector3 normal, out Vector3 point)
         {
-            hit = false; normal = Vector3.zero; float first = 0; var wanted = move;
+            hit = false; normal = point = Vector3.zero; float first = 0; var wanted = move;
             bool vertical = move.x == 0 && move.z == 0;
             for (int i = 0; i < turns && move.sqrMagnitude > 1e-12f; i++)
             {
                 float len = move.magnitude; var dir = move / len; var me = Core(pos, scale, skinWidth);
-                if (!Geo.SweepAll(solids, me.a, me.b, me.r, dir, len, out float at, out var n))
+                if (!Geo.SweepAll(solids, me.a, me.b, me.r, dir, len, out float at, out var n, out var p))
                 {
                     pos += move; if (i == 0) first = len; break;
                 }
                 at = Mathf.Max(0, at - .002f);
                 pos += dir * at; if (i == 0) first = at;
-                if (!hit || n.y > normal.y) normal = n;
+                var g = n;
+                if (vertical)
+                {
+                    g = Under(solids, p - Geo.Unit(new Vector3(n.x, 0, n.z)) * .005f + Vector3.up * .05f, .1f, n);
+                    if (g.y > n.y + .01f && Under(solids, me.a + dir * at, me.r + stepOffset, Vector3.zero) == Vector3.zero) g = n;
+                }
+                if (!hit || g.y > normal.y) { normal = g; point = p; }
                 hit = true;
                 var rest = move - dir * at;
                 if (vertical && dir.y > 0) break;
-                if (vertical && n.y >= cosLimit) break;
+                if (vertical && g.y >= cosLimit) break;
                 if (!vertical && n.y < cosLimit)
                 {
                     var h = new Vector3(n.x, 0, n.z);
@@ -201,6 +212,14 @@ namespace UnityEngine
                 move = rest;
             }
             return first;
+        }
+
+        // The normal of the nearest face a ray down from `o` meets within `len` (`n` when none).
+        static Vector3 Under(List<Shape> solids, Vector3 o, float len, Vector3 n)
+        {
+            foreach (var s in solids)
+                if (Geo.Ray(s, o, Vector3.down, len, true, out float t, out var m)) { len = t; n = m; }
+            return n;
         }
 
         Vector3 Depenetrate(List<Shape> solids, Vector3 pos, Vector3 scale)
@@ -743,12 +762,12 @@ namespace UnityEngine
         }
 
             // The nearest contact of a capsule swept among solids (the character controller's sweep).
-            internal static bool SweepAll(List<Shape> solids, Vector3 p, Vector3 q, float r, Vector3 dir, float len, out float t, out Vector3 normal)
+            internal static bool SweepAll(List<Shape> solids, Vector3 p, Vector3 q, float r, Vector3 dir, float len, out float t, out Vector3 normal, out Vector3 point)
             {
-                t = float.PositiveInfinity; normal = Vector3.zero; var move = dir * len;
+                t = float.PositiveInfinity; normal = point = Vector3.zero; var move = dir * len;
                 Vector3 lo = Vector3.Min(Vector3.Min(p, q), Vector3.Min(p, q) + move) - Vector3.one * r, hi = Vector3.Max(Vector3.Max(p, q), Vector3.Max(p, q) + move) + Vector3.one * r;
                 foreach (var s in solids)
-                    if (Overlap(s.lo, s.hi, lo, hi) && Sweep(s, p, q, r, dir, len, false, 1e-3f, out float x, out _, out var n, out _) && x < t) { t = x; normal = n; }
+                    if (Overlap(s.lo, s.hi, lo, hi) && Sweep(s, p, q, r, dir, len, false, 1e-3f, out float x, out var pt, out var n, out _) && x < t) { t = x; normal = n; point = pt; }
                 return t <= len;
             }
 
