@@ -67,9 +67,7 @@ public sealed class OpeningPlay:MonoBehaviour{
  }
  Transform[] Route(string name){
   var all=world.GetComponentsInChildren<Transform>(true);var names=Array.ConvertAll(all,t=>t.name);
-  var found=Zendarex.RouteContract.ParseIndices(names,name);var marks=new Transform[found.Length];
-  foreach(var t in all)if(t.name.StartsWith("MARK_"+name+"_",StringComparison.Ordinal))marks[int.Parse(t.name.Substring(name.Length+6))]=t;
-  return marks;
+  return Array.ConvertAll(Zendarex.RouteContract.ParseIndices(names,name),i=>all[Array.IndexOf(names,"MARK_"+name+"_"+i.ToString("D2"))]);
  }
  void Start(){
   string proof=ProofFolder();bool menu=Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-menu-check")>=0;

@@ -17,9 +17,9 @@ internal sealed class FacultyBoilFX07
         {
             // Те же точки, что FacultyProps05.burner: устье топки под котлом.
             Vector3 mouth=i==0?FacultyProps05.W(37.1f,.75f,110.4f):FacultyProps05.W(43f,.75f,110.95f);
-            fire[i]=Node(root,"Топка "+(i+1),mouth);
+            fire[i]=OpeningHallView.Node(root,"Топка "+(i+1),mouth);
             for(int t=0;t<Tongues;t++)Piece(fire[i],new Vector3((t-1)*.09f,.06f,0),new Vector3(.08f,.2f,.08f),flame);
-            steam[i]=Node(root,"Пар котла "+(i+1),mouth+Vector3.up*1.5f);
+            steam[i]=OpeningHallView.Node(root,"Пар котла "+(i+1),mouth+Vector3.up*1.5f);
             for(int p=0;p<Puffs;p++)Piece(steam[i],Vector3.zero,Vector3.zero,vapour);
             fire[i].gameObject.SetActive(false);steam[i].gameObject.SetActive(false);
         }
@@ -67,7 +67,6 @@ internal sealed class FacultyBoilFX07
         if(emission!=default(Color)){m.EnableKeyword("_EMISSION");m.SetColor("_EmissionColor",emission);}
         owned.Add(m);return m;
     }
-    static Transform Node(Transform parent,string name,Vector3 p){var t=new GameObject(name).transform;t.SetParent(parent,false);t.localPosition=p;return t;}
     static void Piece(Transform parent,Vector3 p,Vector3 s,Material m)
     {
         var o=GameObject.CreatePrimitive(PrimitiveType.Sphere);var col=o.GetComponent<Collider>();col.enabled=false;Object.Destroy(col);
