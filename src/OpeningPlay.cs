@@ -5,7 +5,7 @@ using UnityEngine;
 // The game's object in BelnoraOpening: builds the authored world, the hero and the cast, shows the title
 // menu and runs one whole synchronous game step per Tick (Update feeds it the keyboard unless a proof drives it).
 [DisallowMultipleComponent]
-public sealed class OpeningPlay:MonoBehaviour{
+public sealed partial class OpeningPlay:MonoBehaviour{
  public static bool IsCampaignEdition=>true;
  public static float Dist(Vector3 a,Vector3 b)=>Flat(a-b).magnitude;
  public static Vector3 Flat(Vector3 v)=>new Vector3(v.x,0,v.z);
