@@ -35,9 +35,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public float WorkshopHealth=>Faculty!=null&&Faculty.InCombat?Faculty.CombatHealth:Packing!=null&&Packing.InCombat?Packing.CombatHealth:Marking!=null&&Marking.InCombat?Marking.CombatHealth:Warehouse!=null&&Warehouse.InCombat?Warehouse.CombatHealth:100;
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
- public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":"";
- public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре";
- public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
+ public string Hint=>!Ready||Story.Talking||Curtain>0||FinaleOwns&&Finale.Phase!=FinalePhase.Yard?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":"";
+ public string Objective=>!Ready?"":FinaleOwns?Finale.Objective:!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре";
+ public Vector3 ObjectivePoint=>!Ready?Vector3.zero:FinaleOwns?Finale.ObjectivePoint:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
 
  const float TalkRadius=2.65f,DoorHalfWidth=1.63f,CastTime=.62f,Release=.48f,SparkCost=8,ManaRate=12,CurtainIn=.35f,CurtainOut=.45f,IntroTime=3.4f;
  static readonly Vector3 CampaignStart=new Vector3(5.95f,11.75f,2.45f),KeeperAt=new Vector3(8.9f,11.75f,7.4f),Audience=new Vector3(3,11.75f,-4);
@@ -76,6 +76,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
   if(menu)return;
   if(OpeningManualSaveProof.Requested){OpeningManualSaveProof.Validate(proof,FullCampaign,false);gameObject.AddComponent<OpeningManualSaveProof>().Begin(this,proof);}
+  else if(OpeningFinaleProof011.Requested)gameObject.AddComponent<OpeningFinaleProof011>().Begin(this,proof);
   else gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
  }
  void Update(){if(Ready&&!ProofInput)Tick(OpeningInput.Read(),Mathf.Min(Time.deltaTime,.1f));}
@@ -88,7 +89,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Story=new OpeningStory(book,savePath,faculty,FullCampaign,resume);Story.Spoken+=Spoken;
   if(store)Story.Store();
   if(Hero==null)Cast();
-  Checkpoint();Ready=true;Intro=IntroTime;
+  Checkpoint();FinaleStart();Ready=true;Intro=IntroTime;
  }
  static T Book<T>(string path){var text=Resources.Load<TextAsset>(path);if(!text)throw new InvalidDataException("Missing story book "+path);return JsonUtility.FromJson<T>(text.text);}
  void Cast(){
@@ -128,6 +129,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(input.journal&&!Story.Talking){Journal=!Journal;Map=false;}
   else if(input.map&&!Story.Talking&&Story.Arrival?.map==true){Map=!Map;Journal=false;}
   if(Journal||Map)return;
+  Finale?.BeforeInput(ref input,dt,FinaleShieldInput);
   if(Story.Talking){if(input.choice>0)Choose(input.choice-1);else if(input.talk)Next();}
   else if(input.talk&&Curtain<=0)Act();
   else if(input.hint)Toast(Objective,3.5f);
@@ -151,6 +153,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(passage!=0)Passage(dt);
   passages.Sync(Story);
   Lens.Frame(Hero,talkFace,IsInside,dt);
+  Finale?.AfterFrame(dt);
  }
  void Passage(float dt){
   if(!switched){Curtain=Mathf.Min(1,Curtain+dt/CurtainIn);if(Curtain<1)return;switched=true;

@@ -12,7 +12,8 @@
 //   AudioClip                  .wav (PCM or float)
 //   Texture2D                  .png
 //   Shader                     .shader (may be blank; the shader is named after the file)
-//   Material                   .mat: blank, or the name of its shader on the first line (blank: "Standard")
+//   Material                   .mat: blank, or the name of its shader on the first line (blank: "Standard"); a line
+//                              "m_EnableInstancingVariants: 1" turns GPU instancing on, as in Unity's material file
 //   Font                       .ttf or .otf (may be blank)
 //   RuntimeAnimatorController  .controller (may be blank)
 using System;
@@ -71,8 +72,10 @@ namespace UnityEngine
             if (type.IsAssignableFrom(typeof(Material)))
             {
                 if ((d = File(".mat")) == null) return null;
-                string shader = Encoding.UTF8.GetString(d).Trim().Split('\n')[0].Trim();
-                return new Material(Shader.Find(shader.Length > 0 ? shader : "Standard")) { name = name };
+                string[] lines = Encoding.UTF8.GetString(d).Trim().Split('\n');
+                string shader = lines[0].Trim();
+                return new Material(Shader.Find(shader.Length > 0 ? shader : "Standard"))
+                { name = name, enableInstancing = Array.Exists(lines, l => l.Trim() == "m_EnableInstancingVariants: 1") };
             }
             if (type.IsAssignableFrom(typeof(Font)))
                 return File(".ttf", ".otf") == null ? null : new Font(name);
