@@ -233,7 +233,7 @@ internal sealed class OpeningDispatch106Art {
     internal void ShowCameo(bool on, Vector3 p = default) {
         if (on && !sasha) {
             if (!Resources.Load<TextAsset>("Opening/Vera/Vera") || !Resources.Load<Shader>("Opening/Vera/VeraLook")) return;
-            sasha = Node(Root, "Вера • приёмка отгрузки", p);
+            sasha = Node(Root, "Александра • приёмка отгрузки", p);
             OpeningSashaArt.Mount(sasha);
         }
         if (!sasha) return;
