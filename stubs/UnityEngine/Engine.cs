@@ -44,7 +44,8 @@ namespace UnityEngine
                         if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } r && r.loadType == when) World.Call(null, m);
         }
 
-        // One frame: Start, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, destroys, then time moves on.
+        // One frame: Start, Update, coroutines, LateUpdate, the cameras' render, OnGUI, end-of-frame coroutines, destroys,
+        // then time moves on.
         // After Application.Quit the frame ends by unloading the scene (OnDisable/OnDestroy) and saving PlayerPrefs.
         public static void Frame()
         {
@@ -56,6 +57,7 @@ namespace UnityEngine
             World.Tick(0);
             World.Resume(false);
             World.Tick(1);
+            Camera.RenderAll();
             GUI.BeginFrame(); World.Tick(2); GUI.EndFrame();
             World.Resume(true);
             World.Reap();
@@ -88,6 +90,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, (int version, Array items)> live = new Dictionary<Type, (int, Array)>();
         static readonly Dictionary<Type, Script> scripts = new Dictionary<Type, Script>();
         static readonly Dictionary<Type, FieldInfo[]> fields = new Dictionary<Type, FieldInfo[]>();
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         static bool s_Sort, s_Dirty, s_EndOfFrame;
         static int s_Version;
@@ -96,15 +99,7 @@ namespace UnityEngine
         static Script Of(Type t)
         {
             if (scripts.TryGetValue(t, out var s)) return s;
-            MethodInfo M(string n)
-            {
-                for (var b = t; b != typeof(MonoBehaviour); b = b.BaseType)
-                {
-                    var m = b.GetMethod(n, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                    if (m != null) return m;
-                }
-                return null;
-            }
+            MethodInfo M(string n) => Message(t, n, Type.EmptyTypes);
             return scripts[t] = new Script
             {
                 awake = M("Awake"), onEnable = M("OnEnable"), start = M("Start"), update = M("Update"), lateUpdate = M("LateUpdate"),
@@ -112,13 +107,21 @@ namespace UnityEngine
                 order = t.GetCustomAttribute<DefaultExecutionOrderAttribute>(true)?.order ?? 0
             };
         }
+        // The script's own method for a message (private ones too, declared on the script or a base script).
+        internal static MethodInfo Message(Type t, string n, params Type[] args)
+        {
+            if (messages.TryGetValue((t, n), out var found)) return found;
+            for (var b = t; b != typeof(MonoBehaviour); b = b.BaseType)
+                if ((found = b.GetMethod(n, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null)) != null) break;
+            return messages[(t, n)] = found;
+        }
         static int Order(MonoBehaviour a, MonoBehaviour b) => a.m_Script.order != b.m_Script.order ? a.m_Script.order.CompareTo(b.m_Script.order) : a.m_InstanceID.CompareTo(b.m_InstanceID);
 
         // A message or initializer; what it throws is logged and the loop goes on.
-        internal static object Call(object target, MethodInfo m)
+        internal static object Call(object target, MethodInfo m, params object[] args)
         {
             if (m == null) return null;
-            try { return m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, null, null); }
+            try { return m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args.Length > 0 ? args : null, null); }
             catch (Exception e) { Debug.LogException(e); return null; }
         }
 

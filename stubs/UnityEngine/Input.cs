@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine API (not Unity): keyboard and mouse as a device fed by the player's input script, the cursor and the screen.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -19,11 +20,18 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
+    // The window: Unity's -screen-width and -screen-height flags, else 1920x1080.
     public static class Screen
     {
-        public static int width => 1920;
-        public static int height => 1080;
+        public static int width { get; } = Flag("-screen-width", 1920);
+        public static int height { get; } = Flag("-screen-height", 1080);
         public static bool fullScreen { get; set; } = true;
+        static int Flag(string name, int fallback)
+        {
+            string[] a = Environment.GetCommandLineArgs();
+            int i = Array.IndexOf(a, name);
+            return i >= 0 && i + 1 < a.Length && int.TryParse(a[i + 1], out int v) && v > 0 ? v : fallback;
+        }
     }
 
     public static class Input

@@ -1,7 +1,10 @@
-// Stand-in for the Unity engine API (not Unity): headless rendering. Meshes, materials, renderers, cameras, lights,
-// particles and animators keep the values the game sets and give them back; camera projection is real maths; nothing is drawn.
+// Stand-in for the Unity engine API (not Unity): rendering that draws nothing. Meshes, materials, renderers, cameras, lights,
+// particles and animators keep the values the game sets and give them back; camera projection is real maths; with a device
+// the cameras render each frame (their callbacks run, they clear to their colour) but nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -377,17 +380,29 @@ namespace UnityEngine
         {
             lock (ids) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; }
         }
-        // The built-in shaders, by name: one Shader each, kept.
+        // The shaders by name, those the Resources .shader files declare and the built-in ones: one Shader each, kept.
         public static Shader Find(string name) => found.TryGetValue(name, out var s) && s ? s : found[name] = new Shader(name);
+        // A .shader file is the shader its `Shader "Name" { ... }` declares (the one Find gives); a blank one is named after its file.
+        internal static Shader FromFile(string file, byte[] data)
+        {
+            var declared = Regex.Match(Encoding.UTF8.GetString(data), "Shader\\s*\"([^\"]+)\"");
+            return Find(declared.Success ? declared.Groups[1].Value : file);
+        }
     }
 
     public class Camera : Behaviour
     {
         public delegate void CameraCallback(Camera cam);
-        // Called before a camera culls; a headless player renders no camera, so it is never raised.
+        // Called before a camera culls: each frame for every enabled camera while there is a device, and by Render.
         public static CameraCallback onPreCull;
+        // Unity's default background colour, opaque: what every camera clears to; the stand-in draws nothing over it.
+        internal static readonly Color ClearColor = new Color(0.192f, 0.302f, 0.475f, 1f);
+        // What the screen shows: the clear colour of the cameras that rendered to it (none, headless: blank).
+        internal static Color Shown;
+        static readonly Type[] ImageArgs = { typeof(RenderTexture), typeof(RenderTexture) };
         readonly List<(CameraEvent evt, CommandBuffer buffer)> buffers = new List<(CameraEvent, CommandBuffer)>();
         float? fixedAspect;
+        RenderTexture frame;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -449,7 +464,36 @@ namespace UnityEngine
             return new Ray(transform.position + direction * nearClipPlane, direction);
         }
 
-        public void Render() { }
+        // The frame's render, after LateUpdate, while there is a device: every enabled camera in the scene, in creation order.
+        internal static void RenderAll()
+        {
+            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
+            Shown = Color.black;
+            foreach (var c in Live<Camera>()) if (c.isActiveAndEnabled) c.Render();
+        }
+
+        // onPreCull, OnPreCull on the camera's own scripts, the clear of its target (the screen when it has none), then
+        // OnRenderImage on those scripts, each into the next, the last into the target. Nothing else is drawn.
+        public void Render()
+        {
+            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
+            onPreCull?.Invoke(this);
+            foreach (var m in GetComponents<MonoBehaviour>()) if (m.isActiveAndEnabled) World.Call(m, World.Message(m.GetType(), "OnPreCull"));
+            if (targetTexture) targetTexture.Fill(ClearColor); else Shown = ClearColor;
+            var effects = new List<(MonoBehaviour script, System.Reflection.MethodInfo call)>();
+            foreach (var m in GetComponents<MonoBehaviour>())
+                if (m.isActiveAndEnabled && World.Message(m.GetType(), "OnRenderImage", ImageArgs) is { } f) effects.Add((m, f));
+            if (effects.Count == 0) return;
+            int w = pixelWidth, h = pixelHeight;
+            if (!frame || frame.width != w || frame.height != h) frame = new RenderTexture(w, h, 24, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
+            var source = frame;
+            for (int i = 0; i < effects.Count; i++)
+            {
+                var destination = i == effects.Count - 1 ? targetTexture : new RenderTexture(w, h, 24, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
+                World.Call(effects[i].script, effects[i].call, source, destination);
+                source = destination;
+            }
+        }
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Add((evt, buffer));
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Remove((evt, buffer));
 
@@ -623,8 +667,10 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
+        // A window's device, or Null when the player was started with Unity's -nographics flag.
+        public static GraphicsDeviceType graphicsDeviceType { get; } =
+            Array.IndexOf(Environment.GetCommandLineArgs(), "-nographics") >= 0 ? GraphicsDeviceType.Null : GraphicsDeviceType.OpenGLCore;
+        public static string graphicsDeviceName => graphicsDeviceType == GraphicsDeviceType.Null ? "Null Device" : "Stand-in OpenGL device (draws nothing)";
         public static bool supportsInstancing => false;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
     }

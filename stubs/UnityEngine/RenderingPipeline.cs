@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine API (not Unity): the render pipeline's types for a headless player. Command buffers
-// record nothing, as no camera renders; the built-in pipeline is current; native arrays are managed arrays.
+// Stand-in for the Unity engine API (not Unity): the render pipeline's types for a player that draws nothing. Command
+// buffers record nothing; the built-in pipeline is current; native arrays are managed arrays.
 using System;
 
 namespace UnityEngine.Rendering
@@ -8,7 +8,7 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum GraphicsDeviceType { Null = 4 }
+    public enum GraphicsDeviceType { Null = 4, OpenGLCore = 17 }
     public enum AmbientMode { Skybox, Trilight }
     public enum CameraEvent { BeforeForwardAlpha }
     public enum BuiltinRenderTextureType { CameraTarget = 2 }

@@ -11,7 +11,7 @@
 //                              The prefab is a template outside the scene: Instantiate copies it into the scene.
 //   AudioClip                  .wav (PCM or float)
 //   Texture2D                  .png
-//   Shader                     .shader (may be blank; the shader is named after the file)
+//   Shader                     .shader: the name its `Shader "Name" { ... }` declares, as Shader.Find knows it (blank: the file's)
 //   Material                   .mat: blank, or the name of its shader on the first line (blank: "Standard")
 //   Font                       .ttf or .otf (may be blank)
 //   RuntimeAnimatorController  .controller (may be blank)
@@ -67,7 +67,7 @@ namespace UnityEngine
             if (type.IsAssignableFrom(typeof(Texture2D)))
                 return (d = File(".png")) == null ? null : Texture2D.FromPng(name, d);
             if (type.IsAssignableFrom(typeof(Shader)))
-                return File(".shader") == null ? null : new Shader(name);
+                return (d = File(".shader")) == null ? null : Shader.FromFile(name, d);
             if (type.IsAssignableFrom(typeof(Material)))
             {
                 if ((d = File(".mat")) == null) return null;

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine API (not Unity): textures hold real pixel arrays (RGBA bytes, bottom row first); the
-// headless screen is blank; PNG/JPG encoding and PNG reading hand on to the StbImageWriteSharp and StbImageSharp packages.
+// screen holds what the cameras cleared it to (blank when headless); PNG/JPG encoding and PNG reading hand on to the
+// StbImageWriteSharp and StbImageSharp packages.
 using System;
 using System.IO;
 using StbImageWriteSharp;
@@ -18,19 +19,29 @@ namespace UnityEngine
 
         internal static byte Byte(float v) => (byte)(Mathf.Clamp01(v) * 255f + 0.5f);
 
-        // Copies a w x h block from (sx, sy) of src into (dx, dy) of this texture, clipped to both.
+        internal void Fill(Color c)
+        {
+            var to = Pixels;
+            byte r = Byte(c.r), g = Byte(c.g), b = Byte(c.b), a = HasAlpha ? Byte(c.a) : (byte)255;
+            for (int i = 0; i < to.Length; i += 4) { to[i] = r; to[i + 1] = g; to[i + 2] = b; to[i + 3] = a; }
+        }
+
+        // Copies a w x h block from (sx, sy) of src (null: the screen, of one colour) into (dx, dy) of this texture,
+        // clipped to both.
         internal void CopyFrom(Texture src, int sx, int sy, int w, int h, int dx, int dy)
         {
             var to = Pixels;
+            Color32 screen = Camera.Shown;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
                     int tx = dx + x, ty = dy + y, fx = sx + x, fy = sy + y;
                     if (tx < 0 || ty < 0 || tx >= width || ty >= height) continue;
                     int t = (ty * width + tx) * 4;
-                    bool inside = src != null && fx >= 0 && fy >= 0 && fx < src.width && fy < src.height;
-                    if (inside) Array.Copy(src.Pixels, (fy * src.width + fx) * 4, to, t, 4);
-                    else Array.Clear(to, t, 4); // the blank screen
+                    bool inside = fx >= 0 && fy >= 0 && fx < (src != null ? src.width : Screen.width) && fy < (src != null ? src.height : Screen.height);
+                    if (inside && src != null) Array.Copy(src.Pixels, (fy * src.width + fx) * 4, to, t, 4);
+                    else if (inside) { to[t] = screen.r; to[t + 1] = screen.g; to[t + 2] = screen.b; to[t + 3] = screen.a; }
+                    else Array.Clear(to, t, 4);
                     if (!HasAlpha) to[t + 3] = 255;
                 }
         }
@@ -78,7 +89,7 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
-        // Reads from RenderTexture.active, or from the headless screen, which is blank.
+        // Reads from RenderTexture.active, or from the screen.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
             => CopyFrom(RenderTexture.active, (int)source.x, (int)source.y, (int)source.width, (int)source.height, destX, destY);
 
@@ -164,8 +175,13 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        // The headless screen: a blank Screen.width x Screen.height image.
-        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
+        // The screen: a Screen.width x Screen.height image of the colour the cameras cleared it to.
+        public static Texture2D CaptureScreenshotAsTexture()
+        {
+            var shot = new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false);
+            shot.Fill(Camera.Shown);
+            return shot;
+        }
         public static void CaptureScreenshot(string filename) => File.WriteAllBytes(filename, CaptureScreenshotAsTexture().EncodeToPNG());
     }
 

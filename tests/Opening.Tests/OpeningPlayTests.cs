@@ -44,10 +44,24 @@ public class OpeningPlayTests
     public void OpeningProofFlagWritesPassed()
     {
         string dir = Fresh("proof");
-        var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames 20000 -opening-proof \"{dir}\"")
+        var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames 20000 -nographics -opening-proof \"{dir}\"")
         { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });
         string log = run.StandardOutput.ReadToEnd();
         Assert.True(run.WaitForExit(300_000));
         Assert.True(run.ExitCode == 0 && File.Exists(Path.Combine(dir, "PASSED.txt")), log);
+    }
+
+    [Fact]
+    public void RenderedPlayerProofWritesAWindowSizedPicture()
+    {
+        string dir = Fresh("rendered");
+        File.WriteAllText(Path.Combine(dir, ".opening-manual-save-qa"), "");
+        var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames 600 -screen-width 960 -screen-height 540 -opening-proof \"{dir}\" -opening-manual-save-proof write")
+        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = Fresh("data") } });
+        string log = run.StandardOutput.ReadToEnd();
+        Assert.True(run.WaitForExit(300_000));
+        Assert.True(run.ExitCode == 0, log);
+        var picture = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(Path.Combine(dir, "manual-save-pause.png")));
+        Assert.Equal((960, 540), (picture.Width, picture.Height));
     }
 }

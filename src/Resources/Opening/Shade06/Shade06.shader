@@ -1,0 +1,1 @@
+Shader "Opening/Shade06/Shade06" { }
