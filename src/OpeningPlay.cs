@@ -35,9 +35,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public float WorkshopHealth=>Faculty!=null&&Faculty.InCombat?Faculty.CombatHealth:Packing!=null&&Packing.InCombat?Packing.CombatHealth:Marking!=null&&Marking.InCombat?Marking.CombatHealth:Warehouse!=null&&Warehouse.InCombat?Warehouse.CombatHealth:100;
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
- public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":"";
- public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре";
- public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
+ public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Faculty!=null?Faculty.Hint:"";
+ public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":Faculty!=null?Faculty.Objective:"Идти по лесной тропе к Мануфактуре";
+ public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Faculty!=null?Faculty.ObjectivePoint:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
 
  const float TalkRadius=2.65f,DoorHalfWidth=1.63f,CastTime=.62f,Release=.48f,SparkCost=8,ManaRate=12,CurtainIn=.35f,CurtainOut=.45f,IntroTime=3.4f;
  static readonly Vector3 CampaignStart=new Vector3(5.95f,11.75f,2.45f),KeeperAt=new Vector3(8.9f,11.75f,7.4f),Audience=new Vector3(3,11.75f,-4);
@@ -55,7 +55,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  void Awake(){
   FullCampaign=IsCampaignEdition;string proof=ProofFolder();ProofInput=!string.IsNullOrEmpty(proof);
   FacultyPhoto=Array.IndexOf(Environment.GetCommandLineArgs(),"-faculty-photo")>=0;
-  savePath=Path.Combine(ProofInput?proof:Application.persistentDataPath,"campaign.json");
+  savePath=FacultyPhoto?null:Path.Combine(ProofInput?proof:Application.persistentDataPath,"campaign.json");
   var art=Resources.Load<GameObject>("Opening/World01");if(!art)throw new InvalidOperationException("Missing Resources/Opening/World01 (authored environment)");
   world=Instantiate(art);world.name="World01 - Authored Environment";
   Main=Route("Main");Forest=Route("Forest");Interior=world.transform.Find("Большой зал");Hall=OpeningHallView.Create(Interior);
@@ -76,6 +76,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
   if(menu)return;
   if(OpeningManualSaveProof.Requested){OpeningManualSaveProof.Validate(proof,FullCampaign,false);gameObject.AddComponent<OpeningManualSaveProof>().Begin(this,proof);}
+  else if(FacultyProof(proof)){}
   else gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
  }
  void Update(){if(Ready&&!ProofInput)Tick(OpeningInput.Read(),Mathf.Min(Time.deltaTime,.1f));}
@@ -109,6 +110,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   else if(s.hall)Spawn(Main[Main.Length-1].position+CastleNormal*1.1f,-CastleNormal);
   else Spawn(CampaignStart,Flat(Main[0].position-CampaignStart));
   Sound.At(IsInside);passages.Sync(Story);
+  FacultyCheckpoint();
  }
  void Spawn(Vector3 feet,Vector3 dir){Hero.Spawn(FloorAt(feet),dir);Lens.Orient(dir);Lens.Frame(Hero,null,IsInside,.1f);entry.Reset();exit.Reset();}
  void Enter(bool inside){
@@ -131,6 +133,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(Story.Talking){if(input.choice>0)Choose(input.choice-1);else if(input.talk)Next();}
   else if(input.talk&&Curtain<=0)Act();
   else if(input.hint)Toast(Objective,3.5f);
+  else if(input.choice==1)Faculty?.Aroma();
   bool frozen=Story.Talking||Curtain>0;
   if(!frozen)Lens.Look(input.yaw,input.pitch);
   if(input.light&&!frozen&&Story.State.lumos){Lit=!Lit;Magic.SetLumos(Harry.WandTip,Lit);}
@@ -138,7 +141,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Mana=Mathf.Min(100,Mana+ManaRate*dt);
   float cast=CastPhase;
   if(CastPhase>=0)CastPhase=CastPhase+dt/CastTime>=1?-1:CastPhase+dt/CastTime;
-  else if(input.cast&&!frozen&&!Hero.Broom&&SpendFacultyMana(SparkCost)){CastPhase=0;spark=true;Magic.BeginCast(Harry.WandTip);}
+  else if(input.cast&&!frozen&&!Hero.Broom&&Faculty?.TryRecipeCast()!=true&&SpendFacultyMana(SparkCost)){CastPhase=0;spark=true;Magic.BeginCast(Harry.WandTip);}
   var from=Hero.Pos;var wish=Quaternion.Euler(0,Lens.Yaw,0)*new Vector3(input.move.x,0,input.move.y);
   Hero.Tick(input,Lens.Yaw,frozen,CastPhase>=0,dt);
   Pose(dt);
@@ -150,6 +153,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   }
   if(passage!=0)Passage(dt);
   passages.Sync(Story);
+  Workshops();Faculty?.Tick(dt);
   Lens.Frame(Hero,talkFace,IsInside,dt);
  }
  void Passage(float dt){
@@ -174,14 +178,15 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Keeper.Pose(Hero.Pos+Vector3.up*1.45f,greeting>=0&&greeting<1?greeting:-1,line?.who=="hagrim",keeperDist,moved/Mathf.Max(dt,.001f),dt);
   if(IsInside&&Hall)Hall.Pose(line?.who,Hero.Pos,dt);
  }
- Transform Face(string who)=>who=="hagrim"?Keeper.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:null;
+ Transform Face(string who)=>who=="hagrim"?Keeper.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:Faculty?.Face(who);
 
  bool Act(){
   if(CanTalkKeeper)return Story.Begin(false);
   if(CanTalkDirector)return Story.Begin(true);
+  if(FacultyAct())return true;
   return false;
  }
- public void Next(){Story.Next();}
+ public void Next(){int last=Story.Line?.id??0;Story.Next();Faculty?.AfterLine(last);}
  public void Choose(int option){Story.Answer(option);}
  public void Toast(string text,float seconds){Message=text;MessageTime=seconds;}
  public bool SpendFacultyMana(float cost){if(Mana<cost)return false;Mana-=cost;return true;}

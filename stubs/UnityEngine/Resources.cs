@@ -89,13 +89,15 @@ namespace UnityEngine
             Vector3 V(string key, Vector3 fallback) => node.TryGetProperty(key, out var a) ? new Vector3(a[0].GetSingle(), a[1].GetSingle(), a[2].GetSingle()) : fallback;
             t.SetLocalPositionAndRotation(V("position", Vector3.zero), Quaternion.Euler(V("rotation", Vector3.zero)));
             t.localScale = V("scale", Vector3.one);
+            var serialized = new List<(Component, JsonElement)>();
             if (node.TryGetProperty("components", out var components))
                 foreach (var c in components.EnumerateArray())
                 {
-                    string type = c.GetString();
+                    string type = c.ValueKind == JsonValueKind.Object ? c.GetProperty("type").GetString() : c.GetString();
                     var k = go.AddComponent(typeof(Object).Assembly.GetType("UnityEngine." + type) ?? Script(type)
                         ?? throw new InvalidDataException("Prefab " + go.name + ": unknown component " + type));
                     if (k is MeshFilter filter) filter.sharedMesh = new Mesh { name = go.name };
+                    if (c.ValueKind == JsonValueKind.Object) serialized.Add((k, c));
                 }
             if (node.TryGetProperty("mesh", out var data) && go.GetComponent<MeshFilter>() is MeshFilter filter2)
             {
@@ -109,6 +111,20 @@ namespace UnityEngine
             }
             if (node.TryGetProperty("children", out var children))
                 foreach (var c in children.EnumerateArray()) Prefab(c, t, null);
+            foreach (var (k, c) in serialized)
+                foreach (var p in c.EnumerateObject())
+                {
+                    if (p.Name == "type") continue;
+                    var f = k.GetType().GetField(p.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        ?? throw new InvalidDataException("Prefab " + go.name + ": " + k.GetType().Name + " has no field " + p.Name);
+                    Type ft = f.FieldType;
+                    if (typeof(Object).IsAssignableFrom(ft))
+                    {
+                        var at = t.Find(p.Value.GetString()) ?? throw new InvalidDataException("Prefab " + go.name + ": no node " + p.Value.GetString());
+                        f.SetValue(k, ft == typeof(GameObject) ? at.gameObject : ft == typeof(Transform) ? at : (object)Array.Find(at.GetComponents<Component>(), ft.IsInstanceOfType));
+                    }
+                    else f.SetValue(k, ft == typeof(string) ? p.Value.GetString() : Convert.ChangeType(p.Value.GetDouble(), ft));
+                }
             return go;
         }
         static Type Script(string name)

@@ -150,7 +150,7 @@ public sealed class OpeningFacultyRegression05 : MonoBehaviour
     IEnumerator Battle(bool fill)
     {
         FacultyPhase05 start = fill ? FacultyPhase05.FillBattle : FacultyPhase05.BrewBattle,
-                       end = fill ? FacultyPhase05.FillLever : FacultyPhase05.BrewLever;
+                       end = fill ? FacultyPhase05.SeverinIntro : FacultyPhase05.VictoriaIntro;
         using var wave = new OpeningWaveSparkCheck07(g.Magic,
             Enumerable.Range(1, 3).Select(j => Prop("Безвкусник " + j)).ToArray());
         int hits = 0; bool sawSwept = false;
