@@ -5,7 +5,8 @@ using UnityEngine;
 using Xunit;
 
 // Stage 05 (the brew hall, filling line 07, Patokin) as OpeningPlay runs it, from a save at the brew hall's door:
-// Seeds/workshop05-door.json, the campaign.json the game wrote when the story reached the brew hall (worksReached).
+// Seeds/workshop05-door.json (worksReached, before the brew battle), which the arrival writes when Harry walks through
+// the door; this copy is a development seed (the game driven into that state and saved), to be replaced by the arrival's.
 public class WorkshopPlayTests
 {
     static string Door => Path.Combine(AppContext.BaseDirectory, "Seeds", "workshop05-door.json");
