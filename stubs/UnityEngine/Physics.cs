@@ -124,7 +124,8 @@ namespace UnityEngine
 
         // Three passes as a character controller does: up (rise and step lift), sideways (collide and slide),
         // down (fall and step back down, reaching stepOffset further to stay on the ground when walking down from
-        // it); a step that lands on a slope steeper than slopeLimit or higher than stepOffset is undone.
+        // it); a step that lands on a slope steeper than slopeLimit or higher than stepOffset is undone, and so is
+        // one whose lifted capsule meets an obstacle above the step's height where staying low gets further.
         public CollisionFlags Move(Vector3 motion)
         {
             if (motion.magnitude < minMoveDistance) return flags = CollisionFlags.None;
@@ -142,15 +143,20 @@ namespace UnityEngine
             pos = Depenetrate(solids, pos, scale);
             var side = new Vector3(motion.x, 0, motion.z);
             float lift = side.sqrMagnitude > 0 ? stepOffset : 0, snap = grounded && motion.y <= 0 ? lift : 0;
-            var result = Passes(solids, pos, scale, motion, side, lift, snap, out bool steep);
-            if (steep && lift > 0) result = Passes(solids, pos, scale, motion, side, 0, snap, out steep);
+            var result = Passes(solids, pos, scale, motion, side, lift, snap, out bool steep, out bool high);
+            if (steep && lift > 0) result = Passes(solids, pos, scale, motion, side, 0, snap, out steep, out _);
+            else if (high)
+            {
+                var kept = flags; var low = Passes(solids, pos, scale, motion, side, 0, snap, out steep, out _);
+                if (Vector3.Dot(low - result, side) > 0) result = low; else flags = kept;
+            }
             t.position = result;
             return flags;
         }
 
-        Vector3 Passes(List<Shape> solids, Vector3 pos, Vector3 scale, Vector3 motion, Vector3 side, float lift, float snap, out bool steep)
+        Vector3 Passes(List<Shape> solids, Vector3 pos, Vector3 scale, Vector3 motion, Vector3 side, float lift, float snap, out bool steep, out bool high)
         {
-            flags = CollisionFlags.None; steep = false; var me = Core(pos, scale, skinWidth);
+            flags = CollisionFlags.None; steep = high = false; var me = Core(pos, scale, skinWidth);
             float cosLimit = Mathf.Cos(slopeLimit * Mathf.Deg2Rad), up = Mathf.Max(0, motion.y), foot = me.a.y - me.r;
             if (up + lift > 0)
             {
@@ -160,8 +166,8 @@ namespace UnityEngine
             }
             if (side.sqrMagnitude > 0)
             {
-                Slide(solids, ref pos, scale, side, 4, cosLimit, out bool hit, out _, out _);
-                if (hit) flags |= CollisionFlags.Sides;
+                Slide(solids, ref pos, scale, side, 4, cosLimit, out bool hit, out _, out var at);
+                if (hit) { flags |= CollisionFlags.Sides; high = lift > 0 && at.y > foot + up + stepOffset; }
             }
             float down = lift + Mathf.Max(0, -motion.y) + snap;
             if (down > 0)
