@@ -64,6 +64,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   HUD=gameObject.AddComponent<OpeningHud>();HUD.Play=this;
   Sound=new OpeningSound(transform,ProofInput);
   OpeningScore.Create(this,transform);
+  Exterior();
  }
  Transform[] Route(string name){
   var all=world.GetComponentsInChildren<Transform>(true);var names=Array.ConvertAll(all,t=>t.name);
@@ -76,6 +77,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
   if(menu)return;
   if(OpeningManualSaveProof.Requested){OpeningManualSaveProof.Validate(proof,FullCampaign,false);gameObject.AddComponent<OpeningManualSaveProof>().Begin(this,proof);}
+  else if(OpeningCombatProof07.Requested)gameObject.AddComponent<OpeningCombatProof07>().Begin(this,proof);
+  else if(OpeningFloatingSignsProof.Requested)gameObject.AddComponent<OpeningFloatingSignsProof>().Begin(this,signs,proof);
   else gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
  }
  void Update(){if(Ready&&!ProofInput)Tick(OpeningInput.Read(),Mathf.Min(Time.deltaTime,.1f));}
@@ -89,6 +92,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(store)Story.Store();
   if(Hero==null)Cast();
   Checkpoint();Ready=true;Intro=IntroTime;
+  Trail();
  }
  static T Book<T>(string path){var text=Resources.Load<TextAsset>(path);if(!text)throw new InvalidDataException("Missing story book "+path);return JsonUtility.FromJson<T>(text.text);}
  void Cast(){

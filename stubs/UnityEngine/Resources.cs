@@ -7,7 +7,7 @@
 //                               "components":["MeshFilter","MeshRenderer","BoxCollider",...], "children":[...]};
 //                              the root takes the file's name; a MeshFilter gets a blank mesh named after its node, or
 //                              the node's "mesh": {"vertices":[[x,y,z],...], "triangles":[[sub-mesh 0],...]} (a MeshCollider
-//                              beside it gets the same mesh).
+//                              beside it gets the same mesh); "material":"path" gives its renderer Resources.Load<Material>(path).
 //                              The prefab is a template outside the scene: Instantiate copies it into the scene.
 //   AudioClip                  .wav (PCM or float)
 //   Texture2D                  .png
@@ -97,6 +97,7 @@ namespace UnityEngine
                         ?? throw new InvalidDataException("Prefab " + go.name + ": unknown component " + type));
                     if (k is MeshFilter filter) filter.sharedMesh = new Mesh { name = go.name };
                 }
+            if (node.TryGetProperty("material", out var paint) && go.GetComponent<Renderer>() is Renderer drawn) drawn.sharedMaterial = Load<Material>(paint.GetString());
             if (node.TryGetProperty("mesh", out var data) && go.GetComponent<MeshFilter>() is MeshFilter filter2)
             {
                 var mesh = filter2.sharedMesh; var subs = data.GetProperty("triangles"); int sub = 0;

@@ -1,0 +1,1 @@
+Shader "Opening/BuiltIn/ForestCorpse07" {}
