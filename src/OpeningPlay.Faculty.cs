@@ -9,7 +9,7 @@ public sealed partial class OpeningPlay{
   if(!on&&Faculty!=null){Faculty.Dispose();Faculty=null;Patokin=null;}
   if(on&&Faculty==null){Faculty=new OpeningFacultyWorkshop05(this,world,world.GetComponentsInChildren<OpeningFaculty05>(true));Patokin=world.GetComponentInChildren<OpeningPatokin>(true);}
  }
- void FacultyCheckpoint(){Workshops();if(Faculty==null)return;Faculty.Reset();if(Faculty.Phase!=FacultyPhase05.Investigate)Faculty.PlaceVisitor();}
+ void FacultyCheckpoint(){Workshops();if(Faculty==null)return;Faculty.Reset();if(Faculty.Phase!=FacultyPhase05.Investigate&&!WarehouseReached)Faculty.PlaceVisitor();}
  bool FacultyAct(){if(Faculty!=null&&Faculty.Act())return true;if(Patokin==null||!Patokin.CanGreet(this))return false;Patokin.Greet(this);return true;}
  bool FacultyProof(string proof){
   if(OpeningFacultyRegression05.Requested)gameObject.AddComponent<OpeningFacultyRegression05>().Begin(this,proof);
