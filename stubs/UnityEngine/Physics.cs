@@ -113,13 +113,14 @@ namespace UnityEngine
         public bool isGrounded => (flags & CollisionFlags.Below) != 0;
         CollisionFlags flags;
 
-        internal override Shape ShapeAt(Vector3 pos, Quaternion rot, Vector3 scale) => Core(pos, scale, 0);
-        // The upright capsule (the controller ignores its rotation), widened by `skin`.
-        Shape Core(Vector3 pos, Vector3 scale, float skin)
+        internal override Shape ShapeAt(Vector3 pos, Quaternion rot, Vector3 scale) => Core(pos, scale);
+        // The upright capsule (the controller ignores its rotation): it sweeps and rests as it is, unwidened by
+        // skinWidth (which only widens the search for what it may touch), so it stands on the floor.
+        Shape Core(Vector3 pos, Vector3 scale)
         {
             float r = radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)), half = Mathf.Max(0, height * Mathf.Abs(scale.y) * .5f - r);
             Vector3 c = pos + Vector3.Scale(center, scale), w = Vector3.up * half;
-            return Shape.MakeCapsule(c - w, c + w, r + skin);
+            return Shape.MakeCapsule(c - w, c + w, r);
         }
 
         // Three passes as a character controller does: up (rise and step lift), sideways (collide and slide),
@@ -131,7 +132,7 @@ namespace UnityEngine
             if (motion.magnitude < minMoveDistance) return flags = CollisionFlags.None;
             bool grounded = isGrounded;
             var t = transform; var scale = t.lossyScale; var pos = t.position;
-            var me = Core(pos, scale, skinWidth); float reach = stepOffset + skinWidth + .1f;
+            var me = Core(pos, scale); float reach = stepOffset + skinWidth + .1f;
             Vector3 lo = Vector3.Min(me.lo, me.lo + motion) - Vector3.one * reach, hi = Vector3.Max(me.hi, me.hi + motion) + Vector3.one * reach;
             var solids = new List<Shape>();
             foreach (var c in Physics.Colliders())
@@ -156,7 +157,7 @@ namespace UnityEngine
 
         Vector3 Passes(List<Shape> solids, Vector3 pos, Vector3 scale, Vector3 motion, Vector3 side, float lift, float snap, out bool steep, out bool high)
         {
-            flags = CollisionFlags.None; steep = high = false; var me = Core(pos, scale, skinWidth);
+            flags = CollisionFlags.None; steep = high = false; var me = Core(pos, scale);
             float cosLimit = Mathf.Cos(slopeLimit * Mathf.Deg2Rad), up = Mathf.Max(0, motion.y), foot = me.a.y - me.r;
             if (up + lift > 0)
             {
@@ -190,7 +191,7 @@ namespace UnityEngine
             bool vertical = move.x == 0 && move.z == 0;
             for (int i = 0; i < turns && move.sqrMagnitude > 1e-12f; i++)
             {
-                float len = move.magnitude; var dir = move / len; var me = Core(pos, scale, skinWidth);
+                float len = move.magnitude; var dir = move / len; var me = Core(pos, scale);
                 if (!Geo.SweepAll(solids, me.a, me.b, me.r, dir, len, out float at, out var n, out var p))
                 {
                     pos += move; if (i == 0) first = len; break;
@@ -232,7 +233,7 @@ namespace UnityEngine
         {
             for (int pass = 0; pass < 4; pass++)
             {
-                var me = Core(pos, scale, skinWidth); float deepest = .001f; var push = Vector3.zero;
+                var me = Core(pos, scale); float deepest = .001f; var push = Vector3.zero;
                 foreach (var s in solids)
                     if (Geo.Overlap(s.lo, s.hi, me.lo, me.hi) && Geo.Pen(s, me.a, me.b, me.r, out var dir, out float depth) && depth > deepest)
                     { deepest = depth; push = dir * depth; }
