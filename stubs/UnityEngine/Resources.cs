@@ -5,13 +5,13 @@
 //   GameObject (prefab)        .prefab.json, else .json: a tree of named nodes
 //                              {"name":..., "position":[x,y,z], "rotation":[x,y,z] (Euler degrees), "scale":[x,y,z],
 //                               "components":["MeshFilter","MeshRenderer","BoxCollider",...], "children":[...]};
-//                              the root takes the file's name; a MeshFilter gets a blank mesh named after its node, or
+//                              the root takes the file's name; a MeshFilter (or SkinnedMeshRenderer) gets a blank mesh named after its node, or
 //                              the node's "mesh": {"vertices":[[x,y,z],...], "triangles":[[sub-mesh 0],...]} (a MeshCollider
-//                              beside it gets the same mesh).
+//                              beside it gets the same mesh); "material":"path" gives its renderer Resources.Load<Material>(path).
 //                              The prefab is a template outside the scene: Instantiate copies it into the scene.
 //   AudioClip                  .wav (PCM or float)
 //   Texture2D                  .png
-//   Shader                     .shader (may be blank; the shader is named after the file)
+//   Shader                     .shader: the name its `Shader "Name" { ... }` declares, as Shader.Find knows it (blank: the file's)
 //   Material                   .mat: blank, or the name of its shader on the first line (blank: "Standard"); a line
 //                              "m_EnableInstancingVariants: 1" turns GPU instancing on, as in Unity's material file
 //   Font                       .ttf or .otf (may be blank)
@@ -68,7 +68,7 @@ namespace UnityEngine
             if (type.IsAssignableFrom(typeof(Texture2D)))
                 return (d = File(".png")) == null ? null : Texture2D.FromPng(name, d);
             if (type.IsAssignableFrom(typeof(Shader)))
-                return File(".shader") == null ? null : new Shader(name);
+                return (d = File(".shader")) == null ? null : Shader.FromFile(name, d);
             if (type.IsAssignableFrom(typeof(Material)))
             {
                 if ((d = File(".mat")) == null) return null;
@@ -92,14 +92,18 @@ namespace UnityEngine
             Vector3 V(string key, Vector3 fallback) => node.TryGetProperty(key, out var a) ? new Vector3(a[0].GetSingle(), a[1].GetSingle(), a[2].GetSingle()) : fallback;
             t.SetLocalPositionAndRotation(V("position", Vector3.zero), Quaternion.Euler(V("rotation", Vector3.zero)));
             t.localScale = V("scale", Vector3.one);
+            var serialized = new List<(Component, JsonElement)>();
             if (node.TryGetProperty("components", out var components))
                 foreach (var c in components.EnumerateArray())
                 {
-                    string type = c.GetString();
+                    string type = c.ValueKind == JsonValueKind.Object ? c.GetProperty("type").GetString() : c.GetString();
                     var k = go.AddComponent(typeof(Object).Assembly.GetType("UnityEngine." + type) ?? Script(type)
                         ?? throw new InvalidDataException("Prefab " + go.name + ": unknown component " + type));
                     if (k is MeshFilter filter) filter.sharedMesh = new Mesh { name = go.name };
+                    else if (k is SkinnedMeshRenderer skin) skin.sharedMesh = new Mesh { name = go.name };
+                    if (c.ValueKind == JsonValueKind.Object) serialized.Add((k, c));
                 }
+            if (node.TryGetProperty("material", out var paint) && go.GetComponent<Renderer>() is Renderer drawn) drawn.sharedMaterial = Load<Material>(paint.GetString());
             if (node.TryGetProperty("mesh", out var data) && go.GetComponent<MeshFilter>() is MeshFilter filter2)
             {
                 var mesh = filter2.sharedMesh; var subs = data.GetProperty("triangles"); int sub = 0;
@@ -112,6 +116,20 @@ namespace UnityEngine
             }
             if (node.TryGetProperty("children", out var children))
                 foreach (var c in children.EnumerateArray()) Prefab(c, t, null);
+            foreach (var (k, c) in serialized)
+                foreach (var p in c.EnumerateObject())
+                {
+                    if (p.Name == "type") continue;
+                    var f = k.GetType().GetField(p.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        ?? throw new InvalidDataException("Prefab " + go.name + ": " + k.GetType().Name + " has no field " + p.Name);
+                    Type ft = f.FieldType;
+                    if (typeof(Object).IsAssignableFrom(ft))
+                    {
+                        var at = t.Find(p.Value.GetString()) ?? throw new InvalidDataException("Prefab " + go.name + ": no node " + p.Value.GetString());
+                        f.SetValue(k, ft == typeof(GameObject) ? at.gameObject : ft == typeof(Transform) ? at : (object)Array.Find(at.GetComponents<Component>(), ft.IsInstanceOfType));
+                    }
+                    else f.SetValue(k, ft == typeof(string) ? p.Value.GetString() : Convert.ChangeType(p.Value.GetDouble(), ft));
+                }
             return go;
         }
         static Type Script(string name)

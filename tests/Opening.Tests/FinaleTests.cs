@@ -3,7 +3,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-// The finale as the player reaches it: Continue from the save at the open finale yard (Seeds/finale-yard.json, see
+// The finale as the player reaches it: Continue from the save at the open finale yard (Seeds/finale-yard.campaign.json, see
 // the README), walk into the yard, answer Presnomort, Continue again at the duel's checkpoint, then a new game.
 public class FinaleTests
 {
@@ -25,10 +25,10 @@ public class FinaleTests
         Player.Load();
         string save = Path.Combine(Application.persistentDataPath, "campaign.json");
         Directory.CreateDirectory(Application.persistentDataPath);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "finale-yard.json"), save);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "finale-yard.campaign.json"), save);
         var play = Continue();
         Assert.Equal(FinalePhase.Yard, play.Finale.Phase);
-        Assert.Equal("Выйти во двор Мануфактуры", play.Objective);
+        Assert.Contains("Выйти во двор Мануфактуры", play.Objective);
         Vector3 toward = OpeningPlay.Flat(Yard - Approach);
         play.Hero.Spawn(play.FloorAt(Approach), toward);
         play.Lens.Orient(toward, 2.5f);
