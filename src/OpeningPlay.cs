@@ -35,7 +35,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public float WorkshopHealth=>Faculty!=null&&Faculty.InCombat?Faculty.CombatHealth:Packing!=null&&Packing.InCombat?Packing.CombatHealth:Marking!=null&&Marking.InCombat?Marking.CombatHealth:Warehouse!=null&&Warehouse.InCombat?Warehouse.CombatHealth:100;
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
- public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":"";
+ public string Hint=>Prompt.Length>0?Prompt:TinHint;
+ string Prompt=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":"";
  public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре";
  public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
 
@@ -71,6 +72,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  }
  void Start(){
   string proof=ProofFolder();bool menu=Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-menu-check")>=0;
+  InstallCampaign(proof);
   if(FullCampaign&&(!ProofInput||menu))BackToTitle();else StartCampaign(true,false);
   if(!ProofInput)return;
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
@@ -88,6 +90,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Story=new OpeningStory(book,savePath,faculty,FullCampaign,resume);Story.Spoken+=Spoken;
   if(store)Story.Store();
   if(Hero==null)Cast();
+  JoinCampaign(!resume||!ContinueAvailable);
   Checkpoint();Ready=true;Intro=IntroTime;
  }
  static T Book<T>(string path){var text=Resources.Load<TextAsset>(path);if(!text)throw new InvalidDataException("Missing story book "+path);return JsonUtility.FromJson<T>(text.text);}
@@ -108,6 +111,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   else if(Story.Faculty?.worksReached==true)Spawn(OpeningDistrictGuide.Door+new Vector3(0,0,-5.9f),Vector3.forward);
   else if(s.hall)Spawn(Main[Main.Length-1].position+CastleNormal*1.1f,-CastleNormal);
   else Spawn(CampaignStart,Flat(Main[0].position-CampaignStart));
+  FounderTins?.Sync();
   Sound.At(IsInside);passages.Sync(Story);
  }
  void Spawn(Vector3 feet,Vector3 dir){Hero.Spawn(FloorAt(feet),dir);Lens.Orient(dir);Lens.Frame(Hero,null,IsInside,.1f);entry.Reset();exit.Reset();}
@@ -125,6 +129,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(ronAtDoor&&Intro<=0){ronAtDoor=false;if(!Story.State.hall&&!Story.Talking)Toast(Story.Book.ronAtDoor,3.5f);}
   if(input.pause){if(Journal)HideJournal();else if(Map)HideMap();else SetPause(!Paused);}
   if(Paused)return;
+  Campaign?.Played(dt);
   if(input.journal&&!Story.Talking){Journal=!Journal;Map=false;}
   else if(input.map&&!Story.Talking&&Story.Arrival?.map==true){Map=!Map;Journal=false;}
   if(Journal||Map)return;
@@ -179,6 +184,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  bool Act(){
   if(CanTalkKeeper)return Story.Begin(false);
   if(CanTalkDirector)return Story.Begin(true);
+  if(CollectTin())return true;
   return false;
  }
  public void Next(){Story.Next();}

@@ -56,6 +56,7 @@ sealed class OpeningCampaignClient : MonoBehaviour {
             string perAppToken=Path.Combine(root,"qa-token");
             token=File.Exists(perAppToken)?File.ReadAllText(perAppToken).Trim():GenerateToken();
             if(!Hex(token,64))throw new InvalidDataException("Invalid isolated campaign test token");
+            if(!File.Exists(perAppToken)){Directory.CreateDirectory(root);File.WriteAllText(perAppToken,token);}
         } else {
             token=PlayerPrefs.GetString(TokenPref,"");
             if(!Hex(token,64)){
