@@ -6,7 +6,7 @@ using UnityEngine;
 public sealed partial class OpeningPlay{
  void InstallCampaign(string proof){Campaign=OpeningCampaignClient.Install(this,ProofInput,proof);}
  void JoinCampaign(bool fresh){
-  if(FounderTins==null&&FullCampaign)FounderTins=new OpeningFounderTins(this,world.transform){YieldToStory=()=>Prompt.Length>0};
+  if(FounderTins==null&&FullCampaign)FounderTins=new OpeningFounderTins(this,world.transform){YieldToStory=()=>Prompt is {Length:>0}};
   Campaign?.Bind(Story,fresh);
  }
  string TinHint=>FounderTins?.Hint??"";
