@@ -35,9 +35,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public float WorkshopHealth=>Faculty!=null&&Faculty.InCombat?Faculty.CombatHealth:Packing!=null&&Packing.InCombat?Packing.CombatHealth:Marking!=null&&Marking.InCombat?Marking.CombatHealth:Warehouse!=null&&Warehouse.InCombat?Warehouse.CombatHealth:100;
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
- public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":"";
- public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре";
- public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
+ public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":ArrivalScene?.Hint??"";
+ public string Objective=>!Ready?"":ArrivalScene?.Objective??(!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре");
+ public Vector3 ObjectivePoint=>!Ready?Vector3.zero:ArrivalScene?.Objective!=null?ArrivalScene.ObjectivePoint:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
 
  const float TalkRadius=2.65f,DoorHalfWidth=1.63f,CastTime=.62f,Release=.48f,SparkCost=8,ManaRate=12,CurtainIn=.35f,CurtainOut=.45f,IntroTime=3.4f;
  static readonly Vector3 CampaignStart=new Vector3(5.95f,11.75f,2.45f),KeeperAt=new Vector3(8.9f,11.75f,7.4f),Audience=new Vector3(3,11.75f,-4);
@@ -76,6 +76,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
   if(menu)return;
   if(OpeningManualSaveProof.Requested){OpeningManualSaveProof.Validate(proof,FullCampaign,false);gameObject.AddComponent<OpeningManualSaveProof>().Begin(this,proof);}
+  else if(OpeningArrivalProof.Requested)gameObject.AddComponent<OpeningArrivalProof>().Begin(this,proof,Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-campaign-route")>=0);
+  else if(Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-district-proof")>=0)gameObject.AddComponent<OpeningDistrictProof>().Begin(this,proof);
   else gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
  }
  void Update(){if(Ready&&!ProofInput)Tick(OpeningInput.Read(),Mathf.Min(Time.deltaTime,.1f));}
@@ -108,6 +110,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   else if(Story.Faculty?.worksReached==true)Spawn(OpeningDistrictGuide.Door+new Vector3(0,0,-5.9f),Vector3.forward);
   else if(s.hall)Spawn(Main[Main.Length-1].position+CastleNormal*1.1f,-CastleNormal);
   else Spawn(CampaignStart,Flat(Main[0].position-CampaignStart));
+  ArrivalCheckpoint();
   Sound.At(IsInside);passages.Sync(Story);
  }
  void Spawn(Vector3 feet,Vector3 dir){Hero.Spawn(FloorAt(feet),dir);Lens.Orient(dir);Lens.Frame(Hero,null,IsInside,.1f);entry.Reset();exit.Reset();}
@@ -149,8 +152,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
    switched=false;
   }
   if(passage!=0)Passage(dt);
+  ArrivalTick(from,wish,dt);
   passages.Sync(Story);
-  Lens.Frame(Hero,talkFace,IsInside,dt);
+  Lens.Frame(Hero,talkFace,IsInside,dt,talkFace!=null&&talkFace==ArrivalScene?.Face);
  }
  void Passage(float dt){
   if(!switched){Curtain=Mathf.Min(1,Curtain+dt/CurtainIn);if(Curtain<1)return;switched=true;
@@ -174,14 +178,15 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Keeper.Pose(Hero.Pos+Vector3.up*1.45f,greeting>=0&&greeting<1?greeting:-1,line?.who=="hagrim",keeperDist,moved/Mathf.Max(dt,.001f),dt);
   if(IsInside&&Hall)Hall.Pose(line?.who,Hero.Pos,dt);
  }
- Transform Face(string who)=>who=="hagrim"?Keeper.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:null;
+ Transform Face(string who)=>who=="hagrim"?Keeper.Face:who=="sasha"?ArrivalScene?.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:null;
 
  bool Act(){
+  if(ArrivalScene!=null&&ArrivalScene.Act())return true;
   if(CanTalkKeeper)return Story.Begin(false);
   if(CanTalkDirector)return Story.Begin(true);
   return false;
  }
- public void Next(){Story.Next();}
+ public void Next(){int last=Story.Line?.id??0;Story.Next();ArrivalScene?.AfterLine(last);}
  public void Choose(int option){Story.Answer(option);}
  public void Toast(string text,float seconds){Message=text;MessageTime=seconds;}
  public bool SpendFacultyMana(float cost){if(Mana<cost)return false;Mana-=cost;return true;}
