@@ -44,10 +44,10 @@ public class ForestTrailTests
             if (aimed) Frame(look.x, look.y, KeyCode.Mouse0); else Frame(look.x, look.y);
             return true;
         }
-        // False when three bites put Harry back on the trail at MARK_Forest_21.
+        // False when three bites put Harry back on the trail at MARK_Forest_21; ends where Hagrim's briefing at the manufactory gate begins.
         bool Walk(Vector3 goal)
         {
-            for (var from = play.Hero.Pos; OpeningPlay.Dist(goal, play.Hero.Pos) > .5f; from = play.Hero.Pos)
+            for (var from = play.Hero.Pos; OpeningPlay.Dist(goal, play.Hero.Pos) > .5f && !play.Story.Talking; from = play.Hero.Pos)
             {
                 if (!Fight()) Frame(Mathf.DeltaAngle(play.Lens.Yaw, Mathf.Atan2(goal.x - play.Hero.Pos.x, goal.z - play.Hero.Pos.z) * Mathf.Rad2Deg), -3 - play.Lens.Pitch, KeyCode.W);
                 if (OpeningPlay.Dist(from, play.Hero.Pos) > 2) return false;
@@ -61,6 +61,6 @@ public class ForestTrailTests
         Player.Play("240");
         Assert.True(bites > 0, "no spider bit Harry");
         Assert.All(spiders, s => Assert.True(s.GetComponentsInChildren<MeshRenderer>().All(r => !r.enabled), s.name + " was not killed"));
-        Assert.NotNull(OpeningDistrictGuide.Area(play.Hero.Pos));
+        Assert.Equal(ManufactoryArrivalState.Briefing, play.Story.Line?.id); // Hagrim at the manufactory gate
     }
 }
