@@ -76,6 +76,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
   if(menu)return;
   if(OpeningManualSaveProof.Requested){OpeningManualSaveProof.Validate(proof,FullCampaign,false);gameObject.AddComponent<OpeningManualSaveProof>().Begin(this,proof);}
+  else if(OpeningMotionReview08.Requested)gameObject.AddComponent<OpeningMotionReview08>().Begin(this,proof);
+  else if(Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-gait-proof")>=0)gameObject.AddComponent<OpeningGaitProof>().Begin(this,proof);
+  else if(Array.IndexOf(Environment.GetCommandLineArgs(),"-atelier-photo")>=0)gameObject.AddComponent<OpeningAtelierPhoto>().Begin(this,proof);
   else gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
  }
  void Update(){if(Ready&&!ProofInput)Tick(OpeningInput.Read(),Mathf.Min(Time.deltaTime,.1f));}

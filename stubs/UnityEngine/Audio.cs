@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine API (not Unity): headless audio. Clips hold real samples, sources keep their state and
-// play over the clip's length as frames go by; nothing is heard and the capture renders silence.
+// play over the clip's length as frames go by; nothing is heard, and the capture (AudioRenderer) mixes the playing sources'
+// samples at their volume and pitch (no 3D panning or attenuation) on the unscaled clock.
 using System;
+using System.Collections.Generic;
 using System.Text;
 using Unity.Collections;
 
@@ -18,6 +20,13 @@ namespace UnityEngine
         public int samples => data.Length / channels;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         internal float length => (float)samples / frequency;
+        // The clip's sample in the given output channel, seconds into it (nearest sample; 0 past its end unless looped).
+        internal float Sample(double seconds, int channel, bool loop)
+        {
+            long at = (long)Math.Floor(seconds * frequency);
+            if (at < 0 || samples == 0 || !loop && at >= samples) return 0f;
+            return data[(int)(at % samples) * channels + Math.Min(channel, channels - 1)];
+        }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -72,6 +81,7 @@ namespace UnityEngine
     {
         AudioClip sounding;
         float started, oneShotsEnd;
+        readonly List<(AudioClip clip, float start, float scale, float pitch)> oneShots = new List<(AudioClip, float, float, float)>();
 
         public AudioClip clip;
         public float volume = 1f, pitch = 1f, spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f, spread;
@@ -91,12 +101,25 @@ namespace UnityEngine
         }
 
         public void Play() { sounding = isActiveAndEnabled ? clip : null; started = Time.unscaledTime; }
-        public void Stop() { sounding = null; oneShotsEnd = 0f; }
+        public void Stop() { sounding = null; oneShotsEnd = 0f; oneShots.Clear(); }
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (!clip || !isActiveAndEnabled) return;
             float end = Time.unscaledTime + (pitch != 0f ? clip.length / Math.Abs(pitch) : float.PositiveInfinity);
             oneShotsEnd = Math.Max(oneShotsEnd, end);
+            oneShots.RemoveAll(o => Time.unscaledTime - o.start > o.clip.length / Math.Max(Math.Abs(o.pitch), 1e-3f));
+            oneShots.Add((clip, Time.unscaledTime, volumeScale, pitch));
+        }
+
+        // What the source adds to the mix at this time of the unscaled clock.
+        internal float Mix(double time, int channel)
+        {
+            if (!isActiveAndEnabled) return 0f;
+            float v = 0f;
+            if (sounding && time >= started) v += sounding.Sample((time - started) * pitch, channel, loop);
+            foreach (var o in oneShots)
+                if (time >= o.start) v += o.scale * o.clip.Sample((time - o.start) * o.pitch, channel, false);
+            return v * volume;
         }
     }
 
@@ -116,8 +139,10 @@ namespace UnityEngine
     public static class AudioRenderer
     {
         static bool capturing;
+        static double from;
+        static long rendered;
 
-        public static bool Start() { capturing = true; return true; }
+        public static bool Start() { capturing = true; from = Time.unscaledTime; rendered = 0; return true; }
         public static bool Stop() { bool was = capturing; capturing = false; return was; }
         public static int GetSampleCountForCaptureFrame()
         {
@@ -126,7 +151,16 @@ namespace UnityEngine
         public static bool Render(NativeArray<float> buffer)
         {
             if (!capturing) return false;
-            for (int i = 0; i < buffer.Length; i++) buffer[i] = 0f;
+            int channels = (int)AudioSettings.speakerMode, rate = AudioSettings.outputSampleRate;
+            var sources = new List<AudioSource>(Object.Live<AudioSource>());
+            for (int i = 0; i < buffer.Length; i++)
+            {
+                double time = from + (rendered + i / channels) / (double)rate;
+                float v = 0f;
+                foreach (var source in sources) v += source.Mix(time, i % channels);
+                buffer[i] = v * AudioListener.volume;
+            }
+            rendered += buffer.Length / channels;
             return true;
         }
     }
