@@ -51,6 +51,34 @@ public class OpeningPlayTests
         Assert.True(run.ExitCode == 0 && File.Exists(Path.Combine(dir, "PASSED.txt")), log);
     }
 
+    // The QA captures, each started from its flag by OpeningPlay.Start (the cast capture by its own RuntimeInitializeOnLoadMethod)
+    // and run to its own end on the rendered player. Seeds/hall-complete.json is the save `-opening-proof DIR` leaves.
+    [Fact]
+    public void QaCaptureFlagsRunTheirCapturesToTheEnd()
+    {
+        (string dir, string log) Run(string flags, bool seed, int frames = 3000)
+        {
+            string dir = Fresh("qa");
+            if (seed) File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "hall-complete.json"), Path.Combine(dir, "campaign.json"));
+            var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames {frames} -screen-width 64 -screen-height 36 -opening-proof \"{dir}\" {flags}")
+            { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });
+            string log = run.StandardOutput.ReadToEnd();
+            Assert.True(run.WaitForExit(300_000) && run.ExitCode == 0, flags + "\n" + log);
+            return (dir, log);
+        }
+        var (review, _) = Run("-opening-motion-review", true);
+        Assert.True(File.Exists(Path.Combine(review, "REVIEW_DONE.txt")) && File.Exists(Path.Combine(review, "broom-bank.jpg")));
+        var (gait, _) = Run("-opening-gait-proof", false);
+        Assert.True(File.Exists(Path.Combine(gait, "PASSED.txt")) && new FileInfo(Path.Combine(gait, "game.s16le")).Length > 0);
+        var (album, said) = Run("-atelier-photo", true);
+        Assert.True(said.Contains("ATELIER_PHOTO saved") && Directory.GetFiles(album, "*.jpg").Length == 8, said);
+        var (reload, _) = Run("-opening-reload", true);
+        Assert.True(File.Exists(Path.Combine(reload, "RELOADED.txt")));
+        var (cast, _) = Run("-opening-cast-capture", false, 300);
+        int filmed = Directory.GetFiles(Path.Combine(cast, "cast", "frames")).Length;
+        Assert.True(File.Exists(Path.Combine(cast, "cast", "Gate-pair.png")) && filmed > 0 && filmed < 260, "cast film ended at Hagrim's choice, frames: " + filmed);
+    }
+
     [Fact]
     public void RenderedPlayerProofWritesAWindowSizedPicture()
     {
