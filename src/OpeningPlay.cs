@@ -35,9 +35,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public float WorkshopHealth=>Faculty!=null&&Faculty.InCombat?Faculty.CombatHealth:Packing!=null&&Packing.InCombat?Packing.CombatHealth:Marking!=null&&Marking.InCombat?Marking.CombatHealth:Warehouse!=null&&Warehouse.InCombat?Warehouse.CombatHealth:100;
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
- public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":"";
- public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре";
- public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
+ public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Hint08;
+ public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):Objective08??(IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре");
+ public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):Point08??(IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre);
 
  const float TalkRadius=2.65f,DoorHalfWidth=1.63f,CastTime=.62f,Release=.48f,SparkCost=8,ManaRate=12,CurtainIn=.35f,CurtainOut=.45f,IntroTime=3.4f;
  static readonly Vector3 CampaignStart=new Vector3(5.95f,11.75f,2.45f),KeeperAt=new Vector3(8.9f,11.75f,7.4f),Audience=new Vector3(3,11.75f,-4);
@@ -76,7 +76,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
   if(menu)return;
   if(OpeningManualSaveProof.Requested){OpeningManualSaveProof.Validate(proof,FullCampaign,false);gameObject.AddComponent<OpeningManualSaveProof>().Begin(this,proof);}
-  else gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
+  else if(OpeningJarProof073.Requested)gameObject.AddComponent<OpeningJarProof073>().Begin(this,proof);
+  else if(OpeningFacultyRegression05.Requested)gameObject.AddComponent<OpeningFacultyRegression05>().Begin(this,proof);
+  else if(Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-control014-capture")<0)gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
  }
  void Update(){if(Ready&&!ProofInput)Tick(OpeningInput.Read(),Mathf.Min(Time.deltaTime,.1f));}
 
@@ -108,7 +110,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   else if(Story.Faculty?.worksReached==true)Spawn(OpeningDistrictGuide.Door+new Vector3(0,0,-5.9f),Vector3.forward);
   else if(s.hall)Spawn(Main[Main.Length-1].position+CastleNormal*1.1f,-CastleNormal);
   else Spawn(CampaignStart,Flat(Main[0].position-CampaignStart));
-  Sound.At(IsInside);passages.Sync(Story);
+  Sound.At(IsInside);passages.Sync(Story);Checkpoint08();
  }
  void Spawn(Vector3 feet,Vector3 dir){Hero.Spawn(FloorAt(feet),dir);Lens.Orient(dir);Lens.Frame(Hero,null,IsInside,.1f);entry.Reset();exit.Reset();}
  void Enter(bool inside){
@@ -130,6 +132,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(Journal||Map)return;
   if(Story.Talking){if(input.choice>0)Choose(input.choice-1);else if(input.talk)Next();}
   else if(input.talk&&Curtain<=0)Act();
+  else if(input.choice>0&&Curtain<=0)Spell08(input.choice);
   else if(input.hint)Toast(Objective,3.5f);
   bool frozen=Story.Talking||Curtain>0;
   if(!frozen)Lens.Look(input.yaw,input.pitch);
@@ -138,6 +141,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Mana=Mathf.Min(100,Mana+ManaRate*dt);
   float cast=CastPhase;
   if(CastPhase>=0)CastPhase=CastPhase+dt/CastTime>=1?-1:CastPhase+dt/CastTime;
+  else if(input.cast&&!frozen&&!Hero.Broom&&Cast08())BeginAccioGesture();
   else if(input.cast&&!frozen&&!Hero.Broom&&SpendFacultyMana(SparkCost)){CastPhase=0;spark=true;Magic.BeginCast(Harry.WandTip);}
   var from=Hero.Pos;var wish=Quaternion.Euler(0,Lens.Yaw,0)*new Vector3(input.move.x,0,input.move.y);
   Hero.Tick(input,Lens.Yaw,frozen,CastPhase>=0,dt);
@@ -149,6 +153,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
    switched=false;
   }
   if(passage!=0)Passage(dt);
+  Tick08(dt);
   passages.Sync(Story);
   Lens.Frame(Hero,talkFace,IsInside,dt);
  }
@@ -174,12 +179,12 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Keeper.Pose(Hero.Pos+Vector3.up*1.45f,greeting>=0&&greeting<1?greeting:-1,line?.who=="hagrim",keeperDist,moved/Mathf.Max(dt,.001f),dt);
   if(IsInside&&Hall)Hall.Pose(line?.who,Hero.Pos,dt);
  }
- Transform Face(string who)=>who=="hagrim"?Keeper.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:null;
+ Transform Face(string who)=>Face08(who)??(who=="hagrim"?Keeper.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:null);
 
  bool Act(){
   if(CanTalkKeeper)return Story.Begin(false);
   if(CanTalkDirector)return Story.Begin(true);
-  return false;
+  return Act08();
  }
  public void Next(){Story.Next();}
  public void Choose(int option){Story.Answer(option);}
