@@ -132,7 +132,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(Journal||Map)return;
   if(Story.Talking){if(input.choice>0)Choose(input.choice-1);else if(input.talk)Next();}
   else if(input.talk&&Curtain<=0)Act();
-  else if(input.choice>0&&Curtain<=0)Spell08(input.choice);
+  else if(input.choice>0&&Curtain<=0&&Spell08(input.choice)){}
   else if(input.hint)Toast(Objective,3.5f);
   bool frozen=Story.Talking||Curtain>0;
   if(!frozen)Lens.Look(input.yaw,input.pitch);

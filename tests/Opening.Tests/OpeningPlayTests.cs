@@ -7,7 +7,7 @@ using Xunit;
 // The opening as the player runs it: the scene with OpeningPlay, the input script, and the proof flag.
 public class OpeningPlayTests
 {
-    static string Fresh(string name)
+    internal static string Fresh(string name)
     {
         string dir = Path.Combine(Path.GetTempPath(), "opening-tests", name + "-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);

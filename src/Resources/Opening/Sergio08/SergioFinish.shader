@@ -1,0 +1,1 @@
+Shader "Belnora/Opening/Sergio08 Finish" {}
