@@ -35,7 +35,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public float WorkshopHealth=>Faculty!=null&&Faculty.InCombat?Faculty.CombatHealth:Packing!=null&&Packing.InCombat?Packing.CombatHealth:Marking!=null&&Marking.InCombat?Marking.CombatHealth:Warehouse!=null&&Warehouse.InCombat?Warehouse.CombatHealth:100;
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
- public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Hint08;
+ public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Hint08 is {Length:>0} h?h:"";
  public string Objective=>!Ready?"":!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):Objective08??(IsInside?"Выйти во двор":"Идти по лесной тропе к Мануфактуре");
  public Vector3 ObjectivePoint=>!Ready?Vector3.zero:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):Point08??(IsInside?Hall.Exit.position+Vector3.up*1.6f:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre);
 
@@ -184,7 +184,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  bool Act(){
   if(CanTalkKeeper)return Story.Begin(false);
   if(CanTalkDirector)return Story.Begin(true);
-  return Act08();
+  if(Act08())return true;
+  return false;
  }
  public void Next(){Story.Next();}
  public void Choose(int option){Story.Answer(option);}
