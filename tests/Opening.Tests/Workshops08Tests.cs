@@ -54,7 +54,6 @@ public class Workshops08Tests
         Player.Play("3");
         Player.Play("click Продолжить");
         Assert.True(g.Ready && g.Packing != null && g.Marking != null);
-        Walk(40, 106);
     }
     bool Loaded => Enumerable.Range(0, g.Packing.PackageCount).Any(i => g.Packing.Product(i, 0).gameObject.activeSelf);
 
@@ -65,7 +64,7 @@ public class Workshops08Tests
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "after-filling07.json"), Path.Combine(Application.persistentDataPath, "campaign.json"));
         Continue();
         Assert.Equal("Пройти в цех упаковки", g.Objective);
-        Walk(67.35f, 106);
+        Walk(40, 106); Walk(67.35f, 106);
         Assert.Equal(WorkshopPacking08.Battle, F.packing.phase);
         Walk(69.35f, 106);
         Step(new OpeningInput { light = true });
@@ -81,7 +80,7 @@ public class Workshops08Tests
         Continue();
         Assert.True(F.packing.repaired && F.packing.phase == WorkshopPacking08.Puzzle);
         Assert.Equal("Лента починена · Стрелки 0/3", g.Objective);
-        Walk(67.35f, 106);
+        Walk(40, 106); Walk(67.35f, 106);
         foreach (var at in OpeningPacking08.SwitchAt) { Walk(at.x, 108.2f); Aim(at); E(); }
         Walk(OpeningPacking08.LeverAt.x, 107.68f); Aim(OpeningPacking08.LeverAt);
         Assert.Equal("Потянуть рычаг упаковщика", g.Hint);
@@ -103,7 +102,7 @@ public class Workshops08Tests
 
         Continue();
         Assert.True(F.marking.revealed && F.marking.Left == 3);
-        Walk(87.7f, 105.48f);
+        Walk(40, 106); Walk(87.7f, 105.48f);
         var mimics = Enumerable.Range(1, 3).Select(i => GameObject.Find("Контрафактник " + i).GetComponent<SphereCollider>()).ToArray();
         Shoot(mimics, () => F.marking.Left == 0);
         Walk(92.65f, 104.95f); Aim(g.ObjectivePoint);
