@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -122,5 +123,18 @@ public class Workshops08Tests
         Continue();
         Assert.True(F.packing.Done && F.marking.Done && F.AllLinesRunning == 4);
         Assert.True(g.Marking.MarkedOutput && Loaded);
+    }
+
+    [Fact]
+    public void ControlCaptureFlagPicturesEachLeverAndSwitchInItsSavedState()
+    {
+        string dir = OpeningPlayTests.Fresh("control014");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "after-filling07.json"), Path.Combine(dir, "campaign.json"));
+        var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames 30 -opening-proof \"{dir}\" -opening-control014-capture")
+        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });
+        string log = run.StandardOutput.ReadToEnd();
+        Assert.True(run.WaitForExit(300_000) && run.ExitCode == 0, log);
+        foreach (string id in new[] { "pack", "mark", "router1", "router2", "router3" })
+            Assert.True(File.Exists(Path.Combine(dir, "control014", id + "-off-detail.png")) && File.Exists(Path.Combine(dir, "control014", id + "-off-aisle.png")), id + "\n" + log);
     }
 }
