@@ -21,7 +21,7 @@ public class Workshops08Tests
             var d = OpeningPlay.Flat(new Vector3(x, 0, z) - g.Hero.Pos);
             if (d.magnitude < .15f) { for (int k = 0; k < 8; k++) Step(); return; }
             var local = Quaternion.Euler(0, -g.Lens.Yaw, 0) * d;
-            Step(new OpeningInput { move = new Vector2(local.x, local.z).normalized * Mathf.Clamp(d.magnitude, .2f, 1), run = d.magnitude > 1.25f });
+            Step(new OpeningInput { move = new Vector2(local.x, local.z).normalized * Mathf.Clamp(d.magnitude, .2f, 1), run = d.magnitude > 3 });
         }
         throw new Exception($"walk blocked at {g.Hero.Pos} towards ({x}, {z})");
     }
@@ -34,11 +34,12 @@ public class Workshops08Tests
         }
     }
     void Talk(int choice = 1) { for (int i = 0; i < 40 && g.Story.Talking; i++) { Step(g.Story.ChoiceCount > 0 ? new OpeningInput { choice = choice } : new OpeningInput { talk = true }); Step(); } }
-    // Spark at the nearest live receiver; the bolt flies in the engine's frames.
-    void Shoot(SphereCollider[] targets, Func<bool> done)
+    // Spark at the nearest live receiver from the given spot (back there after a fall); the bolt flies in the engine's frames.
+    void Shoot(Vector3 from, SphereCollider[] targets, Func<bool> done)
     {
         for (int shot = 0; shot < 40 && !done(); shot++)
         {
+            if (OpeningPlay.Dist(g.Hero.Pos, from) > 1) Walk(from.x, from.z);
             var target = targets.Where(c => c.enabled && c.gameObject.activeInHierarchy).OrderBy(c => OpeningPlay.Dist(g.Hero.Pos, c.transform.position)).First();
             for (int i = 0; i < 30 && !done(); i++)
             {
@@ -67,9 +68,8 @@ public class Workshops08Tests
         Assert.Equal("Пройти в цех упаковки", g.Objective);
         Walk(40, 106); Walk(67.35f, 106);
         Assert.Equal(WorkshopPacking08.Battle, F.packing.phase);
-        Walk(69.35f, 106);
         Step(new OpeningInput { light = true });
-        Shoot(Enumerable.Range(0, 4).Select(g.Packing.Receiver).ToArray(), () => F.packing.phase == WorkshopPacking08.Intro);
+        Shoot(new Vector3(69.35f, 0, 106), Enumerable.Range(0, 4).Select(g.Packing.Receiver).ToArray(), () => F.packing.phase == WorkshopPacking08.Intro);
         Walk(77.32f, 106.75f); Aim(g.Packing.Face.position);
         Assert.Equal("Поговорить с Герми", g.Hint);
         E(); Talk();
@@ -103,9 +103,9 @@ public class Workshops08Tests
 
         Continue();
         Assert.True(F.marking.revealed && F.marking.Left == 3);
-        Walk(40, 106); Walk(87.7f, 105.48f);
+        Walk(40, 106);
         var mimics = Enumerable.Range(1, 3).Select(i => GameObject.Find("Контрафактник " + i).GetComponent<SphereCollider>()).ToArray();
-        Shoot(mimics, () => F.marking.Left == 0);
+        Shoot(new Vector3(87.7f, 0, 105.48f), mimics, () => F.marking.Left == 0);
         Walk(92.65f, 104.95f); Aim(g.ObjectivePoint);
         Assert.StartsWith("Акцио", g.Hint);
         Step(new OpeningInput { cast = true });
