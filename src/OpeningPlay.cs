@@ -35,7 +35,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public float WorkshopHealth=>Faculty!=null&&Faculty.InCombat?Faculty.CombatHealth:Packing!=null&&Packing.InCombat?Packing.CombatHealth:Marking!=null&&Marking.InCombat?Marking.CombatHealth:Warehouse!=null&&Warehouse.InCombat?Warehouse.CombatHealth:100;
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
- public string Hint=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Warehouse!=null?Warehouse.Hint:Hint08 is {Length:>0} h?h:Faculty!=null?Faculty.Hint:"";
+ public string Hint=>Prompt is {Length:>0} p?p:TinHint;
+ string Prompt=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Warehouse!=null?Warehouse.Hint:Hint08 is {Length:>0} h?h:Faculty!=null?Faculty.Hint:"";
  public string Objective=>!Ready?"":Warehouse!=null&&!IsInside?Warehouse.Objective:!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):Objective08??(IsInside?"Выйти во двор":Faculty!=null?Faculty.Objective:"Идти по лесной тропе к Мануфактуре");
  public Vector3 ObjectivePoint=>!Ready?Vector3.zero:Warehouse!=null&&!IsInside?Warehouse.ObjectivePoint:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):Point08??(IsInside?Hall.Exit.position+Vector3.up*1.6f:Faculty!=null?Faculty.ObjectivePoint:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre);
 
@@ -72,6 +73,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  }
  void Start(){
   string proof=ProofFolder();bool menu=Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-menu-check")>=0;
+  InstallCampaign(proof);
   if(FullCampaign&&(!ProofInput||menu))BackToTitle();else StartCampaign(true,false);
   if(!ProofInput)return;
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
@@ -93,6 +95,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Story=new OpeningStory(book,savePath,faculty,FullCampaign,resume);Story.Spoken+=Spoken;
   if(store)Story.Store();
   if(Hero==null)Cast();
+  JoinCampaign(!resume||!ContinueAvailable);
   Checkpoint();Ready=true;Intro=IntroTime;
   Trail();
  }
@@ -115,6 +118,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   else if(Story.Faculty?.worksReached==true)Spawn(OpeningDistrictGuide.Door+new Vector3(0,0,-5.9f),Vector3.forward);
   else if(s.hall)Spawn(Main[Main.Length-1].position+CastleNormal*1.1f,-CastleNormal);
   else Spawn(CampaignStart,Flat(Main[0].position-CampaignStart));
+  FounderTins?.Sync();
   Sound.At(IsInside);passages.Sync(Story);BuildWarehouse();Checkpoint08();
   FacultyCheckpoint();
  }
@@ -133,6 +137,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(ronAtDoor&&Intro<=0){ronAtDoor=false;if(!Story.State.hall&&!Story.Talking)Toast(Story.Book.ronAtDoor,3.5f);}
   if(input.pause){if(Journal)HideJournal();else if(Map)HideMap();else SetPause(!Paused);}
   if(Paused)return;
+  Campaign?.Played(dt);
   if(input.journal&&!Story.Talking){Journal=!Journal;Map=false;}
   else if(input.map&&!Story.Talking&&Story.Arrival?.map==true){Map=!Map;Journal=false;}
   if(Journal||Map)return;
@@ -194,7 +199,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   if(CanTalkDirector)return Story.Begin(true);
   if(Act08())return true;
   if(FacultyAct())return true;
-  return Warehouse!=null&&Warehouse.Act();
+  if(Warehouse!=null&&Warehouse.Act())return true;
+  return CollectTin();
  }
  public void Next(){int last=Story.Line?.id??0;Story.Next();Faculty?.AfterLine(last);}
  public void Choose(int option){Story.Answer(option);}
