@@ -60,7 +60,7 @@ public class WorkshopPlayTests
 
         var play = Continue(Path.Combine(dir, "campaign.json"));
         Assert.True(play.Faculty.Phase == FacultyPhase05.Complete && play.Faculty.FillingLine.Running && play.Story.Faculty.HasAromatus);
-        Assert.Equal("Фасовка запущена", play.Objective);
+        Assert.Equal("Пройти в цех упаковки", play.Objective);
         Assert.StartsWith("Варка и фасовка · 2 / 2", play.WorkshopTimeline);
     }
 }
