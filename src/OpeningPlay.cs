@@ -36,9 +36,9 @@ public sealed partial class OpeningPlay:MonoBehaviour{
  public string WorkshopTimeline=>Faculty?.Timeline??"";
  public bool OnForestTrail=>Ready&&!IsInside&&Forest.Length>0&&Nearest(Forest)<Nearest(Main);
  public string Hint=>Prompt is {Length:>0} p?p:TinHint;
- string Prompt=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Warehouse!=null?Warehouse.Hint:Faculty!=null?Faculty.Hint:"";
- public string Objective=>!Ready?"":FinaleOwns?Finale.Objective:Warehouse!=null&&!IsInside?Warehouse.Objective:!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):IsInside?"Выйти во двор":Faculty!=null?Faculty.Objective:"Идти по лесной тропе к Мануфактуре";
- public Vector3 ObjectivePoint=>!Ready?Vector3.zero:FinaleOwns?Finale.ObjectivePoint:Warehouse!=null&&!IsInside?Warehouse.ObjectivePoint:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):IsInside?Hall.Exit.position+Vector3.up*1.6f:Faculty!=null?Faculty.ObjectivePoint:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre;
+ string Prompt=>!Ready||Story.Talking||Curtain>0?"":CanTalkKeeper?"Поговорить с Хагримом":CanTalkDirector?"Поговорить с директором":Warehouse!=null?Warehouse.Hint:Hint08 is {Length:>0} h?h:Faculty!=null?Faculty.Hint:ArrivalScene?.Hint??"";
+ public string Objective=>!Ready?"":FinaleOwns?Finale.Objective:Warehouse!=null&&!IsInside?Warehouse.Objective:ArrivalScene?.Objective??(!Story.State.gate?"Поговорить с Хагримом у ворот":!Story.State.hall?(IsInside?"Поговорить с директором у помоста":"Войти в замок через открытые двери"):Objective08??(IsInside?"Выйти во двор":Faculty!=null?Faculty.Objective:"Идти по лесной тропе к Мануфактуре"));
+ public Vector3 ObjectivePoint=>!Ready?Vector3.zero:FinaleOwns?Finale.ObjectivePoint:Warehouse!=null&&!IsInside?Warehouse.ObjectivePoint:ArrivalScene?.Objective!=null?ArrivalScene.ObjectivePoint:!Story.State.gate?Keeper.Face.position:!Story.State.hall?(IsInside?Hall.DirectorFace.position:CastleCentre+Vector3.up*1.6f):Point08??(IsInside?Hall.Exit.position+Vector3.up*1.6f:Faculty!=null?Faculty.ObjectivePoint:Forest.Length>0?Forest[0].position+Vector3.up:CastleCentre);
 
  const float TalkRadius=2.65f,DoorHalfWidth=1.63f,CastTime=.62f,Release=.48f,SparkCost=8,ManaRate=12,CurtainIn=.35f,CurtainOut=.45f,IntroTime=3.4f;
  static readonly Vector3 CampaignStart=new Vector3(5.95f,11.75f,2.45f),KeeperAt=new Vector3(8.9f,11.75f,7.4f),Audience=new Vector3(3,11.75f,-4);
@@ -79,11 +79,17 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   OpeningCampaignMenuProof.BeginIfRequested(this,proof);
   if(menu)return;
   if(OpeningManualSaveProof.Requested){OpeningManualSaveProof.Validate(proof,FullCampaign,false);gameObject.AddComponent<OpeningManualSaveProof>().Begin(this,proof);}
+  else if(OpeningArrivalProof.Requested)gameObject.AddComponent<OpeningArrivalProof>().Begin(this,proof,Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-campaign-route")>=0);
+  else if(Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-district-proof")>=0)gameObject.AddComponent<OpeningDistrictProof>().Begin(this,proof);
+  else if(OpeningMotionReview08.Requested)gameObject.AddComponent<OpeningMotionReview08>().Begin(this,proof);
+  else if(Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-gait-proof")>=0)gameObject.AddComponent<OpeningGaitProof>().Begin(this,proof);
+  else if(Array.IndexOf(Environment.GetCommandLineArgs(),"-atelier-photo")>=0)gameObject.AddComponent<OpeningAtelierPhoto>().Begin(this,proof);
   else if(OpeningCombatProof07.Requested)gameObject.AddComponent<OpeningCombatProof07>().Begin(this,proof);
   else if(OpeningFloatingSignsProof.Requested)gameObject.AddComponent<OpeningFloatingSignsProof>().Begin(this,signs,proof);
+  else if(OpeningJarProof073.Requested)gameObject.AddComponent<OpeningJarProof073>().Begin(this,proof);
   else if(FacultyProof(proof)){}
   else if(OpeningFinaleProof011.Requested)gameObject.AddComponent<OpeningFinaleProof011>().Begin(this,proof);
-  else if(!BeginDispatchProof(proof))gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
+  else if(!BeginDispatchProof(proof)&&Array.IndexOf(Environment.GetCommandLineArgs(),"-opening-control014-capture")<0)gameObject.AddComponent<OpeningRunProof>().Begin(this,proof);
  }
  void Update(){if(Ready&&!ProofInput)Tick(OpeningInput.Read(),Mathf.Min(Time.deltaTime,.1f));}
 
@@ -118,8 +124,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   else if(Story.Faculty?.worksReached==true)Spawn(OpeningDistrictGuide.Door+new Vector3(0,0,-5.9f),Vector3.forward);
   else if(s.hall)Spawn(Main[Main.Length-1].position+CastleNormal*1.1f,-CastleNormal);
   else Spawn(CampaignStart,Flat(Main[0].position-CampaignStart));
-  FounderTins?.Sync();
-  Sound.At(IsInside);passages.Sync(Story);BuildWarehouse();
+  ArrivalCheckpoint();FounderTins?.Sync();
+  Sound.At(IsInside);passages.Sync(Story);BuildWarehouse();Checkpoint08();
   FacultyCheckpoint();
  }
  void Spawn(Vector3 feet,Vector3 dir){Hero.Spawn(FloorAt(feet),dir);Lens.Orient(dir);Lens.Frame(Hero,null,IsInside,.1f);entry.Reset();exit.Reset();}
@@ -144,6 +150,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Finale?.BeforeInput(ref input,dt,FinaleShieldInput);
   if(Story.Talking){if(input.choice>0)Choose(input.choice-1);else if(input.talk)Next();}
   else if(input.talk&&Curtain<=0)Act();
+  else if(input.choice>0&&Curtain<=0&&Spell08(input.choice)){}
   else if(input.hint)Toast(Objective,3.5f);
   else if(input.choice>0&&Curtain<=0&&!Spell(input.choice)&&input.choice==1)Faculty?.Aroma();
   bool frozen=Story.Talking||Curtain>0;
@@ -153,6 +160,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Mana=Mathf.Min(100,Mana+ManaRate*dt);
   float cast=CastPhase;
   if(CastPhase>=0)CastPhase=CastPhase+dt/CastTime>=1?-1:CastPhase+dt/CastTime;
+  else if(input.cast&&!frozen&&!Hero.Broom&&Cast08())BeginAccioGesture();
   else if(input.cast&&!frozen&&!Hero.Broom&&Faculty?.TryRecipeCast()!=true&&!ContextCast()&&SpendFacultyMana(SparkCost)){CastPhase=0;spark=true;Magic.BeginCast(Harry.WandTip);}
   var from=Hero.Pos;var wish=Quaternion.Euler(0,Lens.Yaw,0)*new Vector3(input.move.x,0,input.move.y);
   Hero.Tick(input,Lens.Yaw,frozen,CastPhase>=0,dt);
@@ -164,9 +172,10 @@ public sealed partial class OpeningPlay:MonoBehaviour{
    switched=false;
   }
   if(passage!=0)Passage(dt);
+  ArrivalTick(from,wish,dt);Tick08(dt);
   passages.Sync(Story);TickWarehouse(dt);
   Workshops();Faculty?.Tick(dt);
-  Lens.Frame(Hero,talkFace,IsInside,dt);
+  Lens.Frame(Hero,talkFace,IsInside,dt,talkFace!=null&&talkFace==ArrivalScene?.Face);
   Finale?.AfterFrame(dt);
  }
  void Passage(float dt){
@@ -191,16 +200,18 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Keeper.Pose(Hero.Pos+Vector3.up*1.45f,greeting>=0&&greeting<1?greeting:-1,line?.who=="hagrim",keeperDist,moved/Mathf.Max(dt,.001f),dt);
   if(IsInside&&Hall)Hall.Pose(line?.who,Hero.Pos,dt);
  }
- Transform Face(string who)=>who=="hagrim"?Keeper.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:who=="yuri"?Warehouse?.Face:Faculty?.Face(who);
+ Transform Face(string who)=>Face08(who)??(who=="hagrim"?Keeper.Face:who=="sasha"&&!IsManufacture?ArrivalScene?.Face:who=="albus"?Hall.DirectorFace:who=="hermi"?Hall.HermiFace:who=="ron"?Hall.RonFace:who=="yuri"?Warehouse?.Face:Faculty?.Face(who));
 
  bool Act(){
+  if(ArrivalScene!=null&&ArrivalScene.Act())return true;
   if(CanTalkKeeper)return Story.Begin(false);
   if(CanTalkDirector)return Story.Begin(true);
+  if(Act08())return true;
   if(FacultyAct())return true;
   if(Warehouse!=null&&Warehouse.Act())return true;
   return CollectTin();
  }
- public void Next(){int last=Story.Line?.id??0;Story.Next();Faculty?.AfterLine(last);}
+ public void Next(){int last=Story.Line?.id??0;Story.Next();ArrivalScene?.AfterLine(last);Faculty?.AfterLine(last);}
  public void Choose(int option){Story.Answer(option);}
  public void Toast(string text,float seconds){Message=text;MessageTime=seconds;}
  public bool SpendFacultyMana(float cost){if(Mana<cost)return false;Mana-=cost;return true;}
