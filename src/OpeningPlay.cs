@@ -120,7 +120,7 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Magic.SetMask(s.targetMask);Magic.SetLumos(Harry.WandTip,false);
   PlaceGateKeeper(KeeperAt);KeeperRoot.rotation=Quaternion.LookRotation(Flat(CampaignStart-KeeperAt));greeting=-1;
   if(s.inside)Enter(true);
-  else if(WarehouseReached)Spawn(OpeningDispatch106.Checkpoint,Story.Faculty.warehouse.Done?Vector3.left:Vector3.right);
+  else if(WarehouseReached&&Story.Faculty.warehouse.dispatch?.BattlefieldReady!=true)Spawn(OpeningDispatch106.Checkpoint,Story.Faculty.warehouse.Done?Vector3.left:Vector3.right);
   else if(Story.Faculty?.worksReached==true)Spawn(OpeningDistrictGuide.Door+new Vector3(0,0,-5.9f),Vector3.forward);
   else if(s.hall)Spawn(Main[Main.Length-1].position+CastleNormal*1.1f,-CastleNormal);
   else Spawn(CampaignStart,Flat(Main[0].position-CampaignStart));
