@@ -150,9 +150,8 @@ public sealed partial class OpeningPlay:MonoBehaviour{
   Finale?.BeforeInput(ref input,dt,FinaleShieldInput);
   if(Story.Talking){if(input.choice>0)Choose(input.choice-1);else if(input.talk)Next();}
   else if(input.talk&&Curtain<=0)Act();
-  else if(input.choice>0&&Curtain<=0&&Spell08(input.choice)){}
   else if(input.hint)Toast(Objective,3.5f);
-  else if(input.choice>0&&Curtain<=0&&!Spell(input.choice)&&input.choice==1)Faculty?.Aroma();
+  else if(input.choice>0&&Curtain<=0&&!Spell08(input.choice)&&!Spell(input.choice)&&input.choice==1)Faculty?.Aroma();
   bool frozen=Story.Talking||Curtain>0;
   if(!frozen)Lens.Look(input.yaw,input.pitch);
   if(input.light&&!frozen&&Story.State.lumos){Lit=!Lit;Magic.SetLumos(Harry.WandTip,Lit);}
