@@ -12,10 +12,7 @@ public class ArrivalPlayTests
 
     static OpeningPlay Continue(string seed)
     {
-        var play = Player.Load();
-        Player.Play("2");
-        if (seed != null) File.Copy(seed, Path.Combine(Application.persistentDataPath, "campaign.json"), true);
-        Player.Play("click Продолжить");
+        var play = OpeningPlayTests.Continue(seed);
         Assert.True(play.Ready && play.ArrivalScene != null);
         return play;
     }
@@ -33,9 +30,7 @@ public class ArrivalPlayTests
     [Fact]
     public void ContinueAtTheGateTalksToHagrimAndAlexandraOpensTheMapAndWalksIntoTheBrewHall()
     {
-        string data = Path.Combine(Path.GetTempPath(), "opening-tests", "arrival-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", data);
-        var play = Continue(Path.Combine(AppContext.BaseDirectory, "Seeds", "arrival-after-key.json"));
+        var play = Continue(OpeningPlayTests.Seed("arrival-after-key.json"));
         var arrival = play.Story.Arrival;
         Assert.True(arrival.gear && !arrival.handoff && OpeningPlay.Dist(play.Hero.Pos, OpeningManufactoryArrival.Approach) < .5f);
         Assert.Equal("Поговорить с Хагримом", play.Objective);

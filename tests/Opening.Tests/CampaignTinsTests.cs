@@ -22,7 +22,7 @@ public class CampaignTinsTests
         server.Start();
         string dir = Path.Combine(Path.GetTempPath(), "opening-tests", "tins-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "open-workshops.json"), Path.Combine(dir, "campaign.json"));
+        File.Copy(OpeningPlayTests.Seed("open-workshops.json"), Path.Combine(dir, "campaign.json"));
         foreach (string mode in new[] { "tins", "tins-reload", "ineligible" })
         {
             var run = Process.Start(new ProcessStartInfo("dotnet",

@@ -9,11 +9,9 @@ public class FinaleTests
 {
     static readonly Vector3 Yard = new Vector3(119f, 15.5f, 89.6f), Approach = new Vector3(118.5f, 15.5f, 93.4f);
 
-    static OpeningPlay Continue()
+    static OpeningPlay Continue(string save = null)
     {
-        var play = Player.Load();
-        Player.Play("3");
-        Player.Play("click Продолжить");
+        var play = OpeningPlayTests.Continue(save);
         Player.Play("30");
         return play;
     }
@@ -21,12 +19,8 @@ public class FinaleTests
     [Fact]
     public void ContinueAtTheYardWalksIntoTheDuelSavesItAndContinueRestoresIt()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "opening-tests", "finale-" + Guid.NewGuid().ToString("N")));
-        Player.Load();
+        var play = Continue(OpeningPlayTests.Seed("finale-yard.campaign.json"));
         string save = Path.Combine(Application.persistentDataPath, "campaign.json");
-        Directory.CreateDirectory(Application.persistentDataPath);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "finale-yard.campaign.json"), save);
-        var play = Continue();
         Assert.Equal(FinalePhase.Yard, play.Finale.Phase);
         Assert.Contains("Выйти во двор Мануфактуры", play.Objective);
         Vector3 toward = OpeningPlay.Flat(Yard - Approach);

@@ -10,12 +10,8 @@ public class ForestTrailTests
     [Fact]
     public void FromTheHallSaveHarryWalksTheTrailFightsTheSpidersAndReachesTheManufactory()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", OpeningPlayTests.Fresh("forest"));
         // Seeds/hall-complete.json is the campaign.json that `-opening-proof DIR` leaves in DIR.
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "hall-complete.json"), Path.Combine(Application.persistentDataPath, "campaign.json"));
-        var play = Player.Load();
-        Player.Play("3");
-        Player.Play("click Продолжить");
+        var play = OpeningPlayTests.Continue(OpeningPlayTests.Seed("hall-complete.json"));
         Player.Play("220");
         var encounter = play.GetComponent<OpeningSpiderEncounter>();
         Assert.True(play.Ready && !play.IsInside && encounter && play.Objective == "Идти по лесной тропе к Мануфактуре");

@@ -13,6 +13,21 @@ public class OpeningPlayTests
         Directory.CreateDirectory(dir);
         return dir;
     }
+    internal static string Seed(string name) => Path.Combine(AppContext.BaseDirectory, "Seeds", name);
+
+    // The scene again and Continue on the title; with a save, first a fresh player's data folder that holds it.
+    internal static OpeningPlay Continue(string save = null)
+    {
+        if (save != null)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Fresh(Path.GetFileNameWithoutExtension(save)));
+            File.Copy(save, Path.Combine(Application.persistentDataPath, "campaign.json"));
+        }
+        var play = Player.Load();
+        Player.Play("3");
+        Player.Play("click Продолжить");
+        return play;
+    }
 
     [Fact]
     public void NewGamePlaysTheOpeningSavesAndContinueRestoresIt()
@@ -59,7 +74,7 @@ public class OpeningPlayTests
         (string dir, string log) Run(string flags, bool seed, int frames = 3000)
         {
             string dir = Fresh("qa");
-            if (seed) File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "hall-complete.json"), Path.Combine(dir, "campaign.json"));
+            if (seed) File.Copy(Seed("hall-complete.json"), Path.Combine(dir, "campaign.json"));
             var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames {frames} -screen-width 64 -screen-height 36 -opening-proof \"{dir}\" {flags}")
             { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });
             string log = run.StandardOutput.ReadToEnd();

@@ -8,25 +8,14 @@ using Xunit;
 public class WarehouseDispatchTests
 {
     const float Dt = 1f / 30f;
-    static string save;
 
     static OpeningPlay Continue(string seed = null)
     {
-        if (seed != null)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "opening-tests", "warehouse-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-            save = Path.Combine(Application.persistentDataPath, "campaign.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(save));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", seed + ".campaign.json"), save);
-        }
-        var play = Player.Load();
-        Player.Play("3");
-        Player.Play("click Продолжить");
+        var play = OpeningPlayTests.Continue(seed == null ? null : OpeningPlayTests.Seed(seed + ".campaign.json"));
         Assert.True(play.Ready);
         return play;
     }
-    static FacultyProgress05 Saved => JsonUtility.FromJson<FacultySave05>(File.ReadAllText(save)).faculty;
+    static FacultyProgress05 Saved => JsonUtility.FromJson<FacultySave05>(File.ReadAllText(Path.Combine(Application.persistentDataPath, "campaign.json"))).faculty;
     static void Tick(OpeningPlay g, OpeningInput input = default, int times = 1) { for (int i = 0; i < times; i++) g.Tick(input, Dt); }
     static void Walk(OpeningPlay g, float x, float z)
     {

@@ -6,25 +6,14 @@ using Xunit;
 
 // Stage 05 (the brew hall, filling line 07, Patokin) as OpeningPlay runs it, from a save at the brew hall's door:
 // Seeds/workshop05-door.json (worksReached, before the brew battle), which the arrival writes when Harry walks through
-// the door; this copy is a development seed (the game driven into that state and saved), to be replaced by the arrival's.
+// the door (player/arrival.input, see the README).
 public class WorkshopPlayTests
 {
-    static string Door => Path.Combine(AppContext.BaseDirectory, "Seeds", "workshop05-door.json");
-
-    static string Fresh(string name)
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "opening-tests", name + "-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-        return dir;
-    }
+    static string Door => OpeningPlayTests.Seed("workshop05-door.json");
 
     static OpeningPlay Continue(string save = null)
     {
-        if (save != null) File.Copy(save, Path.Combine(Application.persistentDataPath, "campaign.json"), true);
-        var play = Player.Load();
-        Player.Play("3");
-        Player.Play("click Продолжить");
+        var play = OpeningPlayTests.Continue(save);
         Player.Play("2");
         return play;
     }
@@ -32,7 +21,6 @@ public class WorkshopPlayTests
     [Fact]
     public void FromTheDoorThePlayerWinsTheBrewBattleLightsTheBurnersGreetsPatokinAndContinueKeepsTheRecipe()
     {
-        Fresh("workshop05");
         var play = Continue(Door);
         Assert.True(play.Faculty != null && play.Faculty.Phase == FacultyPhase05.Investigate && play.Hero.Pos.z < 100);
         string[] script = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "workshop05.input"));
@@ -50,7 +38,7 @@ public class WorkshopPlayTests
     [Fact]
     public void RegressionFreshLinesPlaysTheWholeStageAndContinueKeepsTheRunningLines()
     {
-        string dir = Fresh("workshop05-proof");
+        string dir = OpeningPlayTests.Fresh("workshop05-proof");
         File.Copy(Door, Path.Combine(dir, "campaign.json"));
         var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames 40000 -opening-proof \"{dir}\" -faculty-regression05 fresh-lines")
         { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });

@@ -50,11 +50,9 @@ public class Workshops08Tests
         }
         Assert.True(done());
     }
-    void Continue()
+    void Continue(string save = null)
     {
-        g = Player.Load();
-        Player.Play("3");
-        Player.Play("click Продолжить");
+        g = OpeningPlayTests.Continue(save);
         Assert.True(g.Ready && g.Packing != null && g.Marking != null);
     }
     bool Loaded => Enumerable.Range(0, g.Packing.PackageCount).Any(i => g.Packing.Product(i, 0).gameObject.activeSelf);
@@ -62,9 +60,7 @@ public class Workshops08Tests
     [Fact]
     public void BothBaysPlayFromTheFillingSaveAndContinueRestoresEachStep()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", OpeningPlayTests.Fresh("workshops08"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "after-filling07.json"), Path.Combine(Application.persistentDataPath, "campaign.json"));
-        Continue();
+        Continue(OpeningPlayTests.Seed("after-filling07.json"));
         Assert.Equal("Пройти в цех упаковки", g.Objective);
         Walk(40, 106); Walk(67.35f, 106);
         Assert.Equal(WorkshopPacking08.Battle, F.packing.phase);
@@ -129,7 +125,7 @@ public class Workshops08Tests
     public void ControlCaptureFlagPicturesEachLeverAndSwitchInItsSavedState()
     {
         string dir = OpeningPlayTests.Fresh("control014");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Seeds", "after-filling07.json"), Path.Combine(dir, "campaign.json"));
+        File.Copy(OpeningPlayTests.Seed("after-filling07.json"), Path.Combine(dir, "campaign.json"));
         var run = Process.Start(new ProcessStartInfo("dotnet", $"Opening.Player.dll -frames 30 -opening-proof \"{dir}\" -opening-control014-capture")
         { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, Environment = { ["XDG_CONFIG_HOME"] = dir } });
         string log = run.StandardOutput.ReadToEnd();
