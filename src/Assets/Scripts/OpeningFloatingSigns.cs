@@ -78,7 +78,7 @@ public sealed class OpeningFloatingSigns : MonoBehaviour {
         List<Vector3> pos = new List<Vector3>(), norm = new List<Vector3>(); List<Color32> ink = new List<Color32>(); List<int> tri = new List<int>();
         foreach (OpeningHallArchive.Part part in parts) {
             float nearest = float.PositiveInfinity; foreach (Vector3 point in part.pos) nearest = Mathf.Min(nearest, point.z);
-            Bounds bounds = new Bounds(part.pos[0], Vector3.zero); foreach (Vector3 point in part.pos) if (point.z <= nearest + .13f) bounds.Encapsulate(point);
+            Bounds bounds = new Bounds(Array.Find(part.pos, point => point.z <= nearest + .13f), Vector3.zero); foreach (Vector3 point in part.pos) if (point.z <= nearest + .13f) bounds.Encapsulate(point);
             plaques.Add(part.name, bounds);
             foreach (int index in part.tri) tri.Add(index + pos.Count);
             pos.AddRange(part.pos); norm.AddRange(part.norm); ink.AddRange(part.ink);

@@ -35,7 +35,7 @@ namespace Zendarex
             for (int i = 0; i < found.Length; i++)
                 if (found[i] != i)
                     throw new ArgumentException(route + " missing marker " + i.ToString("D2", CultureInfo.InvariantCulture));
-            if (found.Length == 1)
+            if (found.Length < 2)
                 throw new ArgumentException(route + " needs two or more markers");
             return found;
         }
