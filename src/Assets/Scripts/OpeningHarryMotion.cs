@@ -259,7 +259,7 @@ internal sealed class OpeningHarryMotion
         if (amount <= 0f) return;
         Vector3 act = Curve(SwordTorso, stroke) * amount;
         LocalRotation[spine] *= E(act.X * .5f, act.Y * .47f, act.Z * .42f);
-        LocalRotation[chest] *= E(act.X * .72f, act.Y, act.Z * StartPhase);
+        LocalRotation[chest] *= E(act.X * .72f, act.Y, act.Z * .78f);
         LocalRotation[neck] *= E(-act.X * .45f, -act.Y * .65f, -act.Z * .52f);
         LocalRotation[arms[0].shoulder] *= E(-act.X * .37f, act.Y * .24f, -amount * 5f);
         Forward();
@@ -268,7 +268,7 @@ internal sealed class OpeningHarryMotion
         Solve(left, Vector3.Lerp(WorldPosition[left.end], WorldPosition[left.upper] + pelvis, amount), new Vector3(-.67f,-.68f,-.34f));
         Solve(right, Vector3.Lerp(WorldPosition[right.end], WorldPosition[right.upper] + Curve(SwordHand, stroke), amount), new Vector3(.87f,-.71f,-.49f));
         Vector3 direction = Norm(Curve(SwordDirection, stroke), Vector3.UnitZ);
-        Quaternion target = Axis(direction, 17f + act.Y*StartPhase) * Align(wandBind, direction);
+        Quaternion target = Axis(direction, 17f + act.Y*.78f) * Align(wandBind, direction);
         SetWorld(right.end, Quaternion.Slerp(WorldRotation[right.end], target, amount));
         Forward();
     }
@@ -365,8 +365,8 @@ internal sealed class OpeningHarryMotion
         Vector3 stopPosition = priorOrigin + travel * (prevSpeed * Math.Max(0f, leadGap - dt) * .5f);
         CaptureBrakeFeet();
         walkBraking = false;
-        bool pitchBelow = brakeClear[0] > .002f, otherBelow = brakeClear[1] > .002f;
-        firstFoot = pitchBelow != otherBelow ? (pitchBelow ? 0 : 1) : (Rig(brakeStart[0]).Z > Rig(brakeStart[1]).Z ? 0 : 1);
+        bool rightRaised = brakeClear[0] > .002f, leftRaised = brakeClear[1] > .002f;
+        firstFoot = rightRaised != leftRaised ? (rightRaised ? 0 : 1) : (Rig(brakeStart[0]).Z > Rig(brakeStart[1]).Z ? 0 : 1);
         float footPhase = Frac(cycle + firstFoot * .5f);
         firstEnd = Clamp((1f - footPhase) * Mix(.99f, .65f, Clamp((prevSpeed - WalkSpeed) / 1.82f)), Math.Max(.075f, leadGap * .47f), Math.Max(.13f, leadGap * .54f));
         int following = 1 - firstFoot;
@@ -397,11 +397,11 @@ internal sealed class OpeningHarryMotion
             brakeEnd[k] = target + Yaw(rest, heading);
             brakeYaw[k] = heading;
         }
-        bool ankle = brakeClear[0] > .001f, heel2 = brakeClear[1] > .001f;
-        firstFoot = ankle != heel2 ? (ankle ? 0 : 1) : (Vector3.DistanceSquared(brakeStart[0], brakeEnd[0]) > Vector3.DistanceSquared(brakeStart[1], brakeEnd[1]) ? 0 : 1);
+        bool rightRaised = brakeClear[0] > .001f, leftRaised = brakeClear[1] > .001f;
+        firstFoot = rightRaised != leftRaised ? (rightRaised ? 0 : 1) : (Vector3.DistanceSquared(brakeStart[0], brakeEnd[0]) > Vector3.DistanceSquared(brakeStart[1], brakeEnd[1]) ? 0 : 1);
         int following = 1 - firstFoot;
         if (Vector3.Distance(brakeStart[following], brakeEnd[following]) < .34f) { brakeEnd[following] = brakeStart[following]; brakeYaw[following] = stopYaw[following]; }
-        if (!ankle && !heel2 && Vector3.DistanceSquared(brakeStart[firstFoot], brakeEnd[firstFoot]) < .07f * .07f)
+        if (!rightRaised && !leftRaised && Vector3.DistanceSquared(brakeStart[firstFoot], brakeEnd[firstFoot]) < .07f * .07f)
         { brakeEnd[firstFoot] = brakeStart[firstFoot]; brakeYaw[firstFoot] = stopYaw[firstFoot]; }
         firstEnd = Clamp(.084f + .18f * Vector3.Distance(brakeStart[firstFoot], brakeEnd[firstFoot]), .1f, .165f);
         secondStart = firstEnd + .016f; secondEnd = secondStart + .145f;
@@ -685,7 +685,7 @@ internal sealed class OpeningHarryMotion
         else if (grounded && stopTime < 0f && brakeTime < 0f && move < .015f) { cycle = StartPhase; anchorsReady = false; }
         else if (!grounded) anchorsReady = false;
         float p = cycle * 2f * Pi, bodySine = S(p), bodyCos = C(p);
-        float stanceSine = S(clock * 2.12f) * 1f, verticalBlend = S(clock * 1.39f + .6f);
+        float stanceSine = S(clock * 2.12f), verticalBlend = S(clock * 1.39f + .6f);
         // A goal, not spring displacement. Speed, turn and deceleration
         // drive the cloth.
         float targetCloth = brake * 9f - turn * 3f + move * S(p - .52f) * (2.8f + 3f * run) + air * 4f;
@@ -718,7 +718,7 @@ internal sealed class OpeningHarryMotion
         LocalRotation[spine] = E(1f + move * (2f + run * 6f) - supportDip * run * .8f + drive * 3f + .6f * stanceSine - brake * 4f + act.X * .37f, act.Y * .36f + bodyCos * move * (4f + run * 2f) + turn * 5f, act.Z * .4f + turn * move * 2f);
         LocalRotation[chest] = E(-1.7f + .63f * stanceSine + act.X * .5f, act.Y * .55f + bodyCos * move * (3f + run * 2f) + turn * 7f, act.Z * .62f + bodySine * move * 2f + turn * (1f + run * 2f));
         LocalRotation[neck] = E(-.5f * stanceSine - move * 3f - act.X * .2f, headTurn * 12f - act.Y * .28f, -act.Z * .17f);
-        LocalRotation[head] = E(-1f + .7f * verticalBlend - move * (1f + run * 3f) + brake * 6f - act.X * .3f + (talking ? 1.4f * S(clock * 6.2f) : 0f), headTurn * 9f - act.Y * .23f + 1f * S(clock * .83f), -turn * 4.5f + move * bodySine * .95f - act.Z * .21f);
+        LocalRotation[head] = E(-1f + .7f * verticalBlend - move * (1f + run * 3f) + brake * 6f - act.X * .3f + (talking ? 1.4f * S(clock * 6.2f) : 0f), headTurn * 9f - act.Y * .23f + S(clock * .83f), -turn * 4.5f + move * bodySine * .95f - act.Z * .21f);
         LocalRotation[spine] = LocalRotation[spine] * E(rollTuck * 32f + flight * (46f - vertical * .3f), -turn * flight * 4f, 0f);
         LocalRotation[chest] = LocalRotation[chest] * E(rollTuck * 21f + flight * 11f, -turn * flight * 6f, 0f);
         LocalRotation[neck] = LocalRotation[neck] * E(-lookPitch * .24f + rollTuck * 16f - flight * 20f, lookYaw * .26f, 0f);
@@ -740,24 +740,24 @@ internal sealed class OpeningHarryMotion
 
         for (int side = 0; side < 2; side++)
         {
-            Limb arm = arms[side]; float side2 = arm.side;
+            Limb arm = arms[side]; float sign = arm.side;
             Vector3 sw = WorldPosition[arm.upper];
-            float swing = side2 * bodyCos;
-            Vector3 rest = new Vector3(side2 * (side == 0 ? .089f : .055f), -.371f + .007f * stanceSine, .091f + (side == 0 ? .040f : 0f));
-            swing = side2 * C(p - (side == 0 ? .19f : .065f));
-            rest.X += side2 * move * (.009f + .012f * run) + turn * .017f;
-            rest.Y += move * (.003f + .086f * run + (1f - swing) * (.008f + .030f * run)); rest.Y += brake * (side == 0 ? .060f : .030f) + air * (side == 0 ? .115f : .087f); rest.Z += move * (-swing * (side == 0 ? .077f + .085f * run : .115f + .088f * run) + run * .020f); rest.Z += brake * (side == 0 ? .070f : .045f); rest.X += air * side2 * .06f;
+            float swing = sign * bodyCos;
+            Vector3 rest = new Vector3(sign * (side == 0 ? .089f : .055f), -.371f + .007f * stanceSine, .091f + (side == 0 ? .040f : 0f));
+            swing = sign * C(p - (side == 0 ? .19f : .065f));
+            rest.X += sign * move * (.009f + .012f * run) + turn * .017f;
+            rest.Y += move * (.003f + .086f * run + (1f - swing) * (.008f + .030f * run)); rest.Y += brake * (side == 0 ? .060f : .030f) + air * (side == 0 ? .115f : .087f); rest.Z += move * (-swing * (side == 0 ? .077f + .085f * run : .115f + .088f * run) + run * .020f); rest.Z += brake * (side == 0 ? .070f : .045f); rest.X += air * sign * .06f;
             float walkBack = supportDip * (1f - .72f * brake), backAngle = (-swing * Mix(side == 0 ? 12f : 15f, side == 0 ? 24f : 28f, run) - run * 6f) * Rad;
             float backSized = Mix(23f - swing * 5f, 78f - swing * 9f, run) * Rad;
-            Vector3 runBack = Norm(new Vector3(side2 * Mix(side == 0 ? .25f : .19f, .22f, run), -C(backAngle), S(backAngle)), -Vector3.UnitY);
+            Vector3 runBack = Norm(new Vector3(sign * Mix(side == 0 ? .25f : .19f, .22f, run), -C(backAngle), S(backAngle)), -Vector3.UnitY);
             Vector3 backSide = Norm(Vector3.UnitZ - runBack * Vector3.Dot(Vector3.UnitZ, runBack), Vector3.UnitY);
             Vector3 backLong = runBack * C(backSized) + backSide * S(backSized);
             Vector3 target = runBack * localBind[arm.lower].Length() + backLong * localBind[arm.end].Length();
             rest = Vector3.Lerp(rest, target, walkBack);
             rest = Vector3.Lerp(rest, new Vector3(side == 0 ? .100f : .065f, -.29f, .232f), flight);   // rest at his sides while he rides
-            rest = Vector3.Lerp(rest, new Vector3(side2 * .095f, .030f, .190f), rollTuck);                  // arms wide as he tumbles
-            Vector3 shoulder = sw + Vector3.Lerp(rest, Curve(side == 0 ? Strike : Counter, x), yield);
-            Vector3 sidePull = new Vector3(side2 * (.72f + yield * .4f), -.65f + .08f * yield, -.7f + yield * .16f);
+            rest = Vector3.Lerp(rest, new Vector3(sign * .095f, .030f, .190f), rollTuck);                  // arms wide as he tumbles
+            Vector3 handTarget = sw + Vector3.Lerp(rest, Curve(side == 0 ? Strike : Counter, x), yield);
+            Vector3 sidePull = new Vector3(sign * (.72f + yield * .4f), -.65f + .08f * yield, -.7f + yield * .16f);
             float holding = wantFlight ? (side == 0 ? 1f - yield : 1f) : 0f;
             Vector3 socket = side == 0 ? bind[grip] - bind[arm.end] : OpeningBroomMount.LeftPalm;
             Quaternion telescope = Quaternion.Identity;
@@ -765,14 +765,14 @@ internal sealed class OpeningHarryMotion
             {
                 Vector3 socketAxis = Vector3.Transform(OpeningBroomMount.ShaftDirection, BroomRotation);
                 Vector3 restDirection = side == 0 ? wandBind : new Vector3(-wandBind.X, wandBind.Y, wandBind.Z);
-                telescope = Axis(socketAxis, side2 * 15f) * Align(restDirection, socketAxis);
+                telescope = Axis(socketAxis, sign * 15f) * Align(restDirection, socketAxis);
                 Vector3 shaftGrip = BroomPosition + Vector3.Transform(OpeningBroomMount.GripOnShaft(side), BroomRotation);
-                shoulder = Vector3.Lerp(shoulder, shaftGrip - Vector3.Transform(socket, telescope), holding);
-                sidePull = Vector3.Lerp(sidePull, new Vector3(side2, -.13f, -.58f), holding);
+                handTarget = Vector3.Lerp(handTarget, shaftGrip - Vector3.Transform(socket, telescope), holding);
+                sidePull = Vector3.Lerp(sidePull, new Vector3(sign, -.13f, -.58f), holding);
             }
             Vector3 reachDir = Norm(target, -Vector3.UnitY);
             Vector3 up = Norm(runBack - reachDir * Vector3.Dot(runBack, reachDir), sidePull);
-            Solve(arm, shoulder, Vector3.Lerp(sidePull, up, walkBack));
+            Solve(arm, handTarget, Vector3.Lerp(sidePull, up, walkBack));
             if (side == 0)
             {
                 Vector3 outward = Norm(new Vector3(.24f + turn * .08f, .16f + move * (.22f + run * .17f) - move * swing * .14f + stanceSine * .023f, .94f), Vector3.UnitZ);
@@ -787,10 +787,10 @@ internal sealed class OpeningHarryMotion
                 float wind = yield * (-12f + x * 28f) + move * swing * 3f;
                 Quaternion wristWind = Axis(bindAxis, wind) * Align(Vector3.Transform(stance, targetRotation), bindAxis) * targetRotation;
                 Quaternion armWind = Axis(bindDir, -wind * .5f) * Align(Vector3.Transform(stanceDir, wristWind), bindDir) * wristWind;
-                Quaternion albind = WorldRotation[arm.upper];
-                Quaternion dinwDelta = Quaternion.Conjugate(albind) * armWind;
-                float dinwBend = (float)Math.Atan2(Vector3.Dot(new Vector3(dinwDelta.X, dinwDelta.Y, dinwDelta.Z), stanceDir), dinwDelta.W);
-                armWind = Axis(bindDir, 21f * S(2f * dinwBend)) * albind;
+                Quaternion upperRotation = WorldRotation[arm.upper];
+                Quaternion windDelta = Quaternion.Conjugate(upperRotation) * armWind;
+                float windTwist = (float)Math.Atan2(Vector3.Dot(new Vector3(windDelta.X, windDelta.Y, windDelta.Z), stanceDir), windDelta.W);
+                armWind = Axis(bindDir, 21f * S(2f * windTwist)) * upperRotation;
                 SetWorld(arm.upper, armWind); Node(arm.lower);
                 SetWorld(arm.lower, wristWind); Node(arm.end);
                 SetWorld(arm.end, targetRotation);
@@ -798,7 +798,7 @@ internal sealed class OpeningHarryMotion
             else if (holding > 0f) SetWorld(arm.end, telescope);
             else
             {
-                LocalRotation[arm.end] = E(-6f + move * swing * (8f + run * 5f) + yield * 10f, -4f + turn * 4f, side2 * (3f + yield * 8f));
+                LocalRotation[arm.end] = E(-6f + move * swing * (8f + run * 5f) + yield * 10f, -4f + turn * 4f, sign * (3f + yield * 8f));
                 Node(arm.end);
             }
         }
@@ -807,18 +807,18 @@ internal sealed class OpeningHarryMotion
         if (wantFlight && yield < 1f)
         {
             int armParent = parent[grip];
-            Quaternion archInverse = Quaternion.Conjugate(WorldRotation[armParent]);
-            Vector3 grill = WorldPosition[bag] + Vector3.Transform(new Vector3(.119f, -.006f, -.034f), WorldRotation[bag]);
-            Vector3 broomytale = Vector3.Transform(Norm(new Vector3(-.036f, -1f, -.14f), -Vector3.UnitY), WorldRotation[bag]);
-            LocalPosition[grip] = Vector3.Lerp(Vector3.Transform(grill - WorldPosition[armParent], archInverse), localBind[grip], yield);
-            LocalRotation[grip] = Quaternion.Slerp(archInverse * Align(wandBind, broomytale), Quaternion.Identity, yield);
+            Quaternion parentInverse = Quaternion.Conjugate(WorldRotation[armParent]);
+            Vector3 stowPoint = WorldPosition[bag] + Vector3.Transform(new Vector3(.119f, -.006f, -.034f), WorldRotation[bag]);
+            Vector3 stowDirection = Vector3.Transform(Norm(new Vector3(-.036f, -1f, -.14f), -Vector3.UnitY), WorldRotation[bag]);
+            LocalPosition[grip] = Vector3.Lerp(Vector3.Transform(stowPoint - WorldPosition[armParent], parentInverse), localBind[grip], yield);
+            LocalRotation[grip] = Quaternion.Slerp(parentInverse * Align(wandBind, stowDirection), Quaternion.Identity, yield);
         }
         LocalRotation[tip] = Align(Vector3.UnitZ, wandEndDirection);
         if (tumbling && flight < .01f)
         {
             Quaternion spin = E(360f * Smooth(rollPhase), 0f, 0f);
             // rotation about a point near the chin, not the hip-line centre
-            Vector3 chin = new Vector3(0f, StartPhase, .025f);
+            Vector3 chin = new Vector3(0f, .78f, .025f);
             LocalRotation[0] = spin;
             LocalPosition[0] += chin - Vector3.Transform(chin, spin) + new Vector3(0f, .045f * rollTuck, 0f);
         }
