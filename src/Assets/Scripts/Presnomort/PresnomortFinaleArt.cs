@@ -174,12 +174,12 @@ internal sealed class PresnomortFinaleArt : IDisposable
         wandVisual = Find(play.Harry.transform, "WandGrip");
         wandScale = wandVisual ? wandVisual.localScale : Vector3.one;
         sword.SetActive(false);
-        var toothShade = Wedge(dragon, "Дымная морда", new Vector3(0, 0, 0.15f), new Vector3(0.26f, 0.2f, 0.62f), lightMetal, PrimitiveType.Sphere);
+        var muzzle = Wedge(dragon, "Дымная морда", new Vector3(0, 0, 0.15f), new Vector3(0.26f, 0.2f, 0.62f), lightMetal, PrimitiveType.Sphere);
         for (var side = -1; side <= 1; side += 2)
         {
             var horn = Wedge(dragon, "Рог", new Vector3(side * 0.11f, 0.17f, -0.08f), new Vector3(0.043f, 0.19f, 0.054f), lightMetal);
             horn.localRotation = Quaternion.Euler(-33, 0, side * -34);
-            Wedge(toothShade, "Искра-глаз", new Vector3(side * 0.49f, 0.31f, 0.09f), Vector3.one * 0.27f, standard, PrimitiveType.Sphere);
+            Wedge(muzzle, "Искра-глаз", new Vector3(side * 0.49f, 0.31f, 0.09f), Vector3.one * 0.27f, standard, PrimitiveType.Sphere);
         }
     }
 
@@ -232,10 +232,10 @@ internal sealed class PresnomortFinaleArt : IDisposable
         if (flat.sqrMagnitude > 0.04f) Boss.rotation = Quaternion.LookRotation(flat);
         // Solve from the rest pose, so each solve starts from the same reach.
         arm.localRotation = armRest; elbow.localRotation = elbowRest;
-        var shoulder = arm.position + Boss.forward * (0.67f + 0.21f * strength) + Boss.right * 0.12f - Vector3.up * (0.30f - 0.28f * strength);
+        var handTarget = arm.position + Boss.forward * (0.67f + 0.21f * strength) + Boss.right * 0.12f - Vector3.up * (0.30f - 0.28f * strength);
         var upper = Vector3.Distance(arm.position, elbow.position);
         var lower = Vector3.Distance(elbow.position, hand.position);
-        var toTarget = shoulder - arm.position;
+        var toTarget = handTarget - arm.position;
         var reach = Mathf.Clamp(toTarget.magnitude, Mathf.Abs(upper - lower) + 0.01f, upper + lower - 0.01f);
         var axis = toTarget.normalized;
         var bendDir = Vector3.ProjectOnPlane(Boss.right - Vector3.up * 0.7f, axis).normalized;
@@ -365,9 +365,9 @@ internal sealed class PresnomortFinaleArt : IDisposable
     internal void AttachHeroSword()
     {
         if (!sword.activeSelf) return;
-        var grip = play.Harry; var hand = grip.HandGrip;
+        var harry = play.Harry; var hand = harry.HandGrip;
         // Pose the prop itself at the hand grip, along the sword direction.
-        sword.transform.SetPositionAndRotation(hand.position, Quaternion.LookRotation(grip.SwordDirection, Vector3.up));
+        sword.transform.SetPositionAndRotation(hand.position, Quaternion.LookRotation(harry.SwordDirection, Vector3.up));
     }
     FacultyShade06.Set shadeSet;
     internal Transform Shade(int id)
@@ -516,13 +516,13 @@ internal sealed class PresnomortFinaleArt : IDisposable
             var depth = Mathf.Lerp(10.7f + wave * 2.35f, 4.2f + wave * 1.7f, arrive)
                         + Mathf.Sin(sec * 0.53f + i * 0.79f) * 0.48f;
             var offset = new Vector3(Mathf.Sin(lane) * depth, 0, Mathf.Cos(lane) * depth * 0.81f);
-            var packet = origin + offset;
-            packet.x = Mathf.Clamp(packet.x, origin.x - 14f, origin.x + 9.8f);
-            packet.z = Mathf.Clamp(packet.z, origin.z - 4.6f, origin.z + 5.9f);
+            var position = origin + offset;
+            position.x = Mathf.Clamp(position.x, origin.x - 14f, origin.x + 9.8f);
+            position.z = Mathf.Clamp(position.z, origin.z - 4.6f, origin.z + 5.9f);
             // The ground is sampled on a timer, not every frame.
-            if (sampleGround || hordeFloor[i] == 0) hordeFloor[i] = ground(packet).y;
-            packet.y = hordeFloor[i] + 0.85f + 0.14f * Mathf.Sin(sec * 2.6f + i * 1.83f);
-            t.position = packet;
+            if (sampleGround || hordeFloor[i] == 0) hordeFloor[i] = ground(position).y;
+            position.y = hordeFloor[i] + 0.85f + 0.14f * Mathf.Sin(sec * 2.6f + i * 1.83f);
+            t.position = position;
             t.rotation = Quaternion.LookRotation(-offset)
                          * Quaternion.Euler(5f * Mathf.Sin(sec * 1.7f + i), 0,
                                             4f * Mathf.Sin(i - sec * 1.8f));
@@ -564,7 +564,7 @@ internal sealed class PresnomortFinaleArt : IDisposable
                 var nose = OpeningPlay.Flat(head.position - hips.position);
                 if (nose.sqrMagnitude > 0.01f) rider.horse.rotation = Quaternion.FromToRotation(nose.normalized, rider.root.forward) * rider.horse.rotation;
             }
-            rider.tack = PresnomortMountedRig.BindTack(rider.horse, rider.root, standard, lightMetal, (bool)chestnut);
+            rider.tack = PresnomortMountedRig.BindTack(rider.horse, rider.root, standard, lightMetal, chestnut);
             foreach (var renderer in rider.horse.GetComponentsInChildren<Renderer>(true))
             {
                 var materials = renderer.sharedMaterials;
@@ -576,16 +576,16 @@ internal sealed class PresnomortFinaleArt : IDisposable
                 renderer.sharedMaterials = materials;
             }
             foreach (var collider in rider.horse.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
-            Transform passenger, grip;
-            rider.passenger = passenger = grip = Node("Седло · всадник", rider.root);
-            rider.grip = Node("Правая кисть · хват", grip);
-            if (r == 0) rider.pose = PresnomortMountedRig.Alexandra(grip, rider.grip, Need<Shader>("Riders/SeatedAlexandra"), mountedMaterials);
+            Transform passenger, seat;
+            rider.passenger = passenger = seat = Node("Седло · всадник", rider.root);
+            rider.grip = Node("Правая кисть · хват", seat);
+            if (r == 0) rider.pose = PresnomortMountedRig.Alexandra(seat, rider.grip, Need<Shader>("Riders/SeatedAlexandra"), mountedMaterials);
             else if (r == 1)
             {
-                if (!OpeningYuri091.TryCreate(grip, out passenger, out _, out var eyes, out var mouth, out var lids, out _)) throw new InvalidOperationException("Mounted Yuri art missing");
-                rider.pose = PresnomortMountedRig.Yuri(grip, rider.grip, eyes, mouth, lids, Need<Shader>("Riders/SeatedYuri"), mountedMaterials);
+                if (!OpeningYuri091.TryCreate(seat, out passenger, out _, out var eyes, out var mouth, out var lids, out _)) throw new InvalidOperationException("Mounted Yuri art missing");
+                rider.pose = PresnomortMountedRig.Yuri(seat, rider.grip, eyes, mouth, lids, Need<Shader>("Riders/SeatedYuri"), mountedMaterials);
             }
-            else rider.pose = PresnomortMountedRig.Company(grip, rider.grip, cloth, standard);
+            else rider.pose = PresnomortMountedRig.Company(seat, rider.grip, cloth, standard);
             // Held forward by the grip, not baked into the art.
             rider.blade = Node("Меч в правой руке", rider.grip); rider.blade.localScale = Vector3.one;
             PresnomortSwordVisual.Mount(rider.blade);
@@ -672,10 +672,10 @@ internal sealed class PresnomortFinaleArt : IDisposable
     // Distance covered by an eased ramp up to the gallop speed, then flat-out.
     static float AdvanceX(int rider, float t, float exitX = ExitX)
     {
-        var apex = Mathf.Max(0f, t - Launch(rider));
-        var r = Mathf.Clamp01(apex / GallopRamp);
+        var sinceLaunch = Mathf.Max(0f, t - Launch(rider));
+        var r = Mathf.Clamp01(sinceLaunch / GallopRamp);
         var distance = GallopMps * (GallopRamp * r * r * r * (1f - 0.5f * r)
-            + Mathf.Max(0f, apex - GallopRamp));
+            + Mathf.Max(0f, sinceLaunch - GallopRamp));
         return Mathf.Min(exitX, StartX(rider) + distance);
     }
     static float GallopBlend(int rider, float t) =>
@@ -755,11 +755,11 @@ internal sealed class PresnomortFinaleArt : IDisposable
                 rider.trail.enabled = inSweep;
                 continue;
             }
-            var edge = rider.blade.TransformPoint(Vector3.forward * 0.6f);
+            var edge = rider.blade.TransformPoint(Vector3.forward * PresnomortSwordVisual.ContactTip);
             if (!inSweep) { for (var i = 0; i < rider.streak.Length; i++) rider.streak[i] = edge; continue; }
             for (var i = rider.streak.Length - 1; i > 0; i--) rider.streak[i] = rider.streak[i - 1];
             rider.streak[0] = edge; rider.trail.SetPositions(rider.streak);
-            var heel = rider.blade.TransformPoint(Vector3.forward * 0.085f);
+            var heel = rider.blade.TransformPoint(Vector3.forward * PresnomortSwordVisual.ContactBase);
             for (var i = r; i < horde.Count; i += RiderCount)
             {
                 var shade = horde[i];
@@ -828,10 +828,10 @@ internal sealed class PresnomortFinaleArt : IDisposable
         {
             var f = Mathf.SmoothStep(0f, 1f,
                 Mathf.InverseLerp(LeadCloseupStart, LeadCloseupEnd, t));
-            var grip = riders[0].blade;
-            var hilt = AlexandraEye;
-            var tip = grip.TransformPoint(Vector3.forward * 0.36f);
-            target = Vector3.Lerp(hilt, tip, 0.24f) - Vector3.up * 0.21f + Lead.forward * 0.08f;
+            var blade = riders[0].blade;
+            var eyes = AlexandraEye;
+            var tip = blade.TransformPoint(Vector3.forward * 0.36f);
+            target = Vector3.Lerp(eyes, tip, 0.24f) - Vector3.up * 0.21f + Lead.forward * 0.08f;
             eye = target + Lead.forward * Mathf.Lerp(2.8f, 2.48f, f)
                 + Lead.right * Mathf.Lerp(2.57f, 2.88f, f) + Vector3.up * 0.42f;
             fov = 36;
