@@ -214,7 +214,7 @@ internal sealed class PresnomortMonochrome : MonoBehaviour
         effect.SetFloat(VictoryRadiusID, fade.Returning ? fade.Radius : -1f);
         if (fade.Returning)
         {
-            effect.SetVector(VictoryOriginID, victoryOrigin ?? (Vector3)Vector4.zero);
+            effect.SetVector(VictoryOriginID, victoryOrigin ?? Vector3.zero);
             Matrix4x4 projection = GL.GetGPUProjectionMatrix(cam.projectionMatrix, true);
             effect.SetMatrix(InverseVPID, (projection * cam.worldToCameraMatrix).inverse);
         }

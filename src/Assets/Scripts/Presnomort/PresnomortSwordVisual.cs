@@ -43,7 +43,6 @@ internal static class PresnomortSwordVisual
             new Vector3(-w, 0f, z), new Vector3(0f, ridge, z), new Vector3(w, 0f, z), new Vector3(0f, -ridge, z)
         };
         Vector2 V(float x, float z) => new(x, z);
-        const float Beveled = ContactTip;
         steel = Finish("Серебро · плоскость клинка", new Color(0.58f, 0.64f, 0.7f), 0.67f, 0.55f, new Color(0.035f, 0.043f, 0.051f));
         edge = Finish("Серебро · светлая грань", new Color(0.84f, 0.88f, 0.93f), 0.61f, 0.66f, new Color(0.082f, 0.095f, 0.115f));
         hilt = Finish("Серебро · гарда и навершие", new Color(0.51f, 0.56f, 0.62f), 0.73f, 0.56f, new Color(0.045f, 0.055f, 0.065f));
@@ -75,7 +74,7 @@ internal static class PresnomortSwordVisual
         // Лезвие с быстрым скосом у острия.
         var ring = new[] { Ring(ContactBase, 0.031f, 0.011f), Ring(0.18f, 0.035f, 0.012f),
             Ring(0.46f, 0.028f, 0.009f), Ring(0.53f, 0.019f, 0.007f) };
-        Vector3 tip = Vector3.forward * Beveled;
+        Vector3 tip = Vector3.forward * ContactTip;
         for (int i = 0; i < 4; i++)
         {
             int j = (i + 1) % 4;
