@@ -110,7 +110,7 @@ internal sealed class OpeningSpiderActor
             hidden = true;
             foreach (Renderer part in skin) part.enabled = false;
         }
-        else if ((bool)paint)
+        else if (paint)
         {
             corpseBlock.SetFloat(DissolveID, reveal);
             foreach (Renderer part in skin)
@@ -174,12 +174,12 @@ internal sealed class OpeningSpiderActor
             int row = i / 2; float side = i % 2 == 0 ? 1f : -1f;
             float phase = Phase + (((row + i % 2) & 1) == 0 ? 0f : Mathf.PI) + row * .17f;
             float swing = Mathf.Sin(phase), reach = Mathf.Max(0f, Mathf.Cos(phase)) * hipEffort * 13f;
-            float row1Protraction = row == 1 ? protraction * .45f : (row == 0 ? protraction : 0f);
-            float far = reach + row1Protraction;
+            float rowProtraction = row == 1 ? protraction * .45f : (row == 0 ? protraction : 0f);
+            float far = reach + rowProtraction;
             if (State == Move.Watch && row == 0) far += 1.6f * (1f + breath);
-            float lift2 = spread * (row < 2 ? 1f : .7f);
+            float rowSpread = spread * (row < 2 ? 1f : .7f);
             hips[i].localRotation = Quaternion.Euler(row == 0 ? -protraction * .30f : 0f,
-                side * (swing * hipEffort * 12f - lift2 * .45f), side * (far + lift2));
+                side * (swing * hipEffort * 12f - rowSpread * .45f), side * (far + rowSpread));
         }
     }
 }

@@ -34,9 +34,9 @@ a.remainingForScore=a.count;
 var paint=Resources.Load<Shader>("Opening/ForestCorpse07");
 if(paint&&paint.isSupported){
 a.corpsePaint=new Material(paint){name="Forest corpse • shared palette cutoff"};
-var geometry=a.swarm[0].SourceMaterial;
-a.corpsePaint.SetFloat("_Fill",geometry.GetFloat("_Fill"));
-a.corpsePaint.SetFloat("_Direct",geometry.GetFloat("_Direct"));
+var source=a.swarm[0].SourceMaterial;
+a.corpsePaint.SetFloat("_Fill",source.GetFloat("_Fill"));
+a.corpsePaint.SetFloat("_Direct",source.GetFloat("_Direct"));
 }else Debug.LogError("FOREST_CORPSE07: missing or unsupported dissolve shader");
 foreach(var m in g.Forest){if(m.name=="MARK_Forest_21")a.safeMark=m;else if(m.name=="MARK_Forest_22")a.nextMark=m;}
 a.rattle=MakeCue(true);a.landing=MakeCue(false);
@@ -55,10 +55,10 @@ static float D2(Vector3 a,Vector3 b)=>Flat(a-b).sqrMagnitude;
 bool Floor(Vector3 near,out Vector3 p){
 p=near;float best=float.PositiveInfinity;
 int n=Physics.RaycastNonAlloc(near+Vector3.up*2.65f,Vector3.down,groundHits,5.3f,Physics.DefaultRaycastLayers,QueryTriggerInteraction.Ignore);
-for(int i=0;i<n;i++){var h=groundHits[i];if(h.normal.y<.47f)continue;bool column;
- if(!walkable.TryGetValue(h.collider,out column))walkable.Add(h.collider,column=h.collider.name.StartsWith("WLK_",StringComparison.Ordinal));
+for(int i=0;i<n;i++){var h=groundHits[i];if(h.normal.y<.47f)continue;bool isWalkable;
+ if(!walkable.TryGetValue(h.collider,out isWalkable))walkable.Add(h.collider,isWalkable=h.collider.name.StartsWith("WLK_",StringComparison.Ordinal));
  float d=Mathf.Abs(h.point.y-near.y);
- if(column&&(d<best-.002f||d<=best+.002f&&h.point.y>p.y)){best=d;p=h.point;}}
+ if(isWalkable&&(d<best-.002f||d<=best+.002f&&h.point.y>p.y)){best=d;p=h.point;}}
 return!float.IsInfinity(best);
 }
 static bool Clear(Vector3 a,Vector3 b,float radius){
@@ -159,7 +159,7 @@ if(a.State==OpeningSpiderActor.Move.Wind){
  const float heroReaction=FlightTime*TellTime;
  if(a.Age-dt<LockTime){
   float ballistic=(TellTime-Mathf.Min(LockTime,a.Age))+heroReaction;
-  var projected=Vector3.ClampMagnitude(velocity,3.68f)*ballistic;
+  var projected=Vector3.ClampMagnitude(velocity,OpeningHarryMotion.WalkSpeed)*ballistic;
   if(!PlanLunge(a,feet+projected)&&!PlanLunge(a,feet+projected*.5f))PlanLunge(a,feet);
  }
  a.Turn(a.Heading,dt*410);
@@ -202,10 +202,10 @@ play.Hero.Body.localRotation=Quaternion.Euler(-13*fade,0,-12*flinchSide*fade);
 play.Hero.Body.localPosition=new Vector3(flinchSide*.075f*fade,-.085f*fade,-.075f*fade);
 }
 void RecoverPlayer(){
-var return_=safeMark?safeMark.position:play.Main[0].position;
-var forward=nextMark?Flat(nextMark.position-return_):Flat(play.Forest[0].position-return_);
+var returnPoint=safeMark?safeMark.position:play.Main[0].position;
+var forward=nextMark?Flat(nextMark.position-returnPoint):Flat(play.Forest[0].position-returnPoint);
 if(forward.sqrMagnitude<.001f)forward=Vector3.forward;
-play.Hero.Spawn(play.FloorAt(return_),forward);play.Lens.Orient(forward,5);
+play.Hero.Spawn(play.FloorAt(returnPoint),forward);play.Lens.Orient(forward,5);
 play.Lens.Frame(play.Hero,null,false,.1f,false);
 attacker=null;Health=FullHealth;rhythm=2;protection=3;hitFlash=0;resetAfterHit=false;inRange=false;sampledFeet=false;
 for(int i=0;i<count;i++)swarm[i].Reset(false);
