@@ -47,9 +47,8 @@ internal sealed class OpeningDispatch106Art {
     private Transform sasha;
     internal OpeningDispatch106Art(Transform parent, Vector3 boss, Vector3 gateAt, Vector3 leverAt, Vector3[] spells, Vector3[] loads) {
         standard = Resources.Load<Material>("Opening/Tone_Standard");
-        Material emission = new Material(standard);
-        emission.name = "Отгрузка • магическое свечение";
-        glow = emission;
+        glow = new Material(standard);
+        glow.name = "Отгрузка • магическое свечение";
         glow.EnableKeyword("_EMISSION");
         Root = Node(null, "Отгрузка • Паллетник и первая партия", Vector3.zero);
         Root.SetParent(parent, true);
@@ -70,11 +69,10 @@ internal sealed class OpeningDispatch106Art {
         club.localRotation = Quaternion.Euler(90f, 0f, -11f);
         Pallet(club, .84f, .78f, false);
         clubRenderers = club.GetComponentsInChildren<Renderer>(true);
-        var boss3d = Boss.gameObject.AddComponent<SphereCollider>();
-        boss3d.center = Vector3.up * 1.8f;
-        boss3d.radius = .83f;
-        boss3d.isTrigger = true;
-        Receiver = boss3d;
+        Receiver = Boss.gameObject.AddComponent<SphereCollider>();
+        Receiver.center = Vector3.up * 1.8f;
+        Receiver.radius = .83f;
+        Receiver.isTrigger = true;
         for (int i = 0; i < 3; i++) {
             SpellPallets[i] = Node(Root, "Боевая паллета · Левиоса " + (i + 1), spells[i]);
             Pallet(SpellPallets[i], 1.15f, .94f, true, Spell);
@@ -154,12 +152,12 @@ internal sealed class OpeningDispatch106Art {
         Box(t, "Перевязь на крышке", new Vector3(0, .916f, 0), new Vector3(w * .23f, .023f, l * .89f), straps);
     }
     private Transform Ring(Transform p, string name, Color c, int count, float size) {
-        Transform start = Node(p, name, Vector3.zero);
+        Transform ring = Node(p, name, Vector3.zero);
         for (int i = 0; i < count; i++) {
             float yaw = i * 360f / count;
-            Box(start, "Частица", Quaternion.Euler(0, yaw, 0) * Vector3.forward, new Vector3(size * 1.17f, .027f, size * .51f), c, true).localRotation = Quaternion.Euler(0, yaw, 0);
+            Box(ring, "Частица", Quaternion.Euler(0, yaw, 0) * Vector3.forward, new Vector3(size * 1.17f, .027f, size * .51f), c, true).localRotation = Quaternion.Euler(0, yaw, 0);
         }
-        return start;
+        return ring;
     }
     internal void BossPose(float time, float stride, float wind, bool sleep) {
         if (falling) {
