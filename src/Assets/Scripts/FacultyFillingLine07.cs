@@ -9,7 +9,7 @@ internal static class FacultyFillingLayout07 {
     internal static float Clamp(float u) { return Math.Max(0f,Math.Min(1f,u)); }
     static float Smooth(float u) { u=Clamp(u); return u*u*(3f-2f*u); }
     internal static float Lane(float x) { return 108.925f+.105f*Smooth((x-55.88f)/.27f)*Smooth((60.13f-x)/.25f); }
-    internal static float Fill(float x) { float t=0; for(int i=0;i<NozzleCount;i++) t+=Smooth((x-NozzleX(i)+JetHalfWidth)/.19f); return t/6f; }
+    internal static float Fill(float x) { float t=0; for(int i=0;i<NozzleCount;i++) t+=Smooth((x-NozzleX(i)+JetHalfWidth)/.19f); return t/NozzleCount; }
     internal static bool BelowJet(float x,int i) { return Math.Abs(x-NozzleX(i))<JetHalfWidth; }
     internal static float Cap(float x) { return Smooth((x-60.64f)/.30f); }
     internal static bool Exposed(float x) { return x+Radius>InletMouth && x-Radius<OutletMouth; }
@@ -18,7 +18,7 @@ internal static class FacultyFillingLayout07 {
     }
     internal static bool LegacyStock(int group,float left,float right,float low,float high,float near,float far) {
         if(group<0 || group>2 || near<108.771f || far>109.010f || low<16.829f || high>17.411f) return false;
-        int slot=(int)Math.Round((double)((((left+right)*.5f)-55f)/.55f));
+        int slot=(int)Math.Round((((left+right)*.5f)-55f)/.55f);
         if(slot<0 || slot>=BottleCount) return false;
         float x=55f+slot*.55f;
         if(group==2) return left>=x-.027f && right<=x+.027f && low>=16.946f && high<=17.024f && far<108.775f;

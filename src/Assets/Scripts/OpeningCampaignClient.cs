@@ -128,8 +128,8 @@ sealed class OpeningCampaignClient : MonoBehaviour {
             } else if(story!=null&&!runBlocked&&!runBound){
                 kind=story.State.campaignNew?"start":"resume";handshake=true;
             } else if(story!=null&&!runBlocked){
-                var intel=OpeningCampaignProgress.Next(progress.Stage,progress.Mask,sentStage,sentMask);
-                kind=intel.Item1;stage=intel.Item2;mask=intel.Item3;
+                var next=OpeningCampaignProgress.Next(progress.Stage,progress.Mask,sentStage,sentMask);
+                kind=next.Item1;stage=next.Item2;mask=next.Item3;
                 if(kind==null&&now>=heartbeatAt)kind="beat";
             }
             if(kind!=null){
