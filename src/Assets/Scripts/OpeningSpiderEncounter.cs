@@ -117,10 +117,10 @@ if(target!=null&&attacker==null&&!resetAfterHit)Prepare(target,feet);
 if(hitFlash>0)React();
 }
 void Stalk(OpeningSpiderActor a,bool engaged,Vector3 feet,float dt){
-var home=engaged?Flat(feet-a.Ground):Flat(a.Home-a.Ground);float distance=home.magnitude;
+var toward=engaged?Flat(feet-a.Ground):Flat(a.Home-a.Ground);float distance=toward.magnitude;
 float stop=engaged?attacker!=null?3f+.18f*a.Id:2.3f:.09f;
 if(distance>stop){
- Vector3 direction=home/distance;
+ Vector3 direction=toward/distance;
  if(engaged)
   for(int i=0;i<count;i++){var o=swarm[i];if(o==a||!o.Alive)continue;var away=Flat(a.Ground-o.Ground);float d=away.magnitude;if(d>.02f&&d<2.2f)direction+=away/d*(1-d/2.2f)*1.25f;}
  direction.Normalize();
@@ -129,7 +129,7 @@ if(distance>stop){
  if(engaged)for(int i=0;i<DetourAngles.Length;i++)if(TryStep(a,Quaternion.Euler(0,DetourAngles[i]*((a.Id%2==0)?1:-1),0)*direction,step,true,dt))return;
 }
 a.State=OpeningSpiderActor.Move.Watch;a.Effort=Mathf.MoveTowards(a.Effort,0,dt*6);
-if(engaged)a.Turn(home,dt*195);else a.Root.rotation=Quaternion.RotateTowards(a.Root.rotation,a.RestFacing,dt*65);
+if(engaged)a.Turn(toward,dt*195);else a.Root.rotation=Quaternion.RotateTowards(a.Root.rotation,a.RestFacing,dt*65);
 }
 bool TryStep(OpeningSpiderActor a,Vector3 direction,float step,bool engaged,float dt){
 var next=a.Ground+direction*step;Vector3 support;

@@ -136,7 +136,7 @@ internal sealed class PresnomortMonochrome : MonoBehaviour
         RenderTargetIdentifier camera = new RenderTargetIdentifier(BuiltinRenderTextureType.CameraTarget);
         capture.Blit(camera, opaque);
 
-        // Pass 1: opaque hero geometry into the mask.
+        // Opaque hero geometry into the mask.
         capture.SetRenderTarget(mask, RenderBufferLoadAction.DontCare,
             RenderBufferStoreAction.Store, camera, RenderBufferLoadAction.Load,
             RenderBufferStoreAction.Store);

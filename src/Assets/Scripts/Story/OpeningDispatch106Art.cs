@@ -244,7 +244,7 @@ internal sealed class OpeningDispatch106Art {
         if (glow) Object.Destroy(glow);
         if (Root) Object.Destroy(Root.gameObject);
     }
-    private static Transform Node(Transform p, string n, Vector3 local) { var go = new GameObject(n).transform; go.SetParent(p, false); go.localPosition = local; return go; }
+    private static Transform Node(Transform p, string n, Vector3 local) { var t = new GameObject(n).transform; t.SetParent(p, false); t.localPosition = local; return t; }
     private static void Show(Transform t, bool on) { if (t.gameObject.activeSelf != on) t.gameObject.SetActive(on); }
     private Transform Box(Transform p, string n, Vector3 at, Vector3 size, Color c, bool emit = false) => Part(p, n, PrimitiveType.Cube, at, size, c, emit);
     private Transform Ball(Transform p, string n, Vector3 at, Vector3 size, Color c, bool emit = false) => Part(p, n, PrimitiveType.Sphere, at, size, c, emit);
