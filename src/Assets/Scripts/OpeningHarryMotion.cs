@@ -37,7 +37,7 @@ internal sealed class OpeningHarryMotion
     }
 
     internal int HipsIndex => hip;
-    // The wand runs along the blade now: tip minus grip, bind direction
+    // The wand runs along the blade: tip minus grip, bind direction
     internal Vector3 BladeDirection => Norm(WorldPosition[tip] - WorldPosition[grip], Vector3.UnitZ);
     internal int ChestIndex => chest;
     internal int SwordElbowIndex => arms[0].lower;     // right
@@ -725,8 +725,8 @@ internal sealed class OpeningHarryMotion
         LocalRotation[head] = LocalRotation[head] * E(-lookPitch * .49f + rollTuck * 12f - flight * 26f, lookYaw * .49f, 0f);
         for (int side = 0; side < 2; side++)
         {
-            float direction = arms[side].side, physics = run * 2f * move;
-            LocalRotation[arms[side].shoulder] = E(-physics - yield * (side == 0 ? 5f : 2f), direction * bodyCos * move * (3f + run * 2f) + act.Y * (side == 0 ? .34f : -.18f), direction * (-2.4f - yield * (side == 0 ? 10f : 3f)));
+            float sign = arms[side].side, physics = run * 2f * move;
+            LocalRotation[arms[side].shoulder] = E(-physics - yield * (side == 0 ? 5f : 2f), sign * bodyCos * move * (3f + run * 2f) + act.Y * (side == 0 ? .34f : -.18f), sign * (-2.4f - yield * (side == 0 ? 10f : 3f)));
         }
         LocalRotation[bag] = E(-2f + S(p - .55f) * move * (4f + run * 3f) + cloth * .29f, turn * 4f + bodyCos * move * 2f, 2f + cloth * .22f);
         LocalRotation[scarf] = E(-3f - move * (4f + run * 5f) - cloth * .9f, turn * 8f + S(clock * 2f + .3f) * 1.1f, S(p - .4f) * move * 4f);
@@ -741,7 +741,7 @@ internal sealed class OpeningHarryMotion
         for (int side = 0; side < 2; side++)
         {
             Limb arm = arms[side]; float sign = arm.side;
-            Vector3 sw = WorldPosition[arm.upper];
+            Vector3 shoulder = WorldPosition[arm.upper];
             float swing = sign * bodyCos;
             Vector3 rest = new Vector3(sign * (side == 0 ? .089f : .055f), -.371f + .007f * stanceSine, .091f + (side == 0 ? .040f : 0f));
             swing = sign * C(p - (side == 0 ? .19f : .065f));
@@ -756,7 +756,7 @@ internal sealed class OpeningHarryMotion
             rest = Vector3.Lerp(rest, target, walkBack);
             rest = Vector3.Lerp(rest, new Vector3(side == 0 ? .100f : .065f, -.29f, .232f), flight);   // rest at his sides while he rides
             rest = Vector3.Lerp(rest, new Vector3(sign * .095f, .030f, .190f), rollTuck);                  // arms wide as he tumbles
-            Vector3 handTarget = sw + Vector3.Lerp(rest, Curve(side == 0 ? Strike : Counter, x), yield);
+            Vector3 handTarget = shoulder + Vector3.Lerp(rest, Curve(side == 0 ? Strike : Counter, x), yield);
             Vector3 sidePull = new Vector3(sign * (.72f + yield * .4f), -.65f + .08f * yield, -.7f + yield * .16f);
             float holding = wantFlight ? (side == 0 ? 1f - yield : 1f) : 0f;
             Vector3 socket = side == 0 ? bind[grip] - bind[arm.end] : OpeningBroomMount.LeftPalm;
