@@ -10,8 +10,8 @@ public sealed class OpeningScore : MonoBehaviour {
     public enum Cue { None = -1, Courtyard, Hall, ForestTrail, Manufactury,
         ForestBattle, WorkshopBattle }
     private readonly AudioSource[] voices = new AudioSource[3];
-    private readonly float[] power = new float[6];
-    private readonly float[] startPower = new float[6];
+    private readonly float[] power = new float[CueCount];
+    private readonly float[] startPower = new float[CueCount];
     private const string ScorePath = "Opening/LegacyScore/";
     private static readonly string[] Tracks = { "title", "castle", "battle" };
     private const float ZoneSettle = .32f, BattleRelease = 1.60f,
@@ -122,7 +122,7 @@ public sealed class OpeningScore : MonoBehaviour {
             }
         }
 
-        float target = game.Paused ? ZoneSettle :
+        float target = game.Paused ? .32f :
             (game.Journal ? .49f : (storyTalking ? .39f : 1f));
         master = Mathf.Lerp(master, target, 1f - Mathf.Exp(-deltaTime *
             (target < master ? 9f : 3f)));
@@ -148,18 +148,18 @@ public sealed class OpeningScore : MonoBehaviour {
     }
 
     private void Switch(Cue want) {
-        AudioSource AudioSource = voices[Track(want)];
-        if (!AudioSource) return;
+        AudioSource source = voices[Track(want)];
+        if (!source) return;
         Array.Copy(power, startPower, CueCount);
         fadeTime = 0;
         fadeDuration = Battle(want) ? .72f : (current == Cue.None ? 1.4f : 1.8f);
         current = want;
         pending = Cue.None;
         pendingTime = 0;
-        if (!AudioSource.isPlaying) AudioSource.Play();
+        if (!source.isPlaying) source.Play();
         hasLoop = true;
         Debug.Log("OPENING_SCORE mode=" + current + " clip=" +
-            AudioSource.clip.name + " playing=" + AudioSource.isPlaying,
+            source.clip.name + " playing=" + source.isPlaying,
             this);
     }
 
