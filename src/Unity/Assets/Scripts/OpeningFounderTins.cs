@@ -24,7 +24,7 @@ internal sealed class OpeningFounderTins
     readonly OpeningPlay play;
     readonly OpeningFounderTinArt art;
     readonly Transform[] tins = new Transform[Sites.Length];
-    /// True while a Story overlay — the lore tablets and the new first Founder-tin
+    /// True while a Story overlay — the lore tablets and the first Founder-tin
     /// note — owns the interaction prompt; the tins then yield the shared HUD
     /// rather than racing two writers for it every frame. Installed after the
     /// tablets exist (the play root is constructed earlier), null before that.
@@ -115,7 +115,7 @@ internal sealed class OpeningFounderTins
     }
 
     static bool Blocked(Vector3 from, Vector3 to) =>
-        Physics.Linecast(from, to, ~(1 << 2), QueryTriggerInteraction.Ignore);
+        Physics.Linecast(from, to, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 
     readonly struct Site
     {

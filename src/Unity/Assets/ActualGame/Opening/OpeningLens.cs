@@ -161,7 +161,7 @@ public sealed class OpeningLens
     private Vector3 Clear(Vector3 p, Vector3 dir, float d, float rad)
     {
         RaycastHit hit;
-        if (Physics.SphereCast(p, rad, dir, out hit, d, ~(1 << 2), QueryTriggerInteraction.Ignore))
+        if (Physics.SphereCast(p, rad, dir, out hit, d, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             return p + dir * Mathf.Clamp(hit.distance - 0.05f, 0.25f, d);
         return p + dir * d;
     }
@@ -169,7 +169,7 @@ public sealed class OpeningLens
     public Vector3 Aim()
     {
         Ray ray = Ray;
-        return Physics.Raycast(ray, out RaycastHit hit, 100f, ~(1 << 2),
+        return Physics.Raycast(ray, out RaycastHit hit, 100f, Physics.DefaultRaycastLayers,
             QueryTriggerInteraction.Collide) ? hit.point : ray.GetPoint(45f);
     }
 
