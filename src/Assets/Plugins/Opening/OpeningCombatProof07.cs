@@ -17,7 +17,7 @@ static void Need(bool condition,string message){if(!condition)throw new InvalidO
 static Vector3 Centre(SphereCollider s){return s.transform.TransformPoint(s.center);}
 void FrameCorpse(Transform actor){Vector3 subject=actor.position+Vector3.up*.42f;Vector3 at=actor.position+actor.right*1.75f+actor.forward*2.45f+Vector3.up*1.18f;Camera c=play.Lens.Cam;c.transform.SetPositionAndRotation(at,Quaternion.LookRotation(subject-at));c.fieldOfView=43f;}
 void Photo(string name){Texture2D image=ScreenCapture.CaptureScreenshotAsTexture();if(!image)throw new IOException("Missing forest dissolve frame");try{File.WriteAllBytes(Path.Combine(output,name+".jpg"),image.EncodeToJPG(91));}finally{UnityEngine.Object.Destroy(image);}}
-static bool Clear(Vector3 from,Vector3 to){Vector3 d=to-from;RaycastHit h;return!Physics.SphereCast(from,.052f,d.normalized,out h,d.magnitude,-5,QueryTriggerInteraction.Ignore);}
+static bool Clear(Vector3 from,Vector3 to){Vector3 d=to-from;RaycastHit h;return!Physics.SphereCast(from,.052f,d.normalized,out h,d.magnitude,Physics.DefaultRaycastLayers,QueryTriggerInteraction.Ignore);}
 static Vector3 FindOrigin(Vector3 aim){for(int i=0;i<12;i++){Vector3 off=Quaternion.Euler(0f,i*30f,0f)*new Vector3(0f,1.55f,-1.75f);if(Clear(aim+off,aim))return aim+off;}throw new InvalidOperationException("No clear fixture shot to "+aim);}
 Transform Mark(int id){return play.Forest.Single(m=>m.name=="MARK_Forest_"+id.ToString("00"));}
 OpeningInput WalkToward(Transform marker){return WalkToward(marker.position);}
@@ -26,7 +26,7 @@ IEnumerator<object> Pressure(){Need(play.FullCampaign,"Pressure proof needs the 
 for(; play.Intro>0f;){play.Tick(default(OpeningInput),Dt);yield return null;}
 OpeningSpiderEncounter combat=play.GetComponent<OpeningSpiderEncounter>();GameObject figures=GameObject.Find("ForestFigures");Transform actor=figures?figures.transform.Find("Тенётник 4"):null;Need(combat && actor && combat.Health==3 && !combat.Attacker,"Missing unengaged west-trail beetle");Vector3 home=actor.position;
 Vector3[] trail=Enumerable.Range(20,6).Reverse().Select(x=>Mark(x).position).ToArray();Vector3 midpoint=Vector3.Lerp(trail[0],Mark(26).position,.52f);Vector3 origin=play.FloorAt(midpoint);Vector3 start=OpeningPlay.Flat(trail[0]-origin).normalized;play.Hero.Spawn(origin,start);play.Lens.Orient(start,4f);float gapOrigin=OpeningPlay.Dist(home,origin);float heroStart=play.Hero.Dist;
-Array order=trail;int leg=0;Func<OpeningInput> inbound=()=>{while(leg<order.Length-1 && OpeningPlay.Dist(play.Hero.Pos,(Vector3)order.GetValue(leg))<.36f)leg++;return WalkToward((Vector3)order.GetValue(leg));};
+int leg=0;Func<OpeningInput> inbound=()=>{while(leg<trail.Length-1 && OpeningPlay.Dist(play.Hero.Pos,trail[leg])<.36f)leg++;return WalkToward(trail[leg]);};
 for(int i=0;i<180 && !combat.Attacker;i++){play.Tick(inbound(),Dt);yield return null;}
 Need(combat.Attacker==actor && !combat.IsPouncing && combat.Health==3,"No warning on departing walker at "+play.Hero.Pos);
 float gap=OpeningPlay.Dist(actor.position,play.Hero.Pos);Need(play.Hero.Dist-heroStart>.75f && OpeningPlay.Dist(home,play.Hero.Pos)>gapOrigin+.55f && gap<gapOrigin-.65f,"Beetle did not measurably close on a hero walking away");
