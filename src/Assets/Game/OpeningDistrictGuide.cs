@@ -162,7 +162,7 @@ public sealed class OpeningDistrictProof : MonoBehaviour {
                 if (index >= legs.Count) {
                     if (campaignRoute) {
                         if (!g.FullCampaign || !g.Story.Faculty.worksReached ||
-                            (int)g.Story.Faculty.phase != 0 || travel < 90f)
+                            g.Story.Faculty.phase != FacultyPhase05.Investigate || travel < 90f)
                             throw new System.IO.InvalidDataException("Campaign route did not reach the first workshop checkpoint on foot");
                         Note("CAMPAIGN physical handoff to BrewApproach, no teleports, walked " + travel.ToString("F2") +
                             " m");

@@ -34,7 +34,7 @@ internal struct OpeningCampaignProgress
 	{
 		Stage = !gate ? 0 : !hall ? 1 : !crossed ? 2 :
 			!brewAndFill ? 3 : !packing ? 4 : !marking ? 5 : !warehouse ? 6 : !dispatch ? 7 :
-			finale < LastStage ? 8 : finale < 13 ? 9 : LastStage;
+			finale < (int)FinalePhase.Survivors ? 8 : finale < (int)FinalePhase.Complete ? 9 : LastStage;
 		return this;
 	}
 
@@ -136,11 +136,11 @@ public sealed class OpeningCastCapture : MonoBehaviour
 			heads = true;
 		}
 		var keeper = g.KeeperRoot;
-		float backlit = OpeningPlay.Dist(g.Hero.Pos, keeper.position);
+		float distance = OpeningPlay.Dist(g.Hero.Pos, keeper.position);
 		// Capture the lifted wrist, not a nearby rest pose.  Looking opposite
 		// the keeper's forward vector keeps the camera positively on her
 		// perspective right while its height alone separates wave from speech.
-		if (!g.Story.State.gate && backlit < 7.1f) {
+		if (!g.Story.State.gate && distance < 7.1f) {
 			float lift = wrist.position.y - keeper.position.y;
 			if (lift > bestHand + .042f) {
 				bestHand = lift;
@@ -153,11 +153,11 @@ public sealed class OpeningCastCapture : MonoBehaviour
 			}
 		}
 		if (!pair && g.Story.Talking && g.Story.Line.id == 436) {
-			Vector3 hero = g.Hero.Pos, wet = keeper.position;
-			Vector3 toKeeper = Vector3.ProjectOnPlane(wet - hero, Vector3.up).normalized;
+			Vector3 hero = g.Hero.Pos, keeperPos = keeper.position;
+			Vector3 toKeeper = Vector3.ProjectOnPlane(keeperPos - hero, Vector3.up).normalized;
 			// Frame both actors from the side, with Harry readable on screen-right.
 			Vector3 side = Vector3.Cross(Vector3.up, toKeeper);
-			Vector3 aim = (hero + wet) * .5f + Vector3.up * 1.1f;
+			Vector3 aim = (hero + keeperPos) * .5f + Vector3.up * 1.1f;
 			Take("Gate-pair", aim + side * 3.32f - toKeeper * 1.65f +
 				Vector3.up * .19f, aim, 42, 1100, 770);
 			pair = true;

@@ -523,20 +523,20 @@ public sealed class OpeningFacultyRegression05 : MonoBehaviour
     {
         WorkshopPacking08 st = State.packing;
         // WORKSHOP08 must remain inactive until the hero leaves Fasovka through the real arch.
-        Need(st.phase == 0, "packing is inactive until Harry enters through the arch");
-        WalkGearProbe(67.35f, 106); Need(st.phase == 1, "WORKSHOP08 crossed from Fasovka on foot");
+        Need(st.phase == WorkshopPacking08.Approach, "packing is inactive until Harry enters through the arch");
+        WalkGearProbe(67.35f, 106); Need(st.phase == WorkshopPacking08.Battle, "WORKSHOP08 crossed from Fasovka on foot");
         WalkGearProbe(69.35f, 106); Aim(g.Packing.Receiver(0).transform.position); Step(new() { light = !g.Lit, choice = 1 });
         WalkGearProbe(65.9f, 106);
-        yield return ShootReceivers(Enumerable.Range(0, 4).Select(g.Packing.Receiver).ToArray(), () => st.phase == 2);
+        yield return ShootReceivers(Enumerable.Range(0, 4).Select(g.Packing.Receiver).ToArray(), () => st.phase == WorkshopPacking08.Intro);
         WalkGearProbe(77.32f, 106.75f); Aim(g.Packing.Face.position); E();
         yield return Shot("01-hermi-on-packing");
         Dialogue(900);
-        Need(st.reparo && st.phase == 3, "Reparo learned from Hermi");
+        Need(st.reparo && st.phase == WorkshopPacking08.Puzzle, "Reparo learned from Hermi");
         WalkGearProbe(74.46f, 107.55f); Aim(OpeningPacking08.RepairAt); Step(new() { choice = 2 });
         Need(st.repaired, "aimed Reparo repaired the real rollers"); Wait(26);
         yield return Shot("02-repaired-packing");
         foreach (var sw in OpeningPacking08.SwitchAt) { WalkGearProbe(sw.x, 108.2f); Aim(sw); E(); }
-        Need(st.Routed && st.phase == 4, "all three arrow switches route toward the packer");
+        Need(st.Routed && st.phase == WorkshopPacking08.Ready, "all three arrow switches route toward the packer");
         var lever = OpeningPacking08.LeverAt;
         WalkGearProbe(lever.x, 107.68f); Aim(lever); E();
         Need(st.Running, "WORKSHOP08 starts packaging with the lever");
