@@ -97,7 +97,7 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 		OpeningFounderTins tins = play.FounderTins;
 		Check(play.Ready && tins != null && !play.IsInside && !play.ArrivalScene.Closed &&
 			play.Story.State.broom, "Active world with open workshops and broom required");
-		Check(play.Story.State.founderMask == (reload ? 15 : 0), "Unexpected starting tin mask");
+		Check(play.Story.State.founderMask == (reload ? OpeningCampaignProgress.AllTins : 0), "Unexpected starting tin mask");
 		if (reload) {
 			for (int i = 0; i < 4; i++)
 				Check(!tins.TinRoot(i).gameObject.activeSelf,
@@ -158,7 +158,7 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 			Debug.Log("CAMPAIGN_TIN_PASS index=" + i + " name=" + OpeningFounderTins.Names[i] +
 				" feet=" + actor.Pos.ToString("F2") + " mask=" + after);
 		}
-		Check(OpeningStory.ReadCheckpoint(Path.Combine(root, "campaign.json"), true)?.founderMask == 15,
+		Check(OpeningStory.ReadCheckpoint(Path.Combine(root, "campaign.json"), true)?.founderMask == OpeningCampaignProgress.AllTins,
 			"Four actual finds were not saved to disk");
 	}
 
@@ -176,8 +176,8 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 			"Title mutated the slot without permission");
 		if (play.Campaign) {
 			// One automatic read is the real Continue precondition; only wait for it.
-			float user = Time.realtimeSinceStartup + 15f;
-			while (!play.Campaign.StatusKnown && Time.realtimeSinceStartup < user) yield return null;
+			float deadline = Time.realtimeSinceStartup + 15f;
+			while (!play.Campaign.StatusKnown && Time.realtimeSinceStartup < deadline) yield return null;
 			Check(play.Campaign.StatusKnown, "Title didn't receive campaign metadata");
 		}
 		if (rendered) yield return new WaitForEndOfFrame();
@@ -189,8 +189,8 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 		} else if (mode == "prize" || mode == "ineligible") {
 			Check(play.Campaign, "Need a disposable real API and token");
 			play.Campaign.InspectPrize();
-			float user = Time.realtimeSinceStartup + 15f;
-			while (!play.PrizeOpen && Time.realtimeSinceStartup < user) yield return null;
+			float deadline = Time.realtimeSinceStartup + 15f;
+			while (!play.PrizeOpen && Time.realtimeSinceStartup < deadline) yield return null;
 			Check(play.PrizeOpen, "Prize status did not open");
 			Check(play.Campaign.CanClaim == (mode == "prize"), "The form didn't respect the server's reservation");
 			if (rendered) yield return new WaitForEndOfFrame();
@@ -199,8 +199,8 @@ internal sealed class OpeningCampaignMenuProof : MonoBehaviour
 				play.Campaign.SubmitPrize(
 					"Тестовый Получатель", "+79000001347", "Тестград, пункт TEST 0134",
 					true, true);
-				user = Time.realtimeSinceStartup + 15f;
-				while (!play.Campaign.Claimed && Time.realtimeSinceStartup < user) yield return null;
+				deadline = Time.realtimeSinceStartup + 15f;
+				while (!play.Campaign.Claimed && Time.realtimeSinceStartup < deadline) yield return null;
 				Check(play.Campaign.Claimed, "Server didn't save the synthetic claim");
 				if (rendered) yield return new WaitForEndOfFrame();
 				Snap("claim-received.jpg");
