@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
-// COMM-013 commit check: proves one container/content set through filling, pressing, and packing.
+// Jar 013 check: proves one container/content set through filling, pressing, and packing.
 internal sealed class ProductionJar013Check
 {
     private const string Sleeve = "Identification sleeve";
