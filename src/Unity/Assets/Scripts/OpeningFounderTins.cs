@@ -102,11 +102,11 @@ internal sealed class OpeningFounderTins
                 Vector3 center = Sites[i].Center; float distance = (body - center).sqrMagnitude;
                 if (distance > reach * reach || distance >= score) continue;
                 Vector3 view = camera.WorldToViewportPoint(center);
-                float aspect = (view.x - 0.5f) * camera.aspect, rise = view.y - 0.5f;
+                float across = (view.x - 0.5f) * camera.aspect, rise = view.y - 0.5f;
                 // Matches the normal collectible target: look at and stand
                 // approximately on the small alcove.
                 if (view.z <= camera.nearClipPlane || view.x <= 0.03f || view.x >= 0.97f ||
-                    aspect * aspect + rise * rise > 0.024025f) continue;
+                    across * across + rise * rise > 0.024025f) continue;
                 if (Blocked(camera.transform.position, center) || Blocked(body, center)) continue;
                 best = i; score = distance;
             }
