@@ -71,14 +71,14 @@ public sealed class OpeningLens
             // Full-length shot of the keeper from the hero's side, aimed at a
             // point well below the face.
             DialogueView = true;
-            Vector3 hips = face.position;
-            Vector3 fromGuest = pos - hips;
+            Vector3 facePos = face.position;
+            Vector3 fromGuest = pos - facePos;
             fromGuest.y = 0f;
             if (fromGuest.sqrMagnitude < 0.1f) fromGuest = -hero.Root.forward;
             fromGuest.Normalize();
             Vector3 side = Vector3.Cross(Vector3.up, fromGuest);
-            Vector3 gaze = hips - Vector3.up * 1.19f;
-            wantedPos = hips + fromGuest * 4.65f + side * 0.48f - Vector3.up * 0.24f;
+            Vector3 gaze = facePos - Vector3.up * 1.19f;
+            wantedPos = facePos + fromGuest * 4.65f + side * 0.48f - Vector3.up * 0.24f;
             Vector3 sightline = wantedPos - gaze;
             wantedPos = Clear(gaze, sightline.normalized, sightline.magnitude, 0.14f);
             wantedRot = Quaternion.LookRotation(gaze - wantedPos);
