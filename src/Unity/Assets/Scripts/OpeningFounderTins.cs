@@ -24,7 +24,7 @@ internal sealed class OpeningFounderTins
     readonly OpeningPlay play;
     readonly OpeningFounderTinArt art;
     readonly Transform[] tins = new Transform[Sites.Length];
-    /// True while a Story overlay — the lore tablets and the new first Founder-tin
+    /// True while a Story overlay — the lore tablets and the first Founder-tin
     /// note — owns the interaction prompt; the tins then yield the shared HUD
     /// rather than racing two writers for it every frame. Installed after the
     /// tablets exist (the play root is constructed earlier), null before that.
@@ -102,11 +102,11 @@ internal sealed class OpeningFounderTins
                 Vector3 center = Sites[i].Center; float distance = (body - center).sqrMagnitude;
                 if (distance > reach * reach || distance >= score) continue;
                 Vector3 view = camera.WorldToViewportPoint(center);
-                float aspect = (view.x - 0.5f) * camera.aspect, rise = view.y - 0.5f;
+                float across = (view.x - 0.5f) * camera.aspect, rise = view.y - 0.5f;
                 // Matches the normal collectible target: look at and stand
                 // approximately on the small alcove.
                 if (view.z <= camera.nearClipPlane || view.x <= 0.03f || view.x >= 0.97f ||
-                    aspect * aspect + rise * rise > 0.024025f) continue;
+                    across * across + rise * rise > 0.024025f) continue;
                 if (Blocked(camera.transform.position, center) || Blocked(body, center)) continue;
                 best = i; score = distance;
             }
@@ -115,7 +115,7 @@ internal sealed class OpeningFounderTins
     }
 
     static bool Blocked(Vector3 from, Vector3 to) =>
-        Physics.Linecast(from, to, ~(1 << 2), QueryTriggerInteraction.Ignore);
+        Physics.Linecast(from, to, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 
     readonly struct Site
     {
