@@ -166,7 +166,7 @@ public sealed class OpeningMagicView : MonoBehaviour
             float radius = collider.radius * maxScale;
             Vector3 centre = tr.TransformPoint(collider.center);
             Vector3 toCenter = from - centre;
-            float sphereRadius = radius + 0.052f;
+            float sphereRadius = radius + WandPath.Radius;
             float c = toCenter.sqrMagnitude - sphereRadius * sphereRadius;
             float hit = 0f;
             if (c > 0f)
@@ -197,7 +197,7 @@ public sealed class OpeningMagicView : MonoBehaviour
         bolt.Age += dt;
         if (bolt.Finished)
         {
-            if (bolt.Age - bolt.EndAge >= 0.15f) { bolt = default; --activeBolts; }
+            if (bolt.Age - bolt.EndAge >= WandBolt.Aftertime) { bolt = default; --activeBolts; }
             return;
         }
 

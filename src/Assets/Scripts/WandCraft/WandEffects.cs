@@ -108,7 +108,7 @@ namespace Belnora.Opening.Wandcraft
             ink = b.DuelStyle ? duelInk : normalInk;
             float head = b.Finished ? b.EndAge : b.Age;
             float tail = Mathf.Max(0f, b.Age - (b.Indoors ? 0.120f : 0.145f));
-            float passAge = b.Age - b.EndAge, finish = b.Finished ? Mathf.Clamp01(1f - passAge / 0.15f) : 1f;
+            float passAge = b.Age - b.EndAge, finish = b.Finished ? Mathf.Clamp01(1f - passAge / WandBolt.Aftertime) : 1f;
             if (tail < head && b.Distance > 1e-3f)
             {
                 for (int pass = 0; pass < 3; pass++)
@@ -126,7 +126,7 @@ namespace Belnora.Opening.Wandcraft
                             else
                             {
                                 float angle = s * 5.2f - b.Age * 7f + b.Serial;
-                                float width = (0.025f + 0.042f * (1f - t)) * Mathf.Sin(t * 3.1415927f);
+                                float width = (0.025f + 0.042f * (1f - t)) * Mathf.Sin(t * Mathf.PI);
                                 p += (b.Side * Mathf.Sin(angle) + b.Up * Mathf.Cos(angle)) * width;
                             }
                         }
@@ -164,7 +164,7 @@ namespace Belnora.Opening.Wandcraft
         }
 
         private static Vector3 DuelHelix(Vector3 side, Vector3 up, float distance, float age, int serial, float t)
-        { float a = distance * 9.5f - age * 11f + serial, w = 0.17f * Mathf.Sin(t * 3.1415927f) * Mathf.Lerp(1f, 0.72f, t); return (side * Mathf.Sin(a) + up * Mathf.Cos(a)) * w; }
+        { float a = distance * 9.5f - age * 11f + serial, w = 0.17f * Mathf.Sin(t * Mathf.PI) * Mathf.Lerp(1f, 0.72f, t); return (side * Mathf.Sin(a) + up * Mathf.Cos(a)) * w; }
         private void Arc(ref Bloom b, float radius, float a0, float span, float width, Color c, int n)
         { ink.StartStrip(); for (int i = 0; i <= n; i++) { float a = a0 + span * i / n; Vector3 dir = b.U * Mathf.Cos(a) + b.V * Mathf.Sin(a), tan = -b.U * Mathf.Sin(a) + b.V * Mathf.Cos(a); ink.Pair(b.P + dir * radius, tan, width, c); } }
         private void DrawBloom(ref Bloom b)
