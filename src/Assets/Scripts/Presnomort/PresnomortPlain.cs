@@ -54,12 +54,12 @@ public sealed class PresnomortPlain:IDisposable
     {
         var dir=new Vector3(.66f,Mathf.Lerp(.075f,.15f,dawn),.75f).normalized;
         var haze=Color.Lerp(new Color(.5f,.55f,.64f),new Color(.78f,.69f,.56f),dawn);
-        var local=original.sun&&original.sun.isActiveAndEnabled;
-        localSun.enabled=!local;
-        var owner=local?original.sun:localSun;owner.transform.rotation=Quaternion.LookRotation(-dir,Vector3.up);
-        owner.color=Color.Lerp(new Color(.67f,.72f,.87f),new Color(1,.77f,.48f),dawn);owner.intensity=Mathf.Lerp(.64f,1.31f,dawn);
+        var sceneSun=original.sun&&original.sun.isActiveAndEnabled;
+        localSun.enabled=!sceneSun;
+        var sun=sceneSun?original.sun:localSun;sun.transform.rotation=Quaternion.LookRotation(-dir,Vector3.up);
+        sun.color=Color.Lerp(new Color(.67f,.72f,.87f),new Color(1,.77f,.48f),dawn);sun.intensity=Mathf.Lerp(.64f,1.31f,dawn);
         if(sky){if(sky.HasProperty("_PlainSunDir")){sky.SetVector("_PlainSunDir",dir);sky.SetFloat("_Dawn",dawn);sky.SetColor("_Horizon",haze);}RenderSettings.skybox=sky;}
-        RenderSettings.sun=owner;RenderSettings.ambientMode=UnityEngine.Rendering.AmbientMode.Trilight;
+        RenderSettings.sun=sun;RenderSettings.ambientMode=UnityEngine.Rendering.AmbientMode.Trilight;
         RenderSettings.ambientSkyColor=Color.Lerp(new Color(.36f,.42f,.53f),new Color(.6f,.61f,.66f),dawn);
         RenderSettings.ambientEquatorColor=Color.Lerp(new Color(.31f,.33f,.42f),new Color(.55f,.49f,.41f),dawn);
         RenderSettings.ambientGroundColor=Color.Lerp(new Color(.18f,.18f,.24f),new Color(.3f,.29f,.22f),dawn);
