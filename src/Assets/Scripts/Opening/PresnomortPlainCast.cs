@@ -140,8 +140,8 @@ internal sealed class PresnomortPlainCast : MonoBehaviour
         if (reverse) rider.localRotation = Quaternion.Euler(0, 180, 0);
         foreach (var pair in mapped)
         {
-            Transform source0 = pair.Key, copy = pair.Value;
-            foreach (SkinnedMeshRenderer skinned in source0
+            Transform original = pair.Key, copy = pair.Value;
+            foreach (SkinnedMeshRenderer skinned in original
                     .GetComponents<SkinnedMeshRenderer>())
             {
                 if (!skinned.enabled || !skinned.sharedMesh) continue;
@@ -162,8 +162,8 @@ internal sealed class PresnomortPlainCast : MonoBehaviour
                 visual.localBounds = bounds;
                 Register(skinned, visual);
             }
-            MeshFilter filter = source0.GetComponent<MeshFilter>();
-            foreach (MeshRenderer rigid in source0.GetComponents<MeshRenderer>())
+            MeshFilter filter = original.GetComponent<MeshFilter>();
+            foreach (MeshRenderer rigid in original.GetComponents<MeshRenderer>())
                 if (rigid.enabled && filter && filter.sharedMesh)
                     CopyRigid(rigid, filter, copy);
         }
