@@ -102,8 +102,7 @@ public sealed class OpeningManualSaveProof : MonoBehaviour
                  "reload restores the authored ground checkpoint, not airborne position");
             for (int i = 0; i < 15; i++)
             {
-                var send = new OpeningInput { move = Vector2.up };
-                Step(send);
+                Step(new OpeningInput { move = Vector2.up });
             }
             Need(OpeningPlay.Dist(point, play.Hero.Pos) > 0.25f && !play.Hero.Airborne, "grounded reload can move normally");
             yield break;
