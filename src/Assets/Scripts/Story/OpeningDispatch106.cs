@@ -32,7 +32,7 @@ internal sealed class OpeningDispatch106 {
         { At(101.2f, 0f, 102.85f), At(101.37f, 0f, 103.99f), At(101.54f, 0f, 105.13f) };
 
     private readonly OpeningPlay play;
-    private readonly OpeningDispatch106Art a;
+    private readonly OpeningDispatch106Art art;
     private readonly OpeningNode[] cues;
 
     private Vector3 carry, blowAt;
@@ -50,8 +50,8 @@ internal sealed class OpeningDispatch106 {
     internal OpeningDispatch106(OpeningPlay play, Transform parent, OpeningNode[] nodes) {
         this.play = play;
         this.cues = nodes;
-        this.a = new OpeningDispatch106Art(parent, BossHome, DockAt, LeverAt, SpellHomes, LoadHomes);
-		play.Magic.AddSparkReceiver(a.Receiver);
+        this.art = new OpeningDispatch106Art(parent, BossHome, DockAt, LeverAt, SpellHomes, LoadHomes);
+		play.Magic.AddSparkReceiver(art.Receiver);
         play.Magic.SparkContact += Spark;
         // Truncate the visual truck against the warehouse wall.
         Camera.onPreCull += ClipTruckCamera;
@@ -74,7 +74,7 @@ internal sealed class OpeningDispatch106 {
     private bool FightFloor { get { return InBay && play.Hero.Pos.z >= 104.65f; } }
 
     private void ClipTruckCamera(Camera camera) {
-        if (camera == play.Lens.Cam) a.ClipTruckCamera(camera, play.Hero.Pos);
+        if (camera == play.Lens.Cam) art.ClipTruckCamera(camera, play.Hero.Pos);
     }
 
     // --- world state -------------------------------------------------------
@@ -87,31 +87,31 @@ internal sealed class OpeningDispatch106 {
         reported = State.Completed;
         loadingCall = State.Loaded > 0;
         previous = State.Phase;
-        a.ShowRoot(Active);
-        a.ShowCameo(false, default);
-        a.ShowShield(false);
-        a.ShowDanger(false);
-        a.ShowLift(false);
-        a.Boss.SetPositionAndRotation(BossHome, Quaternion.identity);
-		a.BossPose(0f, 0f, 0f, State.Phase == Dispatch106Phase.Entry);
+        art.ShowRoot(Active);
+        art.ShowCameo(false, default);
+        art.ShowShield(false);
+        art.ShowDanger(false);
+        art.ShowLift(false);
+        art.Boss.SetPositionAndRotation(BossHome, Quaternion.identity);
+		art.BossPose(0f, 0f, 0f, State.Phase == Dispatch106Phase.Entry);
         collapseAge = CollapseTime;
-        if (State.Phase >= Dispatch106Phase.Brief) { a.Fall(1f, true); }
-        a.Receiver.enabled = State.Phase == Dispatch106Phase.Battle;
+        if (State.Phase >= Dispatch106Phase.Brief) { art.Fall(1f, true); }
+        art.Receiver.enabled = State.Phase == Dispatch106Phase.Battle;
         dockAge = (State.Phase >= Dispatch106Phase.Loading ? GateTime : 0f);
-        a.SetDock(Smooth(dockAge / GateTime));
+        art.SetDock(Smooth(dockAge / GateTime));
         TruckFrame(TruckStart);
         for (int i = 0; i < SpellHomes.Length; i++) {
-            a.SpellPallets[i].SetPositionAndRotation(SpellHomes[i], Quaternion.identity);
-            a.SpellPallets[i].gameObject.SetActive(State.Phase < Dispatch106Phase.Brief);
+            art.SpellPallets[i].SetPositionAndRotation(SpellHomes[i], Quaternion.identity);
+            art.SpellPallets[i].gameObject.SetActive(State.Phase < Dispatch106Phase.Brief);
         }
         bool loaded = State.Phase >= Dispatch106Phase.Report;
         for (int i = 0; i < LoadHomes.Length; i++) {
-            Transform c = a.Cargo[i];
-            c.SetParent(i < State.Loaded ? a.Truck : a.Root, false);
+            Transform c = art.Cargo[i];
+            c.SetParent(i < State.Loaded ? art.Truck : art.Root, false);
             c.SetPositionAndRotation(i < State.Loaded ? Slot(i) : LoadHomes[i],
-                i < State.Loaded ? a.Truck.rotation : Quaternion.identity);
+                i < State.Loaded ? art.Truck.rotation : Quaternion.identity);
         }
-        a.Truck.gameObject.SetActive(!loaded);
+        art.Truck.gameObject.SetActive(!loaded);
         Physics.SyncTransforms();
     }
 
@@ -121,15 +121,15 @@ internal sealed class OpeningDispatch106 {
         Camera.onPreCull -= ClipTruckCamera;
         if (play.Magic) {
             play.Magic.SparkContact -= Spark;
-            play.Magic.RemoveSparkReceiver(a.Receiver);
+            play.Magic.RemoveSparkReceiver(art.Receiver);
         }
-        a.Dispose();
+        art.Dispose();
     }
 
 
     // --- talk and lever ----------------------------------------------------
 	internal bool Act() {
-		if (CanTalk) return play.BeginFaculty(State.Phase == Dispatch106Phase.Brief ? 1050 : 1052);
+		if (CanTalk) return play.BeginFaculty(State.Phase == Dispatch106Phase.Brief ? WorkshopDispatch106.Brief : WorkshopDispatch106.Result);
         if (CanLever && State.PullLever()) { play.Sound.Note(false); play.Story.Store(); return true; }
         return false;
     }
@@ -156,7 +156,7 @@ internal sealed class OpeningDispatch106 {
                 case Dispatch106Phase.Lever:
                     return Title + "\n• Открыть ворота рычагом";
                 case Dispatch106Phase.Loading:
-                    return Title + "\n• " + (State.Loaded < 3
+                    return Title + "\n• " + (State.Loaded < WorkshopDispatch106.Pallets
                         ? string.Format("Погрузка первого заказа: {0}/3", State.Loaded)
                         : "Первая партия выезжает со склада");
                 case Dispatch106Phase.Report:
@@ -176,16 +176,16 @@ internal sealed class OpeningDispatch106 {
                 return (play.Hero.Pos.z < 101.5f ? At(106f, 0.64f, 101.2f) : Entry) + Vector3.up * 0.85f;
             switch (State.Phase) {
                 case Dispatch106Phase.Battle:
-                    if (lifted >= 0) return a.Boss.position + Vector3.up * 1.95f;
+                    if (lifted >= 0) return art.Boss.position + Vector3.up * 1.95f;
                     int nearest = 0;
                     for (int i = 1; i < SpellHomes.Length; i++)
-                        if (OpeningPlay.Dist(SpellHomes[i], a.Boss.position) < OpeningPlay.Dist(SpellHomes[nearest], a.Boss.position))
+                        if (OpeningPlay.Dist(SpellHomes[i], art.Boss.position) < OpeningPlay.Dist(SpellHomes[nearest], art.Boss.position))
                             nearest = i;
                     return SpellHomes[nearest] + Vector3.up * 0.46f;
                 case Dispatch106Phase.Brief:
                 case Dispatch106Phase.Report: return KeeperAt + Vector3.up * 2.15f;
                 case Dispatch106Phase.Lever: return LeverAt + Vector3.up * 1.18f;
-                case Dispatch106Phase.Loading: return a.Truck.position + Vector3.up * 1.45f;
+                case Dispatch106Phase.Loading: return art.Truck.position + Vector3.up * 1.45f;
                 default:
 				return Entry + Vector3.up * 0.83f;
             }
@@ -259,31 +259,31 @@ internal sealed class OpeningDispatch106 {
     }
 
     private void Spark(SphereCollider c) {
-        if (c != a.Receiver || !InCombat || clangCD > 0f) return;
+        if (c != art.Receiver || !InCombat || clangCD > 0f) return;
         clangCD = 2.2f;
         if (play.MessageTime < 0.1f) play.Toast("Искра не пробивает броню. Паллета + Левиоса [4].", 2.2f);
     }
 
     internal void Tick(float dt) {
         if (!Active) return;
-        a.ShowRoot(true);
+        art.ShowRoot(true);
         elapsed += dt;
         if (previous != State.Phase) { previous = State.Phase; phaseAge = 0f; }
         else phaseAge += dt;
         if (State.Phase >= Dispatch106Phase.Brief && collapseAge < CollapseTime) {
             collapseAge = Mathf.Min(CollapseTime, collapseAge + dt);
-            a.Fall(collapseAge / CollapseTime, false);
+            art.Fall(collapseAge / CollapseTime, false);
         }
         clangCD = Mathf.Max(0f, clangCD - dt);
         if (State.Phase == Dispatch106Phase.Entry && Idle && FightFloor && Grounded && State.Enter()) {
-            a.Receiver.enabled = true;
+            art.Receiver.enabled = true;
             play.Sound.Note(true);
-            Bark(1060, 7f);
+            Bark(WorkshopDispatch106.WakeBark, 7f);
             play.Story.Store();
             Debug.Log("DISPATCH106_WAKE");
         }
         switch (State.Phase) {
-            case Dispatch106Phase.Entry: a.BossPose(elapsed, 0f, 0f, true); break;
+            case Dispatch106Phase.Entry: art.BossPose(elapsed, 0f, 0f, true); break;
             case Dispatch106Phase.Battle: TickBattle(dt); break;
             case Dispatch106Phase.Brief:
             case Dispatch106Phase.Lever:
@@ -296,25 +296,25 @@ internal sealed class OpeningDispatch106 {
     }
 
     private void TickBattle(float dt) {
-        Vector3 boss = a.Boss.position;
+        Vector3 boss = art.Boss.position;
         recoil = Mathf.Max(0f, recoil - dt);
         attackCD = Mathf.Max(0f, attackCD - dt);
         health = Mathf.Min(100f, health + dt * (FightFloor ? 1.15f : 12f));
         guard = FightFloor && Idle && Grounded && !play.ProofInput && Input.GetKey(KeyCode.R) && play.Mana >= 8f;
-        a.ShowShield(guard);
-        if (guard) a.PlaceShield(play.Hero.Pos, boss, elapsed);
+        art.ShowShield(guard);
+        if (guard) art.PlaceShield(play.Hero.Pos, boss, elapsed);
         float walk = 0f;
         float windup = alarm < 0f ? 0f : Mathf.Clamp01(1f - alarm / 0.72f);
         if (Idle && recoil == 0f) {
             Vector3 toward = OpeningPlay.Flat((FightFloor ? play.Hero.Pos : BossHome) - boss);
             float distance = toward.magnitude;
             if (alarm < 0f && distance > 0.05f)
-                a.Boss.rotation = Quaternion.RotateTowards(a.Boss.rotation, Quaternion.LookRotation(toward), dt * 250f);
+                art.Boss.rotation = Quaternion.RotateTowards(art.Boss.rotation, Quaternion.LookRotation(toward), dt * 250f);
             if (alarm < 0f && (FightFloor ? distance > 1.92f : distance > 0.2f)) {
                 Vector3 next = boss + toward.normalized * dt * (FightFloor ? 2.45f : 1.55f);
                 next = At(Mathf.Clamp(next.x, 101.6f, 110.5f), 0f, Mathf.Clamp(next.z, 105.85f, 108.65f));
                 if ((next - boss).sqrMagnitude > 1e-06f) {
-                    a.Boss.position = next;
+                    art.Boss.position = next;
                     walk = 1f;
                 }
             }
@@ -322,17 +322,17 @@ internal sealed class OpeningDispatch106 {
                 && Clear(boss + Vector3.up * 1.5f, play.Hero.Pos + Vector3.up * 1.1f)) {
                 blowAt = boss + toward.normalized * Mathf.Clamp(distance, 1.3f, 2.72f);
                 alarm = 0.72f;
-                a.PlaceDanger(blowAt);
-                a.ShowDanger(true);
+                art.PlaceDanger(blowAt);
+                art.ShowDanger(true);
             }
         }
         if (alarm >= 0f) {
             alarm -= dt;
             if (alarm < 0f) {
-                a.ShowDanger(false);
+                art.ShowDanger(false);
                 attackCD = 1.5f;
                 if (Idle && InCombat && Near(blowAt, 1.73f)
-                    && Clear(a.Boss.position + Vector3.up * 1.28f, play.Hero.Pos + Vector3.up * 1.1f)
+                    && Clear(art.Boss.position + Vector3.up * 1.28f, play.Hero.Pos + Vector3.up * 1.1f)
                     && play.Hero.RollPhase <= 0f) {
                     if (guard && play.SpendFacultyMana(8f)) {
                         play.Sound.Note(false);
@@ -350,7 +350,7 @@ internal sealed class OpeningDispatch106 {
                 }
             }
         }
-        a.BossPose(elapsed, walk, recoil > 0f ? -0.44f * Mathf.Clamp01(recoil / 0.32f) : windup, false);
+        art.BossPose(elapsed, walk, recoil > 0f ? -0.44f * Mathf.Clamp01(recoil / 0.32f) : windup, false);
         if (lifted >= 0) TickDrop(dt);
     }
 
@@ -360,29 +360,29 @@ internal sealed class OpeningDispatch106 {
         alarm = -1f;
         attackCD = 1.2f;
         guard = false;
-        a.ShowDanger(false);
-        a.ShowShield(false);
-        a.ShowLift(false);
-        if (lifted >= 0) a.SpellPallets[lifted].SetPositionAndRotation(SpellHomes[lifted], Quaternion.identity);
+        art.ShowDanger(false);
+        art.ShowShield(false);
+        art.ShowLift(false);
+        if (lifted >= 0) art.SpellPallets[lifted].SetPositionAndRotation(SpellHomes[lifted], Quaternion.identity);
         State.CancelDrop();
         lifted = -1;
-        a.Boss.SetPositionAndRotation(BossHome, Quaternion.identity);
+        art.Boss.SetPositionAndRotation(BossHome, Quaternion.identity);
     }
 
     private void TickDrop(float dt) {
         int index = lifted;
         Vector3 home = SpellHomes[index];
-        Transform pallet = a.SpellPallets[index];
+        Transform pallet = art.SpellPallets[index];
         liftAge += dt;
         if (liftAge <= LiftTime) {
             pallet.position = home + Vector3.up * (3.92f * Smooth(liftAge / LiftTime));
-            a.PlaceLift(home, elapsed);
+            art.PlaceLift(home, elapsed);
             return;
         }
         if (liftAge < LiftTime + HoldTime) {
             if (InCombat) {
                 Vector3 target = carry;
-                Vector3 boss = a.Boss.position;
+                Vector3 boss = art.Boss.position;
                 if (!float.IsPositiveInfinity(Focus(boss + Vector3.up * 1.98f, 10f, 0.185f))) {
                     target = boss;
                 } else {
@@ -397,16 +397,16 @@ internal sealed class OpeningDispatch106 {
             }
             pallet.position = carry + Vector3.up * (3.92f + Mathf.Sin(liftAge * 7f) * 0.09f);
             pallet.rotation = Quaternion.Euler(0f, liftAge * 56f, 0f);
-            a.PlaceLift(carry, elapsed);
+            art.PlaceLift(carry, elapsed);
             return;
         }
         float fall = Mathf.Clamp01((liftAge - LiftTime - HoldTime) / FallTime);
         pallet.position = carry + Vector3.up * (3.92f * (1f - fall * fall));
-        a.PlaceLift(carry, elapsed);
+        art.PlaceLift(carry, elapsed);
         if (fall < 1f) return;
-        bool aimed = InCombat && Clear(carry + Vector3.up * 2.7f, a.Boss.position + Vector3.up * 2.15f);
-        bool hitBoss = State.LandDrop(ticket, aimed ? OpeningPlay.Dist(carry, a.Boss.position) : float.PositiveInfinity);
-        a.ShowLift(false);
+        bool aimed = InCombat && Clear(carry + Vector3.up * 2.7f, art.Boss.position + Vector3.up * 2.15f);
+        bool hitBoss = State.LandDrop(ticket, aimed ? OpeningPlay.Dist(carry, art.Boss.position) : float.PositiveInfinity);
+        art.ShowLift(false);
         lifted = -1;
         ticket = 0;
         pallet.SetPositionAndRotation(home, Quaternion.identity);
@@ -417,44 +417,44 @@ internal sealed class OpeningDispatch106 {
         recoil = 1.05f;
         attackCD = 1.15f;
         alarm = -1f;
-        a.ShowDanger(false);
+        art.ShowDanger(false);
         play.Sound.Note(false);
         play.Lens.Kinetic = 0.22f;
         if (State.Phase == Dispatch106Phase.Brief) {
-            a.ShowShield(false);
-            a.Receiver.enabled = false;
+            art.ShowShield(false);
+            art.Receiver.enabled = false;
             collapseAge = 0f;
-            a.Fall(0f, false);
-            foreach (Transform t in a.SpellPallets) t.gameObject.SetActive(false);
+            art.Fall(0f, false);
+            foreach (Transform t in art.SpellPallets) t.gameObject.SetActive(false);
         }
         play.Story.Store();
-        Debug.Log(string.Format("DISPATCH106_IMPACT {0}/{1}", State.Hits, 7));
+        Debug.Log(string.Format("DISPATCH106_IMPACT {0}/{1}", State.Hits, WorkshopDispatch106.HitsToWin));
     }
 
     // --- loading and departure ---------------------------------------------
     private void TickLoading(float dt) {
         if (!loadingCall) {
             loadingCall = true;
-            Bark(1061, 4f);
+            Bark(WorkshopDispatch106.LoadBark, 4f);
         }
         StageKeeper();
         dockAge = Mathf.Min(GateTime, dockAge + dt);
-        a.SetDock(Smooth(dockAge / GateTime));
+        art.SetDock(Smooth(dockAge / GateTime));
         if (dockAge < GateTime) return;
         int next = State.Loaded;
-        if (next < 3) {
+        if (next < WorkshopDispatch106.Pallets) {
             float t = Smooth((loadingAge += dt) / LoadTime);
-            Transform c = a.Cargo[next];
+            Transform c = art.Cargo[next];
             Vector3 slot = Slot(next);
             c.position = Vector3.Lerp(LoadHomes[next], slot, t) + Vector3.up * (Mathf.Sin(t * Mathf.PI) * 2.35f);
-            c.rotation = Quaternion.Slerp(Quaternion.identity, a.Truck.rotation, t);
+            c.rotation = Quaternion.Slerp(Quaternion.identity, art.Truck.rotation, t);
             if (t >= 1f && State.Load(next)) {
-                c.SetParent(a.Truck, true);
-                c.SetPositionAndRotation(slot, a.Truck.rotation);
+                c.SetParent(art.Truck, true);
+                c.SetPositionAndRotation(slot, art.Truck.rotation);
                 loadingAge = 0f;
                 play.Sound.Note(false);
                 play.Story.Store();
-                Debug.Log(string.Format("DISPATCH106_CARGO {0}/{1}", State.Loaded, 3));
+                Debug.Log(string.Format("DISPATCH106_CARGO {0}/{1}", State.Loaded, WorkshopDispatch106.Pallets));
             }
             return;
         }
@@ -470,14 +470,14 @@ internal sealed class OpeningDispatch106 {
             return;
         }
         if (drive >= 1f && State.Departed()) {
-            a.Truck.gameObject.SetActive(false);
+            art.Truck.gameObject.SetActive(false);
             play.Story.Store();
             Debug.Log("DISPATCH106_DEPARTED");
         }
     }
 
     private Vector3 Slot(int i) {
-        return a.Truck.TransformPoint(new Vector3(0f, 1.04f, -1.47f + i * 0.96f));
+        return art.Truck.TransformPoint(new Vector3(0f, 1.04f, -1.47f + i * 0.96f));
     }
 
     private float Ground(float z) {
@@ -495,9 +495,9 @@ internal sealed class OpeningDispatch106 {
         // hood and its tail.
 		Vector3 p = new Vector3(106f, (front + back) * 0.5f, z);
 		Quaternion rotation = Quaternion.LookRotation(new Vector3(0f, back - front, -2.04f));
-		if (checkHarry && !a.TruckFits(p, rotation, play.Hero)) return false;
-		a.Truck.SetPositionAndRotation(p, rotation);
-        a.RollWheels((TruckStart - z) * 180f / (Mathf.PI * 0.34f));
+		if (checkHarry && !art.TruckFits(p, rotation, play.Hero)) return false;
+		art.Truck.SetPositionAndRotation(p, rotation);
+        art.RollWheels((TruckStart - z) * 180f / (Mathf.PI * 0.34f));
         if (checkHarry) Physics.SyncTransforms();
         return true;
     }
@@ -530,13 +530,13 @@ internal sealed class OpeningDispatch106 {
             if (!Idle || !Grounded || !Near(SashaAt, 5f) || phaseAge < 0.7f) return;
             cameoActive = true;
             cameoAge = 0f;
-            a.ShowCameo(true, SashaAt);
-            Bark(1062, 5f);
+            art.ShowCameo(true, SashaAt);
+            Bark(WorkshopDispatch106.SashaBark, 5f);
         }
         Vector3 face = OpeningPlay.Flat(play.Hero.Pos - SashaAt);
-        if (face.sqrMagnitude > 0.12f) a.FaceCameo(face, dt);
+        if (face.sqrMagnitude > 0.12f) art.FaceCameo(face, dt);
         if ((cameoAge += dt) < 5f) return;
-        a.ShowCameo(false, default);
+        art.ShowCameo(false, default);
         cameoActive = false;
         ReleaseKeeper();
         if (State.FinishCameo()) {
