@@ -35,7 +35,7 @@ internal sealed class OpeningPacking08 {
         !play.Hero.Broom && play.Curtain < 0.001f && !play.Story.Talking;
     private bool InBay => play.Hero.Pos is { x: >= 66.42f and < 81.87f, z: >= 100.5f and <= 115.65f } &&
         Mathf.Abs(play.Hero.Pos.y - At(0, 0, 0).y) < 1.35f;
-    internal bool InCombat => Idle && InBay && State.phase == 1;
+    internal bool InCombat => Idle && InBay && State.phase == WorkshopPacking08.Battle;
     internal float CombatHealth => health;
     internal SphereCollider Receiver(int index) => receivers[index];
     internal Transform Package(int index) => line.Package(index);
@@ -111,9 +111,9 @@ internal sealed class OpeningPacking08 {
         visualPhase = packing.phase;
         student.gameObject.SetActive(Open);
         for (int i = 0; i < receivers.Length; i++)
-            receivers[i].gameObject.SetActive(Open && packing.phase == 1 &&
+            receivers[i].gameObject.SetActive(Open && packing.phase == WorkshopPacking08.Battle &&
                 (packing.deadMask & (1 << i)) == 0);
-        repairReceiver.enabled = Open && packing.phase == 3 && !packing.repaired;
+        repairReceiver.enabled = Open && packing.phase == WorkshopPacking08.Puzzle && !packing.repaired;
         line.Apply(packing);
     }
 
@@ -125,7 +125,7 @@ internal sealed class OpeningPacking08 {
     }
 
     private void Spark(SphereCollider collider) {
-        if (!Idle || State.phase != 1) return;
+        if (!Idle || State.phase != WorkshopPacking08.Battle) return;
         int index = Array.IndexOf(receivers, collider);
         if (index < 0 || !State.Contact(index)) return;
         stagger[index] = 0.4f;
@@ -162,13 +162,13 @@ internal sealed class OpeningPacking08 {
             }
         }
         if (!Idle || !InBay) return;
-        if (State.phase == 0 && !play.Hero.Airborne && State.Enter()) {
+        if (State.phase == WorkshopPacking08.Approach && !play.Hero.Airborne && State.Enter()) {
             Say("Гарри! Ароматус — клавиша 1! Их тут целая стая!", 4);
             Save();
         }
-        if (State.phase == 5) {
+        if (State.phase == WorkshopPacking08.Result) {
             resultAge += dt;
-            if (resultAge >= 2.3f && Near(Face.position, 4.4f)) play.BeginFaculty(910);
+            if (resultAge >= 2.3f && Near(Face.position, 4.4f)) play.BeginFaculty(WorkshopPacking08.ResultNode);
         }
         if (!InCombat) return;
         int inside = 0;
@@ -215,8 +215,8 @@ internal sealed class OpeningPacking08 {
     private int Focus() {
         if (!Idle || !InBay) return -1;
         var packing = State;
-        if ((packing.phase == 2 || packing.phase == 5 && resultAge >= 2.3f) && Near(Face.position, 2.4f)) return 3;
-        if (packing.phase == 3) {
+        if ((packing.phase == WorkshopPacking08.Intro || packing.phase == WorkshopPacking08.Result && resultAge >= 2.3f) && Near(Face.position, 2.4f)) return 3;
+        if (packing.phase == WorkshopPacking08.Puzzle) {
             int best = -1; float bd = 1.45f;
             for (int i = 0; i < 3; i++) {
                 float d = OpeningPlay.Dist(play.Hero.Pos, SwitchAt[i]);
@@ -224,13 +224,13 @@ internal sealed class OpeningPacking08 {
             }
             return best;
         }
-        return repairAge < 0 && Near(LeverAt, 1.85f) && packing.phase == 4 ? 4 : -1;
+        return repairAge < 0 && Near(LeverAt, 1.85f) && packing.phase == WorkshopPacking08.Ready ? 4 : -1;
     }
 
     internal bool Act() {
         int f = Focus();
         if (f < 0) return false;
-        if (f == 3) return play.BeginFaculty(State.phase == 5 ? 910 : 900);
+        if (f == 3) return play.BeginFaculty(State.phase == WorkshopPacking08.Result ? WorkshopPacking08.ResultNode : WorkshopPacking08.IntroNode);
         if (f == 4) {
             if (!State.Lever()) return false;
             resultAge = 0;
@@ -263,7 +263,7 @@ internal sealed class OpeningPacking08 {
             play.Sound.Note(false);
             return true;
         }
-        if (number != 2 || !State.reparo || State.repaired || State.phase != 3) return false;
+        if (number != 2 || !State.reparo || State.repaired || State.phase != WorkshopPacking08.Puzzle) return false;
         if (!AimRepair()) {
             play.Toast("Репаро [2]  ·  Наведи прицел на сломанные ролики", 2.2f);
             return true;
@@ -292,14 +292,14 @@ internal sealed class OpeningPacking08 {
         get {
             var packing = State;
             switch (packing.phase) {
-                case 0: return "Пройти в цех упаковки";
-                case 1: return "Искра: Безвкусники · " + packing.Remaining;
-                case 2: return "Поговорить с Герми";
-                case 3:
+                case WorkshopPacking08.Approach: return "Пройти в цех упаковки";
+                case WorkshopPacking08.Battle: return "Искра: Безвкусники · " + packing.Remaining;
+                case WorkshopPacking08.Intro: return "Поговорить с Герми";
+                case WorkshopPacking08.Puzzle:
                     return (packing.repaired ? "Лента починена" : "Починить ленту «Репаро» [2]") +
                         " · Стрелки " + packing.CorrectCount + "/3";
-                case 4: return "Запустить упаковщик рычагом";
-                case 5: return "Герми · Короб Основательницы";
+                case WorkshopPacking08.Ready: return "Запустить упаковщик рычагом";
+                case WorkshopPacking08.Result: return "Герми · Короб Основательницы";
                 default: return "Пройти в цех маркировки";
             }
         }
@@ -309,16 +309,16 @@ internal sealed class OpeningPacking08 {
         get {
             var packing = State;
             switch (packing.phase) {
-                case 0: return Entry + Vector3.up * 1.6f;
-                case 1:
+                case WorkshopPacking08.Approach: return Entry + Vector3.up * 1.6f;
+                case WorkshopPacking08.Battle:
                     foreach (var collider in receivers) if (collider.gameObject.activeInHierarchy) return collider.bounds.center;
                     return Entry + Vector3.up;
-                case 2: case 5: return Face.position;
-                case 3:
+                case WorkshopPacking08.Intro: case WorkshopPacking08.Result: return Face.position;
+                case WorkshopPacking08.Puzzle:
                     if (!packing.repaired) return RepairAt;
                     for (int i = 0; i < 3; i++) if (!packing.Correct(i)) return SwitchAt[i];
                     return LeverAt;
-                case 4: return LeverAt;
+                case WorkshopPacking08.Ready: return LeverAt;
                 default: return Exit + Vector3.up * 1.6f;
             }
         }
