@@ -27,7 +27,7 @@ internal sealed class OpeningPackingLine08
     }
 
     private readonly Transform root, aroma;
-    private readonly Transform[] rollers = new Transform[3], packages = new Transform[5], clocks = new Transform[2];
+    private readonly Transform[] rollers = new Transform[3], packages = new Transform[5], pulleys = new Transform[2];
     private readonly WorkshopControls014.Control lever;
     private readonly WorkshopControls014.Control[] switches = new WorkshopControls014.Control[3];
     private readonly Transform[,] wings = new Transform[5, 4];
@@ -71,12 +71,12 @@ internal sealed class OpeningPackingLine08
         for (int i = 0; i < packages.Length; i++) BuildBox(i);
         TransferCover(69.06f, -1);
         TransferCover(80.79f, 1);
-        for (int i = 0; i < clocks.Length; i++)
+        for (int i = 0; i < pulleys.Length; i++)
         {
             float x = i == 0 ? 69.46f : 80.39f;
-            clocks[i] = Node(root, "Шкив упаковщика " + (i + 1), OpeningPacking08.At(x, .86f, 109.567f));
-            Piece(clocks[i], "Чашка", PrimitiveType.Cylinder, Vector3.zero, new Vector3(.29f, .045f, .29f), iron).transform.localRotation = Quaternion.Euler(90, 0, 0);
-            Box(clocks[i], "Видимая спица", new Vector3(0, 0, -.053f), new Vector3(.04f, .25f, .021f), brass);
+            pulleys[i] = Node(root, "Шкив упаковщика " + (i + 1), OpeningPacking08.At(x, .86f, 109.567f));
+            Piece(pulleys[i], "Чашка", PrimitiveType.Cylinder, Vector3.zero, new Vector3(.29f, .045f, .29f), iron).transform.localRotation = Quaternion.Euler(90, 0, 0);
+            Box(pulleys[i], "Видимая спица", new Vector3(0, 0, -.053f), new Vector3(.04f, .25f, .021f), brass);
         }
         aroma = Node(root, "Облако Ароматуса", Vector3.zero);
         for (int i = 0; i < 9; i++)
@@ -270,7 +270,7 @@ internal sealed class OpeningPackingLine08
             float next = Mathf.Repeat(travel + speed, 12.6f);
             for (int i = 0; i < supply.Length; i++) supply[i].Advance(Offset(i, travel), Offset(i, next), markedOutput);
             travel = next; RenderPackages();
-            for (int i = 0; i < clocks.Length; i++) clocks[i].localRotation = Quaternion.Euler(0, 0, -travel * 9f * 360f / 12.6f);
+            for (int i = 0; i < pulleys.Length; i++) pulleys[i].localRotation = Quaternion.Euler(0, 0, -travel * 9f * 360f / 12.6f);
         }
         Rollers(s);
     }
