@@ -121,8 +121,8 @@ internal sealed class OpeningMarking08
     }
     static int TalkId(WorkshopMarking08 s)
     {
-        if (s.CanBegin(930)) { return 930; }
-        return s.CanBegin(950) ? 950 : 0;
+        if (s.CanBegin(WorkshopMarking08.Intro)) { return WorkshopMarking08.Intro; }
+        return s.CanBegin(WorkshopMarking08.Result) ? WorkshopMarking08.Result : 0;
     }
 
     internal string Objective
@@ -208,7 +208,7 @@ internal sealed class OpeningMarking08
         play.Sound.Note(true);
         if (State.Reveal())
         {
-            for (int i = 0; i < 3; i = i + 1) { recoil[i] = .43f; }
+            for (int i = 0; i < Count; i = i + 1) { recoil[i] = .43f; }
             Sync();
             play.Story.Store();
         }
@@ -346,7 +346,7 @@ internal sealed class OpeningMarking08
         for (int i = 0; i < belt.Length; i = i + 1)
         {
             belt[i].position = new Vector3(87.32f + Mathf.Repeat(i * period + d, 5.28f),
-                15.729f + 1.143f, JarLane);
+                Floor + 1.143f, JarLane);
         }
         float phase = Mathf.Repeat(d - 2.90f, .88f);
         float pump = Running ? Mathf.Clamp01(1f - Mathf.Min(phase, .88f - phase) * 9f) : 0f;
