@@ -42,8 +42,7 @@ internal sealed class OpeningWarehouse09 {
         root = Node(null, "Склад «Себерготтс» · Юрий и комплектация", Vector3.zero); root.SetParent(parent, true);
         material = Resources.Load<Material>("Opening/Tone_Standard");
         if (!material) throw new InvalidOperationException("Missing Opening/Tone_Standard");
-        var pigment = new Material(material) { name = "Warehouse09 • spell pigment" };
-        glow = pigment; glow.EnableKeyword("_EMISSION");
+        glow = new Material(material) { name = "Warehouse09 • spell pigment" }; glow.EnableKeyword("_EMISSION");
         yuri = Node(root, "Юрий • хранитель склада", YuriAt);
         if (OpeningYuri091.TryCreate(yuri, out head, out mouth, out hand, out legA, out legB, out var face)) Face = face;
         else { BuildYuri(out head, out mouth, out hand, out legA, out legB); Face = Node(head, "Глаза Юрия", new Vector3(0f, 0.006f, 0.125f)); }
@@ -102,7 +101,7 @@ internal sealed class OpeningWarehouse09 {
             return (Room || doorway) && Near(yuri.position, 2.28f) && Clear(p + Vector3.up * 1.38f, Face.position);
         }
     }
-    bool BoxPhase => Idle && Room && State.invoice && State.Picked < 3 && movingBox < 0;
+    bool BoxPhase => Idle && Room && State.invoice && State.Picked < WorkshopWarehouse09.Boxes && movingBox < 0;
     bool CanLever => Idle && Room && State.onForks && liftAge < 0f && !State.drove && Near(LeverAt, 1.82f) && Clear(play.Hero.Pos + Vector3.up * 1.26f, LeverAt + Vector3.up * 0.93f);
 
     internal string Objective {
@@ -112,7 +111,7 @@ internal sealed class OpeningWarehouse09 {
             if (!w.briefed) return "Склад «Себерготтс»\n• Поговорить с Юрием у двери склада готовой продукции\nтихо: в отгрузке спит тролль";
             if (w.Left > 0) return "Склад «Себерготтс»" + (w.revealed ? "\n• Победить паллеты-мимики: " + w.Left : "\n• Войти на склад\n• Найти подделки среди паллет «Ревелио» (3)");
             if (!w.invoice) return "Склад «Себерготтс»\n• Поговорить с Юрием";
-            if (w.Picked < 3) return "Склад «Себерготтс»\n• Собрать заказ «Акцио»: " + w.Picked + "/3\n" + InvoiceText(w.Picked);
+            if (w.Picked < WorkshopWarehouse09.Boxes) return "Склад «Себерготтс»\n• Собрать заказ «Акцио»: " + w.Picked + "/3\n" + InvoiceText(w.Picked);
             if (!w.forkliftBriefed) return "Склад «Себерготтс»\n• Поговорить с Юрием";
             if (!w.repaired) return "Склад «Себерготтс»\n• Починить погрузчик «Репаро» (2)";
             if (repairAge >= 0f) return "Склад «Себерготтс»\n• «Репаро»: детали возвращаются на места";
@@ -128,10 +127,10 @@ internal sealed class OpeningWarehouse09 {
             var w = State;
             if (w.Done) return dispatch.ObjectivePoint;
             if (!Room) { var p = play.Hero.Pos; return p.z < 102.13f && p.x >= 114.4f ? W(125f, 1.34f, 102.4f) : Entry + Vector3.up * 1.34f; }
-            if (!w.briefed || (!w.invoice && w.Left == 0) || w.CanBegin(995) || w.drove) return Face.position;
+            if (!w.briefed || (!w.invoice && w.Left == 0) || w.CanBegin(WorkshopWarehouse09.Forklift) || w.drove) return Face.position;
             if (!w.revealed) return Center + Vector3.up * 0.82f;
             if (w.Left > 0) { int near = NearestMimic(); return near >= 0 ? live[near].TransformPoint(receivers[near].center) : Center; }
-            if (w.Picked < 3) return BoxHomes[w.Picked];
+            if (w.Picked < WorkshopWarehouse09.Boxes) return BoxHomes[w.Picked];
             if (!w.repaired || repairAge >= 0f) return ForkAt + Vector3.up * 1.13f;
             if (!w.onForks) return PalletAt + Vector3.up * 0.40f;
             return LeverAt + Vector3.up * 1.05f;
@@ -145,13 +144,13 @@ internal sealed class OpeningWarehouse09 {
         }
         return found;
     }
-    int AutoTalk() => State.CanBegin(985) ? 985 : State.CanBegin(995) ? 995 : State.CanBegin(1005) ? 1005 : 0;
+    int AutoTalk() => State.CanBegin(WorkshopWarehouse09.Invoice) ? WorkshopWarehouse09.Invoice : State.CanBegin(WorkshopWarehouse09.Forklift) ? WorkshopWarehouse09.Forklift : State.CanBegin(WorkshopWarehouse09.Finish) ? WorkshopWarehouse09.Finish : 0;
     bool ReadyTalk => sceneDelay <= 0f && movingBox < 0 && driveAge < 0f;
 
     internal string Hint {
         get {
             if (!Idle) return ""; if (State.Done) return dispatch.Hint;
-            if (State.CanBegin(970) && NearYuri) return TalkHint;
+            if (State.CanBegin(WorkshopWarehouse09.Intro) && NearYuri) return TalkHint;
             if (CanLever) return "Потянуть рычаг";
             int box = FocusedBox(); return box >= 0 ? "Акцио — «" + Flavors[box] + "»" : "";
         }
@@ -159,7 +158,7 @@ internal sealed class OpeningWarehouse09 {
     const string TalkHint = "Поговорить с Юрием";
     internal bool Act() {
         if (!Idle) return false; if (State.Done) return dispatch.Act();
-        if (State.CanBegin(970) && NearYuri) return play.BeginFaculty(970);
+        if (State.CanBegin(WorkshopWarehouse09.Intro) && NearYuri) return play.BeginFaculty(WorkshopWarehouse09.Intro);
         if (CanLever && State.PullLever()) { driveAge = 0f; Pulse(LeverAt + Vector3.up, Gold); play.Sound.Note(false); play.Story.Store(); return true; }
         int pick = FocusedBox(); return pick >= 0 && PullBox(pick);
     }
@@ -184,7 +183,7 @@ internal sealed class OpeningWarehouse09 {
         boxVia = play.Hero.Pos + Vector3.up * 1.45f;
         bool correct = State.TryBox(idx); play.Sound.Note(false);
         if (correct) {
-            if (State.Picked < 3) play.Toast("На паллете: «" + Flavors[idx] + "»  ·  По накладной: " + State.Picked + "/3", 2.5f);
+            if (State.Picked < WorkshopWarehouse09.Boxes) play.Toast("На паллете: «" + Flavors[idx] + "»  ·  По накладной: " + State.Picked + "/3", 2.5f);
             play.Story.Store();
         }
         return true;
@@ -293,7 +292,7 @@ internal sealed class OpeningWarehouse09 {
             var home = BoxHomes[idx]; var slot = taken ? pallet.TransformPoint(Slots[idx]) : home;
             boxes[idx].position = taken ? Arc(home, boxVia, slot, Smooth(carry), 0.58f) : trash > 0f ? Arc(boxVia, Vector3.Lerp(boxVia, slot, 0.44f), slot, Smooth(trash), 0.56f) : Arc(home, Vector3.Lerp(home, boxVia, 0.5f), boxVia, Smooth(carry), 0.54f);
             boxes[idx].rotation = Quaternion.Euler(Mathf.Sin(carry * Mathf.PI) * 22f, 360f * (taken ? carry : carry + trash), Mathf.Sin((carry + trash) * Mathf.PI) * 18f);
-            if (taken ? carry >= 1f : trash >= 1f) { movingBox = -1; boxAge = -1f; SetBox(idx, taken); if (taken) { Pulse(slot, Gold); play.Sound.Note(false); if (State.Picked == 3) sceneDelay = 1.2f; } }
+            if (taken ? carry >= 1f : trash >= 1f) { movingBox = -1; boxAge = -1f; SetBox(idx, taken); if (taken) { Pulse(slot, Gold); play.Sound.Note(false); if (State.Picked == WorkshopWarehouse09.Boxes) sceneDelay = 1.2f; } }
         }
         if (repairAge >= 0f) { repairAge += dt; SetRepair(repairAge / RepairDuration); if (repairAge >= RepairDuration) { repairAge = -1f; forkBody.enabled = true; Bark(3, 4f); } }
         if (liftAge >= 0f) { liftAge += dt; SetPallet(liftAge / LiftDuration); if (liftAge >= LiftDuration) { liftAge = -1f; Pulse(pallet.position + Vector3.up * 0.3f, Violet); play.Sound.Note(false); } }
