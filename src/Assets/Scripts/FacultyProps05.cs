@@ -163,9 +163,9 @@ internal sealed class FacultyProps05
             Cup016(t,"Корковая пробка в оправе",new Vector3(0,.254f,0),.077f,.044f,Rim016,28);
             Label016(t,0f,.123f,.136f,.120f,new Color(.33f,.49f,.31f));return;
         }
-        var copper=new[]{-.371f,-.347f,-.321f,-.291f,.020f,.055f,.095f,.127f};
+        var copperHeights=new[]{-.371f,-.347f,-.321f,-.291f,.020f,.055f,.095f,.127f};
         var copRadius=new[]{.139f,.175f,.183f,.180f,.181f,.168f,.138f,.126f};
-        var metal=new Skin016();metal.Radial(Vector3.zero,36,copper,copRadius);
+        var metal=new Skin016();metal.Radial(Vector3.zero,36,copperHeights,copRadius);
         metal.Ends(new Vector3(0,-.370f,0),36,.140f,.003f,Quaternion.identity);
         Mount016(t,"Медная банка ароматов",Copper016,metal);
         Cup016(t,"Крышка с насечкой",new Vector3(0,.128f,0),.160f,.068f,Rim016,36);
@@ -205,8 +205,8 @@ internal sealed class FacultyProps05
             body.Quad(56+i,280+i,280+n,56+n);
             for(int c=2;c<5;c++){int a=c*56+i,b=c*56+n;body.Quad(a,b,b+56,a+56);}
         }
-        var c1=N(t,"Детализация шестерни",Vector3.zero);c1.localScale=Vector3.one*scale;
-        Mount016(c1,"Зубчатый венец",Rim016,body);
+        var detail=N(t,"Детализация шестерни",Vector3.zero);detail.localScale=Vector3.one*scale;
+        Mount016(detail,"Зубчатый венец",Rim016,body);
         var ear=new Skin016();var turned=Quaternion.Euler(90,0,0);
         for(int s=-1;s<=1;s+=2)
         {
@@ -214,7 +214,7 @@ internal sealed class FacultyProps05
             ear.Radial(earAt,56,new[]{-.008f,-.008f,.008f,.008f,-.008f},new[]{.078f,.105f,.105f,.079f,.078f},turn:turned);
             for(int g=0;g<6;g++){float a=g*Mathf.PI/3;ear.Box(earAt+new Vector3(.153f*Mathf.Cos(a),.153f*Mathf.Sin(a),.012f*s),new Vector3(.034f,.028f,.020f),Quaternion.Euler(0,0,g*60));}
         }
-        Mount016(c1,"Сквозное шпоночное отверстие",Joint016,ear);
+        Mount016(detail,"Сквозное шпоночное отверстие",Joint016,ear);
     }
     void DrawCrate016(Transform p,float x,float y,float z)
     {
