@@ -17,11 +17,11 @@ public sealed partial class OpeningFacultyWorkshop05
                     break;
                 case FacultyPhase05.VictoriaIntro:
                 case FacultyPhase05.VictoriaResult:
-                    return v.Eyes.position;
+                    return victoria.Eyes.position;
                 case FacultyPhase05.SeverinIntro:
                 case FacultyPhase05.Taste:
                 case FacultyPhase05.SeverinResult:
-                    return s.Eyes.position;
+                    return severin.Eyes.position;
                 case FacultyPhase05.Burners:
                     return art.burner[(p.burners & 1) == 0 ? 0 : 1];
                 case FacultyPhase05.Recipe:
@@ -31,7 +31,7 @@ public sealed partial class OpeningFacultyWorkshop05
                 case FacultyPhase05.Gears:
                     if (!p.thiefDefeated) return art.foe[3].position + Vector3.up * .5f;
                     for (int i = 0; i < 3; i++) if ((p.gears & (1 << i)) == 0) return art.gear[i].position;
-                    return s.Eyes.position;
+                    return severin.Eyes.position;
                 case FacultyPhase05.FillLever:
                 case FacultyPhase05.Complete:
                     return art.lever[1].position;

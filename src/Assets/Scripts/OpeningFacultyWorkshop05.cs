@@ -13,8 +13,8 @@ public sealed partial class OpeningFacultyWorkshop05
     static readonly string[] PullHint = { "Акцио — мешок табачного листа", "Акцио — бочонок патоки", "Акцио — бутыль глицерина", "Акцио — банка аромата «Дыня с мятой»" };
     static readonly string[] Tasks = { "Осмотреть цех варки", "Отбиться от Безвкусников", "Осмотреть цех варки", "Поговорить с Макваргалл", "Разжечь обе топки", "Заложить по рецепту", "Запустить варку рычагом", "Профессор Макваргалл", "Осмотреть цех фасовки", "Отбиться от Безвкусников", "Поговорить со Снайпом", "Найти шестерни", "Отдать шестерни Снайпу", "Запустить дозатор рычагом", "Профессор Снайп", "Фасовка запущена" };
     readonly OpeningPlay play;
-    readonly OpeningFaculty05 v;
-    readonly OpeningFaculty05 s;
+    readonly OpeningFaculty05 victoria;
+    readonly OpeningFaculty05 severin;
     readonly FacultyProps05 art;
     float clock, revealAge, resultAge, thiefAge, dropAge, aromaCooldown, puffAge, puffScale, gearPullAge = -1, pullAge;
     Vector3 shelfHome, pullFrom, pullTo;
@@ -30,13 +30,13 @@ public sealed partial class OpeningFacultyWorkshop05
     public OpeningFacultyWorkshop05(OpeningPlay g, GameObject env, OpeningFaculty05[] actors)
     {
         play = g;
-        v = Array.Find(actors, a => a.npcId == "victoria");
-        s = Array.Find(actors, a => a.npcId == "severin");
-        if (actors.Length != 2 || !v || !s) throw new InvalidOperationException("Stage 05 requires exactly Victoria and Severin");
-        v.Bind(this); s.Bind(this);
-        art = new FacultyProps05(env.transform, g.Magic, !v.HasCat);
+        victoria = Array.Find(actors, a => a.npcId == "victoria");
+        severin = Array.Find(actors, a => a.npcId == "severin");
+        if (actors.Length != 2 || !victoria || !severin) throw new InvalidOperationException("Stage 05 requires exactly Victoria and Severin");
+        victoria.Bind(this); severin.Bind(this);
+        art = new FacultyProps05(env.transform, g.Magic, !victoria.HasCat);
         shelfHome = art.gear[1].position;
-        v.SupplyCat(art.cat);
+        victoria.SupplyCat(art.cat);
         g.Magic.SparkContact += Spark;
         Reset();
     }
@@ -47,7 +47,7 @@ public sealed partial class OpeningFacultyWorkshop05
         art.Dispose(play.Magic);
     }
 
-    public Transform Face(string who) { return who == "victoria" ? v.Eyes : who == "severin" ? s.Eyes : null; }
+    public Transform Face(string who) { return who == "victoria" ? victoria.Eyes : who == "severin" ? severin.Eyes : null; }
     public bool BurnerFireVisible(int index, Camera camera) { return art.boil.FireVisible(index, camera); }
     public float BurnerSteamOutput(int index) { return art.boil.SteamOutput(index); }
     public bool Available
@@ -155,23 +155,23 @@ public sealed partial class OpeningFacultyWorkshop05
     void Sync(bool restoreHeat = false)
     {
         FacultyProgress05 p = State; FacultyPhase05 ph = Phase;
-        v.Display((int)ph >= (int)FacultyPhase05.VictoriaIntro);
-        s.Display(true);
+        victoria.Display((int)ph >= (int)FacultyPhase05.VictoriaIntro);
+        severin.Display(true);
         Show(art.shield, ph < FacultyPhase05.SeverinIntro);
         if (ph != visualPhase)
         {
             if (ph == FacultyPhase05.BrewBattle || ph == FacultyPhase05.FillBattle || ph == FacultyPhase05.Gears)
             {
-                bool brew = ph != FacultyPhase05.BrewBattle;
+                bool fill = ph != FacultyPhase05.BrewBattle;
                 for (int i = 0; i < 4; i++)
                 {
                     hp[i] = 34; stun[i] = 0;
                     art.spawn[i] = i == 3 ? FacultyProps05.W(57f, 1.23f, 105.5f) :
-                        FacultyProps05.W((brew ? 52.3f : 36.15f) + 4.4f * i, 1.33f, i % 2 == 0 ? 105.8f : 107.15f);
+                        FacultyProps05.W((fill ? 52.3f : 36.15f) + 4.4f * i, 1.33f, i % 2 == 0 ? 105.8f : 107.15f);
                     art.foe[i].position = art.spawn[i];
                 }
             }
-            if (ph == FacultyPhase05.BrewReveal) { revealAge = 0; Puff(v.CatPoint + Vector3.up * .16f, .65f, new Color(.81f, .78f, .67f)); }
+            if (ph == FacultyPhase05.BrewReveal) { revealAge = 0; Puff(victoria.CatPoint + Vector3.up * .16f, .65f, new Color(.81f, .78f, .67f)); }
             if (ph == FacultyPhase05.VictoriaResult || ph == FacultyPhase05.SeverinResult) resultAge = 0;
             visualPhase = ph;
         }
@@ -198,20 +198,20 @@ public sealed partial class OpeningFacultyWorkshop05
     {
         if (!Idle || !npc.HumanVisible || ((Phase == FacultyPhase05.VictoriaResult || Phase == FacultyPhase05.SeverinResult) && resultAge < 1.5f) ||
             OpeningPlay.Dist(play.Hero.Pos, npc.transform.position) > 2.65f || Mathf.Abs(play.Hero.Pos.y - npc.transform.position.y) > .85f) return false;
-        return npc == v && (Phase == FacultyPhase05.VictoriaIntro || Phase == FacultyPhase05.VictoriaResult) ||
-            npc == s && (Phase == FacultyPhase05.SeverinIntro || Phase == FacultyPhase05.Taste || Phase == FacultyPhase05.SeverinResult);
+        return npc == victoria && (Phase == FacultyPhase05.VictoriaIntro || Phase == FacultyPhase05.VictoriaResult) ||
+            npc == severin && (Phase == FacultyPhase05.SeverinIntro || Phase == FacultyPhase05.Taste || Phase == FacultyPhase05.SeverinResult);
     }
     internal bool Talk(OpeningFaculty05 npc)
     {
         if (!CanTalk(npc)) return false;
-        int id = npc == v ? (Phase == FacultyPhase05.VictoriaResult ? 704 : 645) :
+        int id = npc == victoria ? (Phase == FacultyPhase05.VictoriaResult ? 704 : 645) :
             Phase == FacultyPhase05.Taste ? 807 : Phase == FacultyPhase05.SeverinResult ? 828 : 734;
         return play.BeginFaculty(id);
     }
     int Focus(bool aimOnly = false)
     {
         if (!Idle) return -1;
-        if (!aimOnly && CanTalk(v)) return Npc; if (!aimOnly && CanTalk(s)) return Npc + 1;
+        if (!aimOnly && CanTalk(victoria)) return Npc; if (!aimOnly && CanTalk(severin)) return Npc + 1;
         int best = -1; float metric = 999; Vector3 p = play.Hero.Pos;
         if (InBay(false))
         {
@@ -271,7 +271,7 @@ public sealed partial class OpeningFacultyWorkshop05
     public bool Act()
     {
         int i = Focus(); if (i < 0) return false;
-        if (i == Npc || i == Npc + 1) return Talk(i == Npc ? v : s);
+        if (i == Npc || i == Npc + 1) return Talk(i == Npc ? victoria : severin);
         if (i >= Burn && i < Burn + 2 && State.Burn(i - Burn)) { play.Sound.Note(false); if (Phase == FacultyPhase05.Recipe) Bark(664); }
         else if (i >= Ingredient && i < Ingredient + 4) { PullIngredient(i - Ingredient); return true; }
         else if (i >= Lever && i < Lever + 2 && State.Lever()) { play.Sound.Note(false); play.Toast("Линия запущена: " + State.LinesRunning + "/5  ·  Реликвия: " + (i == Lever ? "Котёл Основательницы" : "Ковш Основателя"), 2.5f); }
@@ -390,7 +390,7 @@ public sealed partial class OpeningFacultyWorkshop05
         }
         if (Phase == FacultyPhase05.BrewReveal)
         {
-            if ((revealAge += dt) >= .7f) { State.Reveal(); Puff(v.transform.position + Vector3.up, 1.7f, new Color(.76f, .83f, .77f)); Save(); }
+            if ((revealAge += dt) >= .7f) { State.Reveal(); Puff(victoria.transform.position + Vector3.up, 1.7f, new Color(.76f, .83f, .77f)); Save(); }
             return;
         }
         if (Phase == FacultyPhase05.VictoriaResult || Phase == FacultyPhase05.SeverinResult)
@@ -440,7 +440,7 @@ public sealed partial class OpeningFacultyWorkshop05
     internal IEnumerator Photo(OpeningFaculty05 npc, bool enterTalk)
     {
         if (!play.ProofInput || !play.FacultyPhoto || !play.Ready || play.IsInside) throw new InvalidOperationException("-faculty-photo and active exterior required");
-        bool fill = npc == s;
+        bool fill = npc == severin;
         play.Story.PhotoChapter(fill);
         play.Sound.StopVoice();
         Reset(); PlaceVisitor(); play.Tick(default(OpeningInput), .03f); yield return null;
