@@ -377,7 +377,7 @@ internal sealed class PresnomortFinale : IDisposable {
             SoloStandShot(); Crowd(Mathf.Clamp(age - .7f, 0f, 4.5f));
             break;
         case FinalePhase.Stand:
-            Stand(dt); Crowd(Mathf.Lerp(4.5f, 7.6f, 1f - rules.Remaining / 8f)); break;
+            Stand(dt); Crowd(Mathf.Lerp(4.5f, 7.6f, 1f - rules.Remaining / PresnomortFinaleRules.StandSeconds)); break;
         case FinalePhase.Charge:
             PoseSword(0f); art.MoveCavalry(age); allies.Tick(PresnomortChargeClock.RouteTime(age)); plain.SetDawn(Mathf.Lerp(.62f, 1f, Mathf.SmoothStep(0,1,age / 3f)));
             if (age < .9f) { var h = play.Hero.Pos; TogetherShot(h + new Vector3(-3.1f, 2.1f, -2.1f), h + new Vector3(6f, .87f, .52f), 60f); }
@@ -440,14 +440,14 @@ internal sealed class PresnomortFinale : IDisposable {
             if (UnityEngine.Random.value < .5f) while (AliveShades() < 2) SpawnShade(feet, shades.Count % 2 == 0 ? 1 : -1);
         }
         var beat = duel.Step(dt, rules.Rings);
-        var toPlayer = OpeningPlay.Flat(art.Boss.position - feet);
+        var toBoss = OpeningPlay.Flat(art.Boss.position - feet);
         art.AimBoss(feet + Vector3.up * 1.16f, duel.PreparingBolt || beat == YardBeat.Third ? 1 : .56f);
         art.Shield(feet + Vector3.up * 1.21f,
-            toPlayer.sqrMagnitude > .001f ? toPlayer.normalized : play.Hero.Root.forward, shieldAge, dt);
+            toBoss.sqrMagnitude > .001f ? toBoss.normalized : play.Hero.Root.forward, shieldAge, dt);
         switch (beat) {
         case YardBeat.VolleyStart: art.Burst(art.Tip.position, Green, 8); break;
         case YardBeat.First: case YardBeat.Second: case YardBeat.Third: LaunchBolt((int)beat, feet); break;
-        case YardBeat.FissureWarning: WarnFissure(feet, toPlayer); break;
+        case YardBeat.FissureWarning: WarnFissure(feet, toBoss); break;
         case YardBeat.FissureRupture: RuptureFissure(feet); break;
         }
         if (Phase != FinalePhase.Battle) return;
@@ -544,8 +544,8 @@ internal sealed class PresnomortFinale : IDisposable {
         };
         for (int row = 0; row < fissure.lines.Length; row++) {
             var line = fissure.lines[row] = art.Line(row == 0 ? "Предвестник взрыва" : row == 1 ? "Разлом · левый край" : "Разлом · правый край",
-                Color.white, .045f, 23);
-            for (int i = 0; i < 23; i++) {
+                Color.white, .045f, GroundFissure.Points);
+            for (int i = 0; i < GroundFissure.Points; i++) {
                 float t = i / 22f;
                 float lateral = row == 0 ? Mathf.Sin(i * 2.39f) * .21f * Mathf.Sin(t * Mathf.PI)
                                          : (row == 1 ? 1 : -1) * .87f;
@@ -569,7 +569,7 @@ internal sealed class PresnomortFinale : IDisposable {
         if (fissure == null) return;
         float since = age - fissure.rupturedAt;
         if (since >= .22f) { ClearFissure(); return; }
-        float charge = 1f - Mathf.Clamp01(DuelFissureSeconds / 1.05f);
+        float charge = 1f - Mathf.Clamp01(DuelFissureSeconds / PresnomortYardDuel.FissureSeconds);
         for (int row = 0; row < fissure.lines.Length; row++) {
             var ln = fissure.lines[row]; var c = Color.white;
             c.a = since >= 0f ? 1f - since / .22f
@@ -630,7 +630,7 @@ internal sealed class PresnomortFinale : IDisposable {
         if (contact) SwordStrike();
         swing = Mathf.Max(0f, swing - dt);
         art.MoveHorde(RescueCenter, 10f + age * 3.2f, 0);
-        plain.SetDawn(Mathf.Lerp(.12f, .62f, Mathf.SmoothStep(0, 1, age / 8f)));
+        plain.SetDawn(Mathf.Lerp(.12f, .62f, Mathf.SmoothStep(0, 1, age / PresnomortFinaleRules.StandSeconds)));
         TickShades(dt); rules.StandTick(dt); SyncPhase();
     }
     void SwordStrike() {
@@ -694,7 +694,7 @@ internal sealed class PresnomortFinale : IDisposable {
                          : "ЛКМ удар мечом · Ctrl кувырок", 14, bright);
                 if (duel) Label(new Rect(35,h-81,306,28), DuelVulnerabilityRemaining>0 ? "Пресноморт уязвим · Искра сейчас!" : "Третий выстрел · нажми R перед ударом", 13, DuelVulnerabilityRemaining>0?Gold:bright);
                 Bar(new Rect(35,h-45,278,5), Health/100, Red);
-                if (Phase == FinalePhase.Battle) { Label(new Rect(w/2-13,h/2-15,26,30),"+",18,Gold,TextAnchor.MiddleCenter); Label(new Rect(w/2-155,22,310,30),"Лорд Пресноморт",18,bright,TextAnchor.MiddleCenter); Bar(new Rect(w/2-137,52,274,6), BossHealth/300, Green); }
+                if (Phase == FinalePhase.Battle) { Label(new Rect(w/2-13,h/2-15,26,30),"+",18,Gold,TextAnchor.MiddleCenter); Label(new Rect(w/2-155,22,310,30),"Лорд Пресноморт",18,bright,TextAnchor.MiddleCenter); Bar(new Rect(w/2-137,52,274,6), BossHealth/PresnomortFinaleRules.MaxHealth, Green); }
                 else Label(new Rect(w/2-150,24,300,35), Mathf.CeilToInt(StandRemaining) + " с до рассвета", 21, Gold, TextAnchor.MiddleCenter);
             } else if (Phase == FinalePhase.Beam) { float pw = Mathf.Min(490, w-40); Panel(new Rect((w-pw)/2,h-117,pw,91)); Label(new Rect((w-pw)/2,h-110,pw,40), "Дымблдор (эхом): Жми ЛКМ! Чаще!", 19, Gold, TextAnchor.MiddleCenter); Bar(new Rect((w-pw)/2+24,h-57,pw-48,9), BeamBalance, Gold); }
             else {
