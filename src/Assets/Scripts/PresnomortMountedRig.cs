@@ -179,8 +179,7 @@ internal sealed class PresnomortMountedRig {
         Vector3 expected = root.TransformPoint(authored);
         if (Vector3.Distance(bone.position, expected) > tolerance)
             throw new System.InvalidOperationException($"Horse {name} no longer matches authored tack: {root.InverseTransformPoint(bone.position)} vs {authored}");
-        Transform child = Node(bone, name, bone.InverseTransformPoint(expected));
-        return child;
+        return Node(bone, name, bone.InverseTransformPoint(expected));
     }
 
     internal Vector3 EyePoint => alexandraEye ? alexandraEye.position : actor.TransformPoint(HeadPivot);
@@ -387,17 +386,17 @@ internal sealed class PresnomortMountedRig {
             float reciprocalStride = 0.95f + 1f * gait * Mathf.Clamp((neckLift - 0.207f) * 0.21f, -0.01f, 0.01f);
             legs[side].Solve(footTarget, new Vector3(x * 0.69f, 0.04f, 1f), pelvisRotation, render, true, default, reciprocalStride);
             // The left hand holds the rein grip; the right hand follows the cut.
-            Vector3 left = side == 0 ? actor.InverseTransformPoint(tack.rein.position) :
+            Vector3 handTarget = side == 0 ? actor.InverseTransformPoint(tack.rein.position) :
                 Vector3.Lerp(arms[side].a + new Vector3(0.22f, -0.06f, 0.31f), arms[side].a + new Vector3(0.40f, -0.422f, 0.006f), cut);
             // The shoulder moves with the chest; the left one also leans a
             // little towards a rein that lies beyond comfortable reach.
             Vector3 shoulder = chest.MultiplyPoint3x4(arms[side].a);
             if (side == 0) {
-                Vector3 offset = left - shoulder;
+                Vector3 offset = handTarget - shoulder;
                 float reach = Vector3.Distance(arms[side].a, arms[side].b) + Vector3.Distance(arms[side].b, arms[side].c);
                 shoulder += offset.normalized * Mathf.Clamp(offset.magnitude - reach * 0.88f, 0f, 0.052f);
             }
-            Vector3 hand = arms[side].Solve(left, new Vector3(x * 0.46f, -1f, -0.28f), Quaternion.identity, render, false, shoulder - arms[side].a);
+            Vector3 hand = arms[side].Solve(handTarget, new Vector3(x * 0.46f, -1f, -0.28f), Quaternion.identity, render, false, shoulder - arms[side].a);
             if (side == 1) grip.localPosition = hand;
             else if (render) {
                 Vector3 grip = tack.root.InverseTransformPoint(tack.rein.position);
