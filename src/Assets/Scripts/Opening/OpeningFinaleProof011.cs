@@ -60,8 +60,7 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 			bool keep = false;
 			try { keep = run.MoveNext (); } catch (System.Exception error) { failure = error; }
 			if (!keep || failure != null) { break; }
-			object step = run.Current;
-			string shot = step as string;
+			string shot = run.Current as string;
 			if (shot != null) {
 				yield return new WaitForEndOfFrame ();
 				try { Photo (shot); } catch (System.Exception error) { failure = error; }
@@ -173,7 +172,7 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 			GameObject lordObject = GameObject.Find ("Лорд Пресноморт");
 			boss = lordObject ? lordObject.GetComponent<SphereCollider> () : null;
 			Need (boss && boss.isTrigger && Finale.Phase == FinalePhase.Battle && Finale.BossCanBeHit
-				&& Finale.BossHealth == 300f, "Battle did not arm the boss receiver");
+				&& Finale.BossHealth == PresnomortFinaleRules.MaxHealth, "Battle did not arm the boss receiver");
 			Checkpoint (FinalePhase.Battle, false);
 			yield return "03-battle";
 
@@ -214,7 +213,7 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 			}
 			Need (shieldBlock && shieldParry, "The built shield did not show both impact effects");
 			Need (Finale.DuelReturnedHits == 1 && Finale.DuelReflections == 1
-				&& Finale.Health == healthBeforeDuel && Finale.BossHealth == 300f,
+				&& Finale.Health == healthBeforeDuel && Finale.BossHealth == PresnomortFinaleRules.MaxHealth,
 				"Timed shield failed: shots=" + Finale.DuelShotsFired + ", reflected=" + Finale.DuelReflections
 				+ ", returns=" + Finale.DuelReturnedHits + ", HP=" + Finale.Health);
 
@@ -253,7 +252,7 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 				if (bossContacts == 0 && play.Magic.FiredCount > proofSparkBase && i % 4 == 0) {
 					yield return "04c-spark";
 				}
-				Need (Mathf.Abs (Finale.BossHealth - (300f
+				Need (Mathf.Abs (Finale.BossHealth - (PresnomortFinaleRules.MaxHealth
 					- (bossContacts + (bossContacts > 0 ? 1 : 0)) * contactDamage)) < .02f,
 					"Boss HP changed without its swept Spark contact, or contact did not land");
 				if (!unlocked && Finale.Phase == FinalePhase.Battle && Finale.BossHealth < 210f) {
@@ -342,7 +341,7 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 			}
 		}
 		Need (Finale.Phase == FinalePhase.Stand && Finale.SwordMode
-			&& Finale.StandRemaining > 7.8f && Finale.StandRemaining <= 8f,
+			&& Finale.StandRemaining > 7.8f && Finale.StandRemaining <= PresnomortFinaleRules.StandSeconds,
 			"Rise did not start the eight-second sword stand");
 		AudioSource music = Finale.FinaleMusic;
 		AudioClip battleScore = music ? music.clip : null;
@@ -366,8 +365,8 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 			for (int i = 0; i < 5; i++) {
 				Transform candidate = stand.Find ("Боевой безвкусник " + i);
 				if (candidate && candidate.gameObject.activeInHierarchy) {
-					float active = OpeningPlay.Dist (candidate.position, play.Hero.Pos);
-					if (active < distance) { target = candidate.gameObject; distance = active; }
+					float candidateDistance = OpeningPlay.Dist (candidate.position, play.Hero.Pos);
+					if (candidateDistance < distance) { target = candidate.gameObject; distance = candidateDistance; }
 				}
 			}
 			OpeningInput input = target ? Aim (target.transform.position + Vector3.up * .32f) : new OpeningInput ();
@@ -393,8 +392,8 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 			if (shadeTarget && strike >= .24f
 				&& strike < .31f && !animatedShade) {
 				Need (shadeTarget.activeInHierarchy, "Hit removed a shade in the sword windup");
-				animatedStrike = GlassActorView (play.Harry.HandGrip.position);
-				animatedElbow = GlassActorView (play.Harry.SwordElbow.position);
+				animatedStrike = HarryLocal (play.Harry.HandGrip.position);
+				animatedElbow = HarryLocal (play.Harry.SwordElbow.position);
 				animatedChest = play.Harry.SwordChest.localRotation;
 				animatedShade = true;
 				if (kills == 0) yield return "09c-harry-sword-windup";
@@ -410,8 +409,8 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 					&& duelTick - shadeTick <= 19
 					&& strike >= .48f && strike < .54f,
 					"Shade was not hit on the posed contact frame");
-				Need (Vector3.Distance (GlassActorView (play.Harry.HandGrip.position), animatedStrike) > .27f
-					&& Vector3.Distance (GlassActorView (play.Harry.SwordElbow.position), animatedElbow) > .14f
+				Need (Vector3.Distance (HarryLocal (play.Harry.HandGrip.position), animatedStrike) > .27f
+					&& Vector3.Distance (HarryLocal (play.Harry.SwordElbow.position), animatedElbow) > .14f
 					&& Quaternion.Angle (play.Harry.SwordChest.localRotation, animatedChest) > 28f,
 					"Harry's elbow and chest did not swing with the blade");
 				shadeTarget = null;
@@ -561,7 +560,7 @@ public sealed class OpeningFinaleProof011 : MonoBehaviour
 		Tick ();
 		yield return "13-complete";
 
-		Vector3 GlassActorView (Vector3 point)
+		Vector3 HarryLocal (Vector3 point)
 		{
 			return play.Harry.transform.InverseTransformPoint (point);
 		}
