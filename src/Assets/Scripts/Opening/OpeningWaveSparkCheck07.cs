@@ -22,21 +22,20 @@ internal sealed class OpeningWaveSparkCheck07 : IDisposable {
       sceneRoot = actors[0].parent;
     }
     foreach (var actor in actors) {
-      var actorEye = actor.GetComponent<SphereCollider>();
-      if (!actorEye || !actorEye.enabled || !actorEye.isTrigger || !actorEye.gameObject.activeInHierarchy) {
+      var receiver = actor.GetComponent<SphereCollider>();
+      if (!receiver || !receiver.enabled || !receiver.isTrigger || !receiver.gameObject.activeInHierarchy) {
         throw new InvalidOperationException($"{actor.name} must start hittable via a nonblocking receiver");
       }
-      hits.Add(actorEye, 0);
+      hits.Add(receiver, 0);
       if (proof) {
-        var silhouettePath = $"Силуэт Безвкусника • {(actors.Length == 1 ? 4 : hits.Count)}";
-        var silhouette = sceneRoot.Find(silhouettePath);
+        var silhouette = sceneRoot.Find($"Силуэт Безвкусника • {(actors.Length == 1 ? 4 : hits.Count)}");
         var renderers = silhouette ? silhouette.GetComponentsInChildren<MeshRenderer>(true) : Array.Empty<MeshRenderer>();
         var names = renderers.SelectMany(r => r.sharedMaterials).Select(m => m.name).ToHashSet();
         if (renderers.Length != 1 || !names.SetEquals(new[] { "Cloak", "Void", "ShadeEye", "Bone" }) ||
             renderers[0].sharedMaterial.shader != Resources.Load<Shader>("Opening/Shade06/Shade06") || !renderers[0].sharedMaterial.shader.isSupported) {
           throw new InvalidOperationException($"{actor.name} missing the shipped live Shade06 rig and finishes");
         }
-        silhouettes.Add(actorEye, renderers[0]);
+        silhouettes.Add(receiver, renderers[0]);
       }
     }
     magic.SparkContact += Contact;
