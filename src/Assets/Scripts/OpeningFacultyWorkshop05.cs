@@ -106,7 +106,7 @@ public sealed partial class OpeningFacultyWorkshop05
         return p.x >= (fill ? Gear : 34) && p.x < (fill ? 66 : Gear) && p.z >= 100.3f && p.z <= 115.8f &&
             Mathf.Abs(p.y - 15.729f) < 2.5f;
     }
-    bool FillStage { get { return (int)Phase >= 8; } }
+    bool FillStage { get { return Phase >= FacultyPhase05.FillApproach; } }
     void Bark(int id, string ingredient = null, bool already = false)
     {
         FacultyBark05 b = Array.Find(play.Story.FacultyBook.barks, a => a.id == id);
@@ -155,7 +155,7 @@ public sealed partial class OpeningFacultyWorkshop05
     void Sync(bool restoreHeat = false)
     {
         FacultyProgress05 p = State; FacultyPhase05 ph = Phase;
-        victoria.Display((int)ph >= (int)FacultyPhase05.VictoriaIntro);
+        victoria.Display(ph >= FacultyPhase05.VictoriaIntro);
         severin.Display(true);
         Show(art.shield, ph < FacultyPhase05.SeverinIntro);
         if (ph != visualPhase)
@@ -181,12 +181,12 @@ public sealed partial class OpeningFacultyWorkshop05
                 (ph == FacultyPhase05.BrewBattle && (p.brewDead & (1 << i)) == 0) ||
                 (ph == FacultyPhase05.FillBattle && (p.fillDead & (1 << i)) == 0);
             art.targets[i].enabled = shade; Show(art.foe[i], shade);
-            Show(art.source[i], i >= p.recipe && (int)ph <= (int)FacultyPhase05.Recipe || flyingItem == i);
+            Show(art.source[i], i >= p.recipe && ph <= FacultyPhase05.Recipe || flyingItem == i);
         }
         for (int i = 0; i < 3; i++)
         {
             Show(art.gear[i], i == 2 ? ph == FacultyPhase05.Gears && p.thiefDefeated && (p.gears & 4) == 0 :
-                (i == 1 && gearPullAge >= 0) || ((int)ph >= (int)FacultyPhase05.FillApproach && (p.gears & (1 << i)) == 0));
+                (i == 1 && gearPullAge >= 0) || (ph >= FacultyPhase05.FillApproach && (p.gears & (1 << i)) == 0));
             Show(art.slots[i], p.gears == 7);
         }
         art.boil.SetState(p.burners, p.LinesRunning >= 1, restoreHeat);
@@ -222,7 +222,7 @@ public sealed partial class OpeningFacultyWorkshop05
         if (InBay(true))
         {
             if (Phase == FacultyPhase05.FillLever) P(Lever + 1, art.lever[1].position, 2.4f);
-            if ((int)Phase >= (int)FacultyPhase05.FillApproach && (int)Phase <= (int)FacultyPhase05.Gears)
+            if (Phase >= FacultyPhase05.FillApproach && Phase <= FacultyPhase05.Gears)
                 for (int i = 0; i < 3; i++) if ((State.gears & (1 << i)) == 0 && art.gear[i].gameObject.activeSelf)
                     { if (i == 1) P(Gear + i, art.gear[i].position, 1.6f, 16f); else G(Gear + i, art.gear[i].position); }
         }
