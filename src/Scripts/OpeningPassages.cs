@@ -103,8 +103,8 @@ public sealed class OpeningPassages : MonoBehaviour
     {
         int mask=castleOpen?1:0;
         if(progress==null)return mask;
-        if((int)progress.phase>=(int)FacultyPhase05.FillApproach)mask|=2;
-        if((int)progress.phase>=(int)FacultyPhase05.Complete)
+        if(progress.phase>=FacultyPhase05.FillApproach)mask|=2;
+        if(progress.phase>=FacultyPhase05.Complete)
         {
             mask|=4;
             if(progress.packing!=null&&progress.packing.Done)
