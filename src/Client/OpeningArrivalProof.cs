@@ -116,7 +116,7 @@ public sealed class OpeningArrivalProof:MonoBehaviour{
   if(mode=="reload"){
    Need(S.gear&&S.map&&S.introduced&&g.Story.Faculty.worksReached&&g.FacultyActive&&!Gate.Closed,"real route checkpoint resumed with workshop open");
    Settle(12);
-   Need((int)g.Story.Faculty.phase<=1&&!g.Story.Talking,"brewing saved checkpoint retained with no replay of the gate conversation");
+   Need(g.Story.Faculty.phase<=FacultyPhase05.BrewBattle&&!g.Story.Talking,"brewing saved checkpoint retained with no replay of the gate conversation");
    yield break;
   }
   bool resumed=mode=="after-key";
@@ -185,7 +185,7 @@ public sealed class OpeningArrivalProof:MonoBehaviour{
   Step(new OpeningInput{map=true});
   yield return Walk(new Vector3(40,0,98.5f));
   yield return Walk(new Vector3(40,0,102.3f));
-  Need(g.Story.Faculty.worksReached&&g.FacultyActive&&(int)g.Story.Faculty.phase<=1&&g.Hero.Pos.z>101.8f,"ordinary traversal enters the brewing workshop and saves");
+  Need(g.Story.Faculty.worksReached&&g.FacultyActive&&g.Story.Faculty.phase<=FacultyPhase05.BrewBattle&&g.Hero.Pos.z>101.8f,"ordinary traversal enters the brewing workshop and saves");
   yield return Shot("06-walked-into-brewing");
  }
  Vector2 To(Vector3 world){Vector3 v=Quaternion.Euler(0,-g.Lens.Yaw,0)*world;return new Vector2(v.x,v.z);}
