@@ -160,7 +160,7 @@ internal sealed class OpeningManufactoryArrival
         return new Vector3(near.x, y + SashaSoleClearance, near.z);
     }
 
-    bool CanTalk() { return State.CanBegin(1110) && VisiblePoint(face.position, 3.05f); }
+    bool CanTalk() { return State.CanBegin(ManufactoryArrivalState.Meeting) && VisiblePoint(face.position, 3.05f); }
     bool FocusGear() { return State.CanPull && pulling < 0 && AtGate && VisiblePoint(gearHome, 13, true); }
 
     bool VisiblePoint(Vector3 target, float reach, bool aim = false)
@@ -178,7 +178,7 @@ internal sealed class OpeningManufactoryArrival
     internal bool Act()
     {
         if (!Live || !OnGround || play.Story.Talking) return false;
-        if (CanTalk()) return play.BeginArrival(1110);
+        if (CanTalk()) return play.BeginArrival(ManufactoryArrivalState.Meeting);
         if (!FocusGear()) return false;
         if (!play.SpendFacultyMana(5)) return true;
         pulling = 0; play.BeginAccioGesture(); play.Sound.Note(false); Burst(gearHome);
@@ -188,7 +188,7 @@ internal sealed class OpeningManufactoryArrival
     internal void AfterLine(int line)
     {
         if (line == 1104) play.PlaceGateKeeper(play.FloorAt(new Vector3(105.1f, 15.6f, 96)));
-        if (line == 1119)
+        if (line == ManufactoryArrivalState.Last)
         {
             Burst(face.position - Vector3.up * .5f); play.Sound.Note(false);
             sasha.gameObject.SetActive(false);
@@ -202,9 +202,9 @@ internal sealed class OpeningManufactoryArrival
         {
             Staging();
             if (OnGround && !play.Story.Talking && !State.briefing && pulling < 0)
-                play.BeginArrival(1100);
+                play.BeginArrival(ManufactoryArrivalState.Briefing);
             else if (OnGround && !play.Story.Talking && State.gear && !State.handoff && pulling < 0)
-                play.BeginArrival(1103);
+                play.BeginArrival(ManufactoryArrivalState.Handoff);
             else if (State.CanPull && pulling < 0 && !play.Story.Talking)
             {
                 nag += dt;

@@ -65,7 +65,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         g.Tick(input, dt); frames++;
         if (watchEntry && !inside && !g.IsInside) {
             var back = g.Main.Last(); var normal = back.parent.forward;
-            var plane = back.position + 2.26f * normal;
+            var plane = back.position + OpeningPassages.CastleEntryOffset * normal;
             float before = Vector3.Dot(fromFeet - plane, normal), after = Vector3.Dot(g.Hero.Pos - plane, normal);
             if (before < 0 && after >= 0) {
                 entryCrossings++; entryCrossFrame = frames; entryCrossAngle = (after - before) / OpeningPlay.Dist(fromFeet, g.Hero.Pos);
@@ -143,7 +143,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         bool oblique = entry013 && toHall && entryCrossFrame == 0;
         if (oblique) {
             var back = g.Main.Last(); var normal = back.parent.forward; var lateral = Vector3.Cross(Vector3.up, normal);
-            var plane = back.position + normal * 2.26f;
+            var plane = back.position + normal * OpeningPassages.CastleEntryOffset;
             var start = plane - normal * .27f - lateral * 1.03f;
             for (int i = 0; i < 180; i++) {
                 var vector = OpeningPlay.Flat(start - g.Hero.Pos);
