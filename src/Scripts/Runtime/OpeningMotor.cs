@@ -101,8 +101,8 @@ public class OpeningMotor
         if (casting && !Broom) top *= .52f;
         var target = raw * top;
         rollCooldown = Mathf.Max(0, rollCooldown - dt);
-        var air = Control.isGrounded || stillGround > .01f;
-        if (!frozen && !Broom && air && input.roll && rollCooldown <= 0)
+        var grounded = Control.isGrounded || stillGround > .01f;
+        if (!frozen && !Broom && grounded && input.roll && rollCooldown <= 0)
         {
             rollTime = .49f; rollCooldown = .86f;
             rollDir = raw.sqrMagnitude > .01f ? raw.normalized : Root.forward;
@@ -128,7 +128,7 @@ public class OpeningMotor
         else
         {
             if (Control.isGrounded && dy < 0) dy = -2.5f;
-            if (air && !frozen && !casting && input.jump && rollTime <= 0)
+            if (grounded && !frozen && !casting && input.jump && rollTime <= 0)
             {
                 dy = 5.85f;
                 stillGround = 0;
