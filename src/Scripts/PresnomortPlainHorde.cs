@@ -179,16 +179,16 @@ internal sealed class PresnomortPlainHorde : IDisposable
             var m = members[index];
             float local = Mathf.Clamp01((advanceSeconds - m.lag) / rush), eased = Smooth(local);
             float x = m.x * (1f - 0.2f * eased), z = Mathf.Lerp(start, stop, eased) + m.z * (1f - 0.18f * eased);
-            float visible = Smooth(local * 6f) * Smooth((1f - local) * 6f);
-            x += 0.23f * Mathf.Sin(local * 9f + m.phase) * visible;
+            float run = Smooth(local * 6f) * Smooth((1f - local) * 6f);
+            x += 0.23f * Mathf.Sin(local * 9f + m.phase) * run;
             var breakT = disperseSeconds < 0f ? 0f : Mathf.Clamp01((disperseSeconds - m.breakAt) / m.breakDuration);
             var scatter = Smooth(breakT);
             x += m.side * m.exitX * scatter;
             z += m.exitZ * Smooth((breakT - 0.06f) / 0.94f);
-            visible = Mathf.Lerp(visible, Smooth(breakT * 6f) * Smooth((1f - breakT) * 7f), Smooth(breakT * 9f));
+            run = Mathf.Lerp(run, Smooth(breakT * 6f) * Smooth((1f - breakT) * 7f), Smooth(breakT * 9f));
             return new Pose(Origin + Right * x + Forward * z,
                 Right * (m.side * m.exitX) + Forward * m.exitZ,
-                1f - Smooth((breakT - 0.46f) / 0.54f), visible, Smooth(breakT * 4f), m.phase,
+                1f - Smooth((breakT - 0.46f) / 0.54f), run, Smooth(breakT * 4f), m.phase,
                 m.size, m.width, m.tone);
         }
 
@@ -211,15 +211,15 @@ internal sealed class PresnomortPlainHorde : IDisposable
         var normals = new List<Vector3>();
         var part = new List<Vector2>();
         var triangles = new List<int>();
-        foreach (var renderer in prefab.GetComponentsInChildren<MeshFilter>(true))
+        foreach (var filter in prefab.GetComponentsInChildren<MeshFilter>(true))
         {
-            var source = renderer.sharedMesh;
-            var meshRenderer = renderer.GetComponent<MeshRenderer>();
+            var source = filter.sharedMesh;
+            var meshRenderer = filter.GetComponent<MeshRenderer>();
             if (!meshRenderer || source == null || !source.isReadable) { continue; }
             var sourceVertices = source.vertices;
             var sourceNormals = source.normals;
             var materials = meshRenderer.sharedMaterials;
-            var local = prefab.transform.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
+            var local = prefab.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
             var normal = local.inverse.transpose;
             var mirrored = local.determinant < 0f;
             for (var sub = 0; sub < source.subMeshCount; sub++)
@@ -308,11 +308,11 @@ internal sealed class PresnomortPlainHorde : IDisposable
         if (disposed) { return; }
         visualSeconds = advanceSeconds + Mathf.Max(0f, disperseSeconds) + idleSeconds;
         VisibleExtras = 0;
-        for (var base0 = 0; base0 < batches.Length; base0++)
+        for (var batchIndex = 0; batchIndex < batches.Length; batchIndex++)
         {
-            var batch = batches[base0];
+            var batch = batches[batchIndex];
             batch.count = 0;
-            for (var index = base0 * BatchSize; index < Mathf.Min(layout.Count, (base0 + 1) * BatchSize); index++)
+            for (var index = batchIndex * BatchSize; index < Mathf.Min(layout.Count, (batchIndex + 1) * BatchSize); index++)
             {
                 var pose = layout.Sample(index, advanceSeconds, disperseSeconds);
                 if (index < sceneCrowd.Count) { sceneCrowd[index].enabled = pose.Visibility > 0f; }
