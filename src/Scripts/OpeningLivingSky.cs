@@ -114,13 +114,13 @@ public sealed class OpeningLivingSky : MonoBehaviour
 
     void Retire(GameObject env, string exactName)
     {
-        foreach (var proof in env.GetComponentsInChildren<MeshRenderer>(true))
-            if (proof.name == exactName && proof.enabled) { replaced.Add(proof); proof.enabled = false; }
+        foreach (var renderer in env.GetComponentsInChildren<MeshRenderer>(true))
+            if (renderer.name == exactName && renderer.enabled) { replaced.Add(renderer); renderer.enabled = false; }
     }
 
     void OnDestroy()
     {
-        foreach (var proof in replaced) if (proof) proof.enabled = true;
+        foreach (var renderer in replaced) if (renderer) renderer.enabled = true;
         foreach (var disposable in owned) if (disposable) Destroy(disposable);
     }
 
@@ -130,13 +130,13 @@ public sealed class OpeningLivingSky : MonoBehaviour
     static MeshRenderer Draw(Transform t, Mesh mesh, Material mat)
     {
         t.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-        var proof = t.gameObject.AddComponent<MeshRenderer>();
-        proof.sharedMaterial = mat;
-        proof.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        proof.receiveShadows = false; proof.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
-        proof.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
-        proof.motionVectorGenerationMode = MotionVectorGenerationMode.ForceNoMotion;
-        return proof;
+        var renderer = t.gameObject.AddComponent<MeshRenderer>();
+        renderer.sharedMaterial = mat;
+        renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        renderer.receiveShadows = false; renderer.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
+        renderer.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
+        renderer.motionVectorGenerationMode = MotionVectorGenerationMode.ForceNoMotion;
+        return renderer;
     }
 
     Mesh[] Unpack(TextAsset data)
@@ -178,8 +178,8 @@ public sealed class OpeningLivingSky : MonoBehaviour
             {
                 var t = Child("Bank " + banks.Count, aloft ? upper : lower);
                 t.localRotation = Quaternion.Euler(0, yaw, 0); t.localScale = new Vector3(sx, sy, sz);
-                var proof = Draw(t, shape[id], aloft ? high : under); proof.enabled = false;
-                banks.Add(new Bank { t = t, draw = proof, tx = tx, tz = tz, basePos = new Vector3(x, y, z),
+                var renderer = Draw(t, shape[id], aloft ? high : under); renderer.enabled = false;
+                banks.Add(new Bank { t = t, draw = renderer, tx = tx, tz = tz, basePos = new Vector3(x, y, z),
                     wind = aloft ? new Vector2(.62f, .16f) : new Vector2(.34f, .065f) });
             }
         };
