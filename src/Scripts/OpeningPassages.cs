@@ -145,23 +145,23 @@ public sealed class OpeningPassages : MonoBehaviour
         var split=new Split(source,p=>CastleCut.Has(p,0f));
         split.Castle();
         Mesh closed=source.sharedMesh,frame=MeshPart(closed,split.Frame,"Castle portal masonry");
-        var held=Leaf(source,split.Left,new Vector3(-.75f,14f,38.66f),"Левая створка замка",true);
+        var left=Leaf(source,split.Left,new Vector3(-.75f,14f,38.66f),"Левая створка замка",true);
         var right=Leaf(source,split.Right,new Vector3(2.75f,14f,38.66f),"Правая створка замка",true);
-        held.rotation=Quaternion.Euler(0,90,0);right.rotation=Quaternion.Euler(0,-90,0);
+        left.rotation=Quaternion.Euler(0,90,0);right.rotation=Quaternion.Euler(0,-90,0);
         var physical=ColliderOf(source);
-        return new Gate(source,physical,closed,frame,held,right,null,true);
+        return new Gate(source,physical,closed,frame,left,right,null,true);
     }
     Gate BuildWorkshop(MeshFilter source,float x)
     {
         var split=new Split(source,p=>WorkshopLeftCut.Has(p,x),p=>WorkshopRightCut.Has(p,x));
         Mesh closed=source.sharedMesh,frame=MeshPart(closed,split.Frame,"Closed workshop arch stone");
-        var held=Leaf(source,split.Left,new Vector3(x-.2f,15.7f,104.5f),"Левая створка цеха",false);
+        var left=Leaf(source,split.Left,new Vector3(x-.2f,15.7f,104.5f),"Левая створка цеха",false);
         var right=Leaf(source,split.Right,new Vector3(x-.2f,15.7f,107.5f),"Правая створка цеха",false);
-        held.rotation=Quaternion.Euler(0,90,0);right.rotation=Quaternion.Euler(0,-90,0);
+        left.rotation=Quaternion.Euler(0,90,0);right.rotation=Quaternion.Euler(0,-90,0);
         var lockNode=Node(source.name+" • запертый проход",new Vector3(x-.2f,17.68f,106f));
         var box=lockNode.gameObject.AddComponent<BoxCollider>();
         box.size=new Vector3(.18f,4.36f,3.26f);
-        return new Gate(source,ColliderOf(source),frame,closed,held,right,box,false);
+        return new Gate(source,ColliderOf(source),frame,closed,left,right,box,false);
     }
     Transform Leaf(MeshFilter source,List<int>[] indices,Vector3 pivot,string label,bool physical)
     {
