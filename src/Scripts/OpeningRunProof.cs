@@ -10,7 +10,7 @@ public sealed class OpeningRunProof : MonoBehaviour
 {
     OpeningPlay g; string folder, shots, film;
     bool record, skip, reload, done, graphics, entry013;
-    int frames, startFrame; float dt = 1f/30, maxHandArc;
+    int frames, startFrame; float dt = 1f/30, handArc;
     Vector3 prevTip; bool tipValid;
     int fades, roomChanges, entryCrossings, entryCrossFrame, entryFadeFrame;
     Vector3 fadeFeet; float entryCrossAngle;
@@ -77,7 +77,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         if (inside != g.IsInside) roomChanges++;
         if (g.CastPhase >= 0) {
             var tip = g.Harry.WandTip.position;
-            if (tipValid) maxHandArc += Vector3.Distance(prevTip, tip);
+            if (tipValid) handArc += Vector3.Distance(prevTip, tip);
             prevTip = tip; tipValid = true;
         } else tipValid = false;
         if (graphics && (record || still != null)) {
@@ -227,8 +227,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         part = director ? "director branches" : "keeper branches";
         int first = lines.Count; int answer = director ? (skip ? 0 : 2) : (!skip ? 1 : 0);
         var op = new OpeningInput { talk = true }; yield return One(op);
-        bool spoke = g.Story.Talking; var s = "E outside conversation radius at "; var v = g.Hero.Pos;
-        Check(spoke, s + v);
+        Check(g.Story.Talking, "E outside conversation radius at " + g.Hero.Pos);
         int guard = 0;
         while (g.Story.Talking && guard++ < 26) {
             var line = g.Story.Line;
@@ -272,8 +271,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         }
         if (onMove) { float drift = OpeningPlay.Dist(beforeCast, g.Hero.Pos); Check(drift > .2f, "casting locked the moving actor"); Note("moving cast distance=" + drift.ToString("F2")); }
         Check(g.Magic.FiredCount == before + 1, "no real shot"); bool hit = (g.Story.State.targetMask & 1 << id) != 0;
-        var miss = "real projectile missed target " + id + " origin=" + g.CastOrigin + " aim=" + g.CastAim;
-        Check(hit, miss);
+        Check(hit, "real projectile missed target " + id + " origin=" + g.CastOrigin + " aim=" + g.CastAim);
         Note("physical target hit " + id);
     }
 
@@ -308,8 +306,8 @@ public sealed class OpeningRunProof : MonoBehaviour
         Note("gate complete");
         if (!skip) {
             for (int i = 0; i < 4; i++) yield return FireAt(i);
-            Check(s.State.TargetCount == 4 && s.State.SparkMultiplier == 1.25f && maxHandArc > .08f, "four hit reward or actual wand swing absent: " + maxHandArc);
-            Note("wand tip integrated arc " + maxHandArc.ToString("F3"));
+            Check(s.State.TargetCount == 4 && s.State.SparkMultiplier == 1.25f && handArc > .08f, "four hit reward or actual wand swing absent: " + handArc);
+            Note("wand tip integrated arc " + handArc.ToString("F3"));
         } else Check(s.State.TargetCount == 0, "optional targets mandatory");
         // Return by the same route to the inner courtyard, then continue into the hall by walking.
         yield return Walk(g.Main[0].position, .56f, "back to main lane");
