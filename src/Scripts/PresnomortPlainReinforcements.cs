@@ -46,10 +46,9 @@ internal sealed class PresnomortPlainReinforcements : IDisposable
             var mount = new GameObject("Всадник • " + entry.Id).transform;
             mount.SetParent(root, false);
             var model = UnityEngine.Object.Instantiate(horse, mount, false).transform;
-            var runtimeController = sourceController;
             var animator = model.GetComponentInChildren<Animator>()
                 ?? model.gameObject.AddComponent<Animator>();
-            animator.runtimeAnimatorController = runtimeController;
+            animator.runtimeAnimatorController = sourceController;
             animator.applyRootMotion = false;
             animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
             var skinnedHead = Find(model, "Head"); var skinnedHips = Find(model, "Hips");
