@@ -13,7 +13,7 @@ public sealed class OpeningRunProof : MonoBehaviour
     int frames, startFrame; float dt = 1f/30, handArc;
     Vector3 prevTip; bool tipValid;
     int fades, roomChanges, entryCrossings, entryCrossFrame, entryFadeFrame;
-    Vector3 fadeFeet; float entryCrossAngle;
+    Vector3 fadeFeet; float entryNormalFraction;
     bool watchEntry; string part = "boot";
     List<string> notes = new List<string>(); List<int> lines = new List<int>();
 
@@ -68,9 +68,9 @@ public sealed class OpeningRunProof : MonoBehaviour
             var plane = back.position + OpeningPassages.CastleEntryOffset * normal;
             float before = Vector3.Dot(fromFeet - plane, normal), after = Vector3.Dot(g.Hero.Pos - plane, normal);
             if (before < 0 && after >= 0) {
-                entryCrossings++; entryCrossFrame = frames; entryCrossAngle = (after - before) / OpeningPlay.Dist(fromFeet, g.Hero.Pos);
+                entryCrossings++; entryCrossFrame = frames; entryNormalFraction = (after - before) / OpeningPlay.Dist(fromFeet, g.Hero.Pos);
                 var contact = Vector3.Lerp(fromFeet, g.Hero.Pos, -before / (after - before)) - plane;
-                Note($"ENTRY013 sweep normal={entryCrossAngle:F3} height={contact.y:F3} lateral={Vector3.Dot(contact, Vector3.Cross(Vector3.up, normal)):F3} air={g.Hero.Airborne}");
+                Note($"ENTRY013 sweep normal={entryNormalFraction:F3} height={contact.y:F3} lateral={Vector3.Dot(contact, Vector3.Cross(Vector3.up, normal)):F3} air={g.Hero.Airborne}");
             }
         }
         if (curtain == 0 && g.Curtain > 0) { fades++; fadeFeet = g.Hero.Pos; if (watchEntry) entryFadeFrame = frames; }
@@ -165,12 +165,12 @@ public sealed class OpeningRunProof : MonoBehaviour
             "missing or bouncing passage: " + label);
         if (oblique) {
             watchEntry = false;
-            Check(entryCrossings == 1 && entryCrossAngle > .12f && entryCrossAngle < .35f &&
+            Check(entryCrossings == 1 && entryNormalFraction > .12f && entryNormalFraction < .35f &&
                 entryFadeFrame >= entryCrossFrame && entryFadeFrame <= entryCrossFrame + 4,
-                "First oblique crossing was lost, repeated or not exercised: crossings=" + entryCrossings + " advance=" + entryCrossAngle +
+                "First oblique crossing was lost, repeated or not exercised: crossings=" + entryCrossings + " advance=" + entryNormalFraction +
                 " sweep=" + entryCrossFrame + " fade=" + entryFadeFrame);
             Note("ENTRY013 first oblique swept crossing frame=" + entryCrossFrame + " fade=" + entryFadeFrame +
-                " normal fraction=" + entryCrossAngle);
+                " normal fraction=" + entryNormalFraction);
         } else Check(OpeningPlay.Dist(fadeFeet, goal) < .45f && Mathf.Abs(fadeFeet.y - goal.y) < .45f,
             "fade started away from physical leaves: " + label + " at " + fadeFeet);
         Check(!g.Story.Talking, "door started a conversation"); Note("walk-only " + label + " at " + fadeFeet.ToString("F2") + "; one fade, held movement and idle spawn stable");
