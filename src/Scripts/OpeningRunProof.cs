@@ -10,10 +10,10 @@ public sealed class OpeningRunProof : MonoBehaviour
 {
     OpeningPlay g; string folder, shots, film;
     bool record, skip, reload, done, graphics, entry013;
-    int frames, startFrame; float dt = 1f/30, maxHandArc;
+    int frames, startFrame; float dt = 1f/30, handArc;
     Vector3 prevTip; bool tipValid;
     int fades, roomChanges, entryCrossings, entryCrossFrame, entryFadeFrame;
-    Vector3 fadeFeet; float entryCrossAngle;
+    Vector3 fadeFeet; float entryNormalFraction;
     bool watchEntry; string part = "boot";
     List<string> notes = new List<string>(); List<int> lines = new List<int>();
 
@@ -65,19 +65,19 @@ public sealed class OpeningRunProof : MonoBehaviour
         g.Tick(input, dt); frames++;
         if (watchEntry && !inside && !g.IsInside) {
             var back = g.Main.Last(); var normal = back.parent.forward;
-            var plane = back.position + 2.26f * normal;
+            var plane = back.position + OpeningPassages.CastleEntryOffset * normal;
             float before = Vector3.Dot(fromFeet - plane, normal), after = Vector3.Dot(g.Hero.Pos - plane, normal);
             if (before < 0 && after >= 0) {
-                entryCrossings++; entryCrossFrame = frames; entryCrossAngle = (after - before) / OpeningPlay.Dist(fromFeet, g.Hero.Pos);
+                entryCrossings++; entryCrossFrame = frames; entryNormalFraction = (after - before) / OpeningPlay.Dist(fromFeet, g.Hero.Pos);
                 var contact = Vector3.Lerp(fromFeet, g.Hero.Pos, -before / (after - before)) - plane;
-                Note($"ENTRY013 sweep normal={entryCrossAngle:F3} height={contact.y:F3} lateral={Vector3.Dot(contact, Vector3.Cross(Vector3.up, normal)):F3} air={g.Hero.Airborne}");
+                Note($"ENTRY013 sweep normal={entryNormalFraction:F3} height={contact.y:F3} lateral={Vector3.Dot(contact, Vector3.Cross(Vector3.up, normal)):F3} air={g.Hero.Airborne}");
             }
         }
         if (curtain == 0 && g.Curtain > 0) { fades++; fadeFeet = g.Hero.Pos; if (watchEntry) entryFadeFrame = frames; }
         if (inside != g.IsInside) roomChanges++;
         if (g.CastPhase >= 0) {
             var tip = g.Harry.WandTip.position;
-            if (tipValid) maxHandArc += Vector3.Distance(prevTip, tip);
+            if (tipValid) handArc += Vector3.Distance(prevTip, tip);
             prevTip = tip; tipValid = true;
         } else tipValid = false;
         if (graphics && (record || still != null)) {
@@ -143,7 +143,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         bool oblique = entry013 && toHall && entryCrossFrame == 0;
         if (oblique) {
             var back = g.Main.Last(); var normal = back.parent.forward; var lateral = Vector3.Cross(Vector3.up, normal);
-            var plane = back.position + normal * 2.26f;
+            var plane = back.position + normal * OpeningPassages.CastleEntryOffset;
             var start = plane - normal * .27f - lateral * 1.03f;
             for (int i = 0; i < 180; i++) {
                 var vector = OpeningPlay.Flat(start - g.Hero.Pos);
@@ -165,12 +165,12 @@ public sealed class OpeningRunProof : MonoBehaviour
             "missing or bouncing passage: " + label);
         if (oblique) {
             watchEntry = false;
-            Check(entryCrossings == 1 && entryCrossAngle > .12f && entryCrossAngle < .35f &&
+            Check(entryCrossings == 1 && entryNormalFraction > .12f && entryNormalFraction < .35f &&
                 entryFadeFrame >= entryCrossFrame && entryFadeFrame <= entryCrossFrame + 4,
-                "First oblique crossing was lost, repeated or not exercised: crossings=" + entryCrossings + " advance=" + entryCrossAngle +
+                "First oblique crossing was lost, repeated or not exercised: crossings=" + entryCrossings + " advance=" + entryNormalFraction +
                 " sweep=" + entryCrossFrame + " fade=" + entryFadeFrame);
             Note("ENTRY013 first oblique swept crossing frame=" + entryCrossFrame + " fade=" + entryFadeFrame +
-                " normal fraction=" + entryCrossAngle);
+                " normal fraction=" + entryNormalFraction);
         } else Check(OpeningPlay.Dist(fadeFeet, goal) < .45f && Mathf.Abs(fadeFeet.y - goal.y) < .45f,
             "fade started away from physical leaves: " + label + " at " + fadeFeet);
         Check(!g.Story.Talking, "door started a conversation"); Note("walk-only " + label + " at " + fadeFeet.ToString("F2") + "; one fade, held movement and idle spawn stable");
@@ -227,8 +227,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         part = director ? "director branches" : "keeper branches";
         int first = lines.Count; int answer = director ? (skip ? 0 : 2) : (!skip ? 1 : 0);
         var op = new OpeningInput { talk = true }; yield return One(op);
-        bool spoke = g.Story.Talking; var s = "E outside conversation radius at "; var v = g.Hero.Pos;
-        Check(spoke, s + v);
+        Check(g.Story.Talking, "E outside conversation radius at " + g.Hero.Pos);
         int guard = 0;
         while (g.Story.Talking && guard++ < 26) {
             var line = g.Story.Line;
@@ -272,8 +271,7 @@ public sealed class OpeningRunProof : MonoBehaviour
         }
         if (onMove) { float drift = OpeningPlay.Dist(beforeCast, g.Hero.Pos); Check(drift > .2f, "casting locked the moving actor"); Note("moving cast distance=" + drift.ToString("F2")); }
         Check(g.Magic.FiredCount == before + 1, "no real shot"); bool hit = (g.Story.State.targetMask & 1 << id) != 0;
-        var miss = "real projectile missed target " + id + " origin=" + g.CastOrigin + " aim=" + g.CastAim;
-        Check(hit, miss);
+        Check(hit, "real projectile missed target " + id + " origin=" + g.CastOrigin + " aim=" + g.CastAim);
         Note("physical target hit " + id);
     }
 
@@ -308,8 +306,8 @@ public sealed class OpeningRunProof : MonoBehaviour
         Note("gate complete");
         if (!skip) {
             for (int i = 0; i < 4; i++) yield return FireAt(i);
-            Check(s.State.TargetCount == 4 && s.State.SparkMultiplier == 1.25f && maxHandArc > .08f, "four hit reward or actual wand swing absent: " + maxHandArc);
-            Note("wand tip integrated arc " + maxHandArc.ToString("F3"));
+            Check(s.State.TargetCount == 4 && s.State.SparkMultiplier == 1.25f && handArc > .08f, "four hit reward or actual wand swing absent: " + handArc);
+            Note("wand tip integrated arc " + handArc.ToString("F3"));
         } else Check(s.State.TargetCount == 0, "optional targets mandatory");
         // Return by the same route to the inner courtyard, then continue into the hall by walking.
         yield return Walk(g.Main[0].position, .56f, "back to main lane");
